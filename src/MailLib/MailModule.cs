@@ -1,0 +1,26 @@
+using System.Net.Mail;
+using System.Security;
+using System.Security.Cryptography;
+using Utilities.Common;
+using System.Net.Mime;
+using System.Data.SqlClient;
+using System.Net.NetworkInformation;
+
+
+namespace MailLib
+{
+    public enum SmtpAuthTypeValues
+    {
+        nmSmtpAuthNone = 0,
+        nmSmtpAuthCRAMMD5 = 1,
+        nmSmtpAuthLogin = 2,
+        nmSmtpAuthPlain = 3
+    };
+
+    public enum TraceOptionValues
+    {
+        nmTraceOff = 0,
+        nmTraceToFile = 1,
+        nmTraceToFileWithTime = 2
+    };
+}
