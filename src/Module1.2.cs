@@ -84,7 +84,7 @@ internal unsafe partial class Module1
     }
     internal static int SslShutdown(SslContextHandle* step, _SSL_INFO* pSi)
     {
-        void* sslHandle;
+        ssl_st* sslHandle;
         if (pSi != null)
         {
             sslHandle = pSi->hSsl;
@@ -98,8 +98,8 @@ internal unsafe partial class Module1
     }
     internal static int SslRelease(SslContextHandle* step, _SSL_INFO* pSi)
     {
-        void* sslHandle;
-        void* contextHandle;
+        ssl_st* sslHandle;
+        ssl_ctx_st* contextHandle;
         if (pSi == null)
         {
             return -1;
@@ -152,7 +152,7 @@ internal unsafe partial class Module1
             do
             {
                 nCount--;
-                Assign(pDest, pSrc);
+                AssignFrom(pDest, pSrc);
                 pDest++;
                 pSrc++;
             }
@@ -175,7 +175,7 @@ internal unsafe partial class Module1
             do
             {
                 count--;
-                Assign(dest, source);
+                AssignFrom(dest, source);
                 dest++;
                 source++;
             }
@@ -194,7 +194,7 @@ internal unsafe partial class Module1
             do
             {
                 count--;
-                Assign(dest, source);
+                AssignFrom(dest, source);
                 dest++;
                 source++;
             }
@@ -207,7 +207,7 @@ internal unsafe partial class Module1
         {
             SetSize(pThis, nIndex + 1, -1);
         }
-        Assign(pThis->pData + nIndex, newElement);
+        AssignFrom(pThis->pData + nIndex, newElement);
     }
     internal static void SetAtGrow(CStringArray* pThis, int nIndex, CString* newElement)
     {
@@ -215,7 +215,7 @@ internal unsafe partial class Module1
         {
             SetSize(pThis, nIndex + 1, -1);
         }
-        Assign(pThis->pData + nIndex, newElement);
+        AssignFrom(pThis->pData + nIndex, newElement);
     }
     internal static void InsertAt(CStringArray* pThis, int nIndex, CString* newElement, int nCount)
     {
@@ -228,7 +228,7 @@ internal unsafe partial class Module1
                 nCount--;
                 CString* element = pThis->pData + position;
                 position++;
-                Assign(element, newElement);
+                AssignFrom(element, newElement);
             }
             while (nCount != 0);
         }
@@ -258,7 +258,7 @@ internal unsafe partial class Module1
     }
     internal static void SetAt(CStringArray* pThis, int nIndex, CString* newElement)
     {
-        Assign(pThis->pData + nIndex, newElement);
+        AssignFrom(pThis->pData + nIndex, newElement);
     }
     internal static int GetSize(CStringArray* pThis)
     {
@@ -595,7 +595,7 @@ internal unsafe partial class Module1
         if (lpstrDest != null)
         {
             ConvertBuffer(src, lpstrDest);
-            Assign(@out, lpstrDest);
+            AssignFrom(@out, lpstrDest);
             free(lpstrDest);
         }
     }
@@ -616,7 +616,7 @@ internal unsafe partial class Module1
         if (lpstrDest != null)
         {
             ConvertIso2022ToSjis(src, lpstrDest);
-            Assign(@out, lpstrDest);
+            AssignFrom(@out, lpstrDest);
             free(lpstrDest);
         }
     }
@@ -644,7 +644,7 @@ internal unsafe partial class Module1
             if (lpstrDest2 != null)
             {
                 ConvertIso2022ToSjis(lpstrDest, lpstrDest2);
-                Assign(@out, lpstrDest2);
+                AssignFrom(@out, lpstrDest2);
                 free(lpstrDest2);
             }
             free(lpstrDest);
@@ -1138,7 +1138,7 @@ internal unsafe partial class Module1
     }
     internal static sbyte* FindCharPointer(sbyte* _Str, int _Ch)
     {
-        return SearchChar(_Str, _Ch);
+        return FindChar(_Str, _Ch);
     }
     internal static void* DestroyImap4Core(Imap4Core* step, uint flags)
     {
@@ -1163,7 +1163,7 @@ internal unsafe partial class Module1
     }
     internal static sbyte* GetWhat(std.logic_error* step)
     {
-        return GetText((ElementRecord*)((long)step + 12L));
+        return GetRecordText((ElementRecord*)((long)step + 12L));
     }
     internal static void* DestroySsl(SslContextHandle* step, uint flags)
     {

@@ -1449,7 +1449,7 @@ internal static unsafe void DestroyElementVector(ElementVector* vector)
     {
       do
       {
-        DestroyElementRecord(ptr);
+        DestroyRecord(ptr);
         ptr = (ElementRecord*)((nint)ptr + 0x1c);
       }
       while (ptr != pEnd);

@@ -15,7 +15,7 @@ internal partial class Module1
         return;
       do
       {
-        aok(current);
+        DestroyRecord(current);
         current = (ElementRecord*) ((IntPtr) current + 28);
       }
       while (current != _Last);
@@ -187,7 +187,7 @@ internal partial class Module1
         int offset = (int) _Dest - (int) _First;
         do
         {
-          aol((ElementRecord*) ((IntPtr) current + offset), current);
+          CopyRecord((ElementRecord*) ((IntPtr) current + offset), current);
           current = (ElementRecord*) ((IntPtr) current + 28);
         }
         while (current != _Last);
@@ -252,7 +252,7 @@ internal partial class Module1
         return;
       do
       {
-        aok(current);
+        DestroyRecord(current);
         current = (ElementRecord*) ((IntPtr) current + 28);
       }
       while (current != _Last);
@@ -265,7 +265,7 @@ internal partial class Module1
         return;
       do
       {
-        aol(current, _Val);
+        CopyRecord(current, _Val);
         current = (ElementRecord*) ((IntPtr) current + 28);
       }
       while (current != _Last);
@@ -376,7 +376,7 @@ internal partial class Module1
         int offset = (int) _Dest - (int) _First;
         do
         {
-          aol((ElementRecord*) ((IntPtr) current + offset), current);
+          CopyRecord((ElementRecord*) ((IntPtr) current + offset), current);
           current = (ElementRecord*) ((IntPtr) current + 28);
         }
         while (current != _Last);
@@ -448,7 +448,7 @@ internal partial class Module1
     {
       while (_First != _Last)
       {
-        aok(_First);
+        DestroyRecord(_First);
         _First = (ElementRecord*) ((IntPtr) _First + 28);
       }
     }
@@ -457,7 +457,7 @@ internal partial class Module1
     {
       while (_First != _Last)
       {
-        aol(_First, _Val);
+        CopyRecord(_First, _Val);
         _First = (ElementRecord*) ((IntPtr) _First + 28);
       }
     }
@@ -504,7 +504,7 @@ internal partial class Module1
         }
         else
         {
-          aoj(_Ptr, _Val);
+          ConstructRecord(_Ptr, _Val);
           constructed = true;
         }
       }
@@ -515,7 +515,7 @@ internal partial class Module1
       }
     }
 
-    internal static unsafe void DestroyEntry(EmptyBlockB* allocator, ElementRecord* _Ptr) => aok(_Ptr);
+    internal static unsafe void DestroyEntry(EmptyBlockB* allocator, ElementRecord* _Ptr) => DestroyRecord(_Ptr);
 
     internal static unsafe int* GetIntIteratorBase(int** _It, _Unchanged_checked_iterator_base_type_tag baseTag) => *_It;
 
@@ -554,7 +554,7 @@ internal partial class Module1
     {
       while (_First != _Last)
       {
-        aol(_Dest, _First);
+        CopyRecord(_Dest, _First);
         _Dest = (ElementRecord*) ((IntPtr) _Dest + 28);
         _First = (ElementRecord*) ((IntPtr) _First + 28);
       }
@@ -623,7 +623,7 @@ internal partial class Module1
         }
         else
         {
-          aoj(_Ptr, _Val);
+          ConstructRecord(_Ptr, _Val);
           constructed = true;
         }
       }
@@ -634,11 +634,11 @@ internal partial class Module1
       }
     }
 
-    internal static unsafe void DestroyEntryAt(ElementRecord* _Ptr) => aok(_Ptr);
+    internal static unsafe void DestroyEntryAt(ElementRecord* _Ptr) => DestroyRecord(_Ptr);
 
     internal static unsafe void* DeleteEntry(ElementRecord* entry, uint flags)
     {
-      aok(entry);
+      DestroyRecord(entry);
       if ((flags & 1U) != 0U)
         delete((void*) entry);
       return (void*) entry;
@@ -1040,7 +1040,7 @@ internal partial class Module1
       while (ch != 0);
       if (lastSeparator == null)
         return;
-      vf(path, lastSeparator + 1);
+      AssignFrom(path, lastSeparator + 1);
     }
 
     internal static unsafe short CleanupWinsock(Pop3Core* core)

@@ -98,15 +98,14 @@ unsafe internal partial class Module1
     internal static unsafe delegate*<void>* __onexitend_app_domain;
 
     /// <summary>
-    /// The OpenSSL entries carry MethodImplOptions.Unmanaged with PreserveSig and no DllImport, so
-    /// neither a library name nor a calling convention is given here, unlike the Win32 and C
-    /// runtime entries further down. PreserveSig keeps the signature exactly as declared.
+    /// The OpenSSL entries are found through the win32 stand-in, which links OpenSSL, and give no
+    /// calling convention, unlike the Win32 and C runtime entries further down. PreserveSig keeps the signature exactly as declared.
     /// SuppressUnmanagedCodeSecurity skips the code-access-security stack walk on every call.
     /// SSL_shutdown sends the close-notify alert; a result of 0 means the peer's alert has not yet
     /// arrived, and a second call completes a two-way close.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_shutdown(ssl_st* p0);
 
     /// <summary>
@@ -116,7 +115,7 @@ unsafe internal partial class Module1
     /// want-write.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_read(ssl_st* p0, void* p1, int p2);
 
     /// <summary>
@@ -124,7 +123,7 @@ unsafe internal partial class Module1
     /// repeated with the same buffer and length. A positive result is the number of bytes accepted.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_write(ssl_st* p0, void* p1, int p2);
 
     /// <summary>
@@ -132,7 +131,7 @@ unsafe internal partial class Module1
     /// returned pointer belongs to OpenSSL and is never freed by the caller.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe sbyte* X509_verify_cert_error_string(int p0);
 
     /// <summary>
@@ -142,7 +141,7 @@ unsafe internal partial class Module1
     /// presented.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_get_verify_result(ssl_st* p0);
 
     /// <summary>
@@ -152,7 +151,7 @@ unsafe internal partial class Module1
     /// thread's error queue that it consults.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_get_error(ssl_st* p0, int p1);
 
     /// <summary>
@@ -162,7 +161,7 @@ unsafe internal partial class Module1
     /// ready.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_connect(ssl_st* p0);
 
     /// <summary>
@@ -171,7 +170,7 @@ unsafe internal partial class Module1
     /// needs closesocket.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void SSL_free(ssl_st* p0);
 
     /// <summary>
@@ -179,7 +178,7 @@ unsafe internal partial class Module1
     /// call returns 1 on success and 0 if the internal socket BIO could not be created.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_set_fd(ssl_st* p0, int p1);
 
     /// <summary>
@@ -188,7 +187,7 @@ unsafe internal partial class Module1
     /// through SSL_get_ex_data.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_set_ex_data(ssl_st* p0, int p1, void* p2);
 
     /// <summary>
@@ -197,7 +196,7 @@ unsafe internal partial class Module1
     /// failure, and ERR_get_error then gives the reason.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe ssl_st* SSL_new(ssl_ctx_st* p0);
 
     /// <summary>
@@ -205,7 +204,7 @@ unsafe internal partial class Module1
     /// It adds to, rather than replaces, locations given to SSL_CTX_load_verify_locations.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_CTX_set_default_verify_paths(ssl_ctx_st* p0);
 
     /// <summary>
@@ -213,7 +212,7 @@ unsafe internal partial class Module1
     /// but not both. It returns 1 on success, or 0 with the reason on the error queue.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_CTX_load_verify_locations(ssl_ctx_st* p0, sbyte* p1, sbyte* p2);
 
     /// <summary>
@@ -222,7 +221,7 @@ unsafe internal partial class Module1
     /// SSL_CTX_set_cert_store is freed along with it.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void SSL_CTX_free(ssl_ctx_st* p0);
 
     /// <summary>
@@ -231,7 +230,7 @@ unsafe internal partial class Module1
     /// X509_STORE_CTX_get_error_depth.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void SSL_CTX_set_verify_depth(ssl_ctx_st* p0, int p1);
 
     /// <summary>
@@ -240,7 +239,7 @@ unsafe internal partial class Module1
     /// loaded.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void SSL_CTX_set_default_passwd_cb_userdata(ssl_ctx_st* p0, void* p1);
 
     /// <summary>
@@ -248,7 +247,7 @@ unsafe internal partial class Module1
     /// its integer and pointer arguments, and what the return means depends on the command.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_CTX_ctrl(ssl_ctx_st* p0, int p1, int p2, void* p3);
 
     /// <summary>
@@ -258,8 +257,7 @@ unsafe internal partial class Module1
     /// how most allocators signal errors.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe void* LocalFree(void* p0);
 
     /// <summary>
@@ -268,7 +266,7 @@ unsafe internal partial class Module1
     /// cause of the next failure.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern uint ERR_get_error();
 
     /// <summary>
@@ -276,7 +274,7 @@ unsafe internal partial class Module1
     /// call overwrites; a non-null p1 must hold at least 256 bytes.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe sbyte* ERR_error_string(uint p0, sbyte* p1);
 
     /// <summary>
@@ -285,7 +283,7 @@ unsafe internal partial class Module1
     /// null on failure.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe ssl_ctx_st* SSL_CTX_new(ssl_method_st* p0);
 
     /// <summary>
@@ -293,15 +291,15 @@ unsafe internal partial class Module1
     /// They differ only in the protocol version a context built from them speaks.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe ssl_method_st* SSLv2_client_method();
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe ssl_method_st* SSLv3_client_method();
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe ssl_method_st* TLSv1_client_method();
 
     /// <summary>
@@ -309,7 +307,7 @@ unsafe internal partial class Module1
     /// both sides have enabled.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe ssl_method_st* SSLv23_client_method();
 
     /// <summary>
@@ -318,8 +316,7 @@ unsafe internal partial class Module1
     /// not free or delete, because each allocator tracks only its own blocks.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe void* LocalAlloc(uint p0, uint p1);
 
     /// <summary>
@@ -328,7 +325,7 @@ unsafe internal partial class Module1
     /// with a second context.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void SSL_CTX_set_cert_store(ssl_ctx_st* p0, x509_store_st* p1);
 
     /// <summary>
@@ -336,7 +333,7 @@ unsafe internal partial class Module1
     /// still releases its x509_st with X509_free.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int X509_STORE_add_cert(x509_store_st* p0, x509_st* p1);
 
     /// <summary>
@@ -346,7 +343,7 @@ unsafe internal partial class Module1
     /// returns a new x509_st, or null on malformed input.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe x509_st* d2i_X509(x509_st** p0, byte** p1, int p2);
 
     /// <summary>
@@ -354,7 +351,7 @@ unsafe internal partial class Module1
     /// SSL_CTX_set_cert_store, the context owns it.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe x509_store_st* X509_STORE_new();
 
     /// <summary>
@@ -362,7 +359,7 @@ unsafe internal partial class Module1
     /// only be called after both have been loaded, and returns 1 on a match.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_CTX_check_private_key(ssl_ctx_st* p0);
 
     /// <summary>
@@ -370,7 +367,7 @@ unsafe internal partial class Module1
     /// password callback and its user data, so those are set before this call.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_CTX_use_PrivateKey_file(ssl_ctx_st* p0, sbyte* p1, int p2);
 
     /// <summary>
@@ -378,7 +375,7 @@ unsafe internal partial class Module1
     /// success.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_CTX_use_certificate_file(ssl_ctx_st* p0, sbyte* p1, int p2);
 
     /// <summary>
@@ -386,7 +383,7 @@ unsafe internal partial class Module1
     /// PKCS12_parse extracted are separate objects that still need their own frees.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void PKCS12_free(PKCS12* p0);
 
     /// <summary>
@@ -394,7 +391,7 @@ unsafe internal partial class Module1
     /// reference, so freeing the key here does not remove it from the context.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void EVP_PKEY_free(evp_pkey_st* p0);
 
     /// <summary>
@@ -402,7 +399,7 @@ unsafe internal partial class Module1
     /// reading one from a file. It returns 1 on success.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_CTX_use_PrivateKey(ssl_ctx_st* p0, evp_pkey_st* p1);
 
     /// <summary>
@@ -410,11 +407,11 @@ unsafe internal partial class Module1
     /// each take their own reference, so the caller frees its copy after handing it over.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void X509_free(x509_st* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int SSL_CTX_use_certificate(ssl_ctx_st* p0, x509_st* p1);
 
     /// <summary>
@@ -424,7 +421,7 @@ unsafe internal partial class Module1
     /// password or damaged data.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int PKCS12_parse(PKCS12* p0, sbyte* p1, evp_pkey_st** p2, x509_st** p3, stack_st** p4);
 
     /// <summary>
@@ -432,8 +429,7 @@ unsafe internal partial class Module1
     /// success, and the stream pointer is invalid afterwards even if the close failed.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int fclose(_iobuf* p0);
 
     /// <summary>
@@ -442,7 +438,7 @@ unsafe internal partial class Module1
     /// parsed.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe PKCS12* d2i_PKCS12_fp(_iobuf* p0, PKCS12** p1);
 
     /// <summary>
@@ -451,8 +447,7 @@ unsafe internal partial class Module1
     /// errno, read through _errno, holds the reason.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe _iobuf* fopen(sbyte* p0, sbyte* p1);
 
     /// <summary>
@@ -460,7 +455,7 @@ unsafe internal partial class Module1
     /// called before parsing.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern void PKCS12_PBE_add();
 
     /// <summary>
@@ -468,8 +463,7 @@ unsafe internal partial class Module1
     /// are equal; the sign of any other result gives their order.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int _stricmp(sbyte* p0, sbyte* p1);
 
     /// <summary>
@@ -477,7 +471,7 @@ unsafe internal partial class Module1
     /// callback, it changes what SSL_get_verify_result reports afterwards.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void X509_STORE_CTX_set_error(x509_store_ctx_st* p0, int p1);
 
     /// <summary>
@@ -485,7 +479,7 @@ unsafe internal partial class Module1
     /// never set gives null.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void* SSL_get_ex_data(ssl_st* p0, int p1);
 
     /// <summary>
@@ -494,7 +488,7 @@ unsafe internal partial class Module1
     /// connection.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern int SSL_get_ex_data_X509_STORE_CTX_idx();
 
     /// <summary>
@@ -502,7 +496,7 @@ unsafe internal partial class Module1
     /// context to ssl_st, then through SSL_get_ex_data to the data attached to the connection.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void* X509_STORE_CTX_get_ex_data(x509_store_ctx_st* p0, int p1);
 
     /// <summary>
@@ -510,7 +504,7 @@ unsafe internal partial class Module1
     /// on. In a chain of server, intermediate and root, a failure on the root reports depth 2.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe int X509_STORE_CTX_get_error_depth(x509_store_ctx_st* p0);
 
     /// <summary>
@@ -519,15 +513,14 @@ unsafe internal partial class Module1
     /// success.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int FreeLibrary(HINSTANCE__* p0);
 
     /// <summary>
     /// Undoes SSL_load_error_strings, so afterwards ERR_error_string produces only numeric codes.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern void ERR_free_strings();
 
     /// <summary>
@@ -536,8 +529,7 @@ unsafe internal partial class Module1
     /// as p0 for LoadStringA.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe HINSTANCE__* LoadLibraryA(sbyte* p0);
 
     /// <summary>
@@ -545,7 +537,7 @@ unsafe internal partial class Module1
     /// are unpredictable.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void RAND_seed(void* p0, int p1);
 
     /// <summary>
@@ -553,8 +545,7 @@ unsafe internal partial class Module1
     /// the same srand seed.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern int rand();
 
     /// <summary>
@@ -562,14 +553,14 @@ unsafe internal partial class Module1
     /// usable as the test for a loop that keeps seeding until the pool is ready.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern int RAND_status();
 
     /// <summary>
     /// Gathers seed from operating-system sources into the pool, and returns 1 on success.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern int RAND_poll();
 
     /// <summary>
@@ -577,7 +568,7 @@ unsafe internal partial class Module1
     /// numbers. It is done once, before errors are formatted.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern void SSL_load_error_strings();
 
     /// <summary>
@@ -585,7 +576,7 @@ unsafe internal partial class Module1
     /// method table is used.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern int SSL_library_init();
 
     /// <summary>
@@ -594,21 +585,18 @@ unsafe internal partial class Module1
     /// and memmove still gives the right result. It returns p0.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void* memmove(void* p0, void* p1, uint p2);
 
     /// <summary>
     /// The @ prefix is needed because new is a C# keyword; p0 is a byte count.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void* @new(uint p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void delete(void* p0);
 
     /// <summary>
@@ -616,8 +604,7 @@ unsafe internal partial class Module1
     /// byte length, so p1 may be the same buffer as p0 for an in-place conversion.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int OemToCharA(sbyte* p0, sbyte* p1);
 
     /// <summary>
@@ -625,8 +612,7 @@ unsafe internal partial class Module1
     /// through both calls can lose characters.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int CharToOemA(sbyte* p0, sbyte* p1);
 
     /// <summary>
@@ -635,8 +621,7 @@ unsafe internal partial class Module1
     /// returns p0.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe byte* _mbsrev(byte* p0);
 
     /// <summary>
@@ -644,16 +629,14 @@ unsafe internal partial class Module1
     /// taken for ASCII letters.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe byte* _mbslwr(byte* p0);
 
     /// <summary>
     /// Uppercases in place under the same multibyte rule as _mbslwr.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe byte* _mbsupr(byte* p0);
 
     /// <summary>
@@ -661,8 +644,7 @@ unsafe internal partial class Module1
     /// characters, and returns null if there is none.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe byte* _mbspbrk(byte* p0, byte* p1);
 
     /// <summary>
@@ -670,8 +652,7 @@ unsafe internal partial class Module1
     /// search could match the trail byte of some other character.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe byte* _mbschr(byte* p0, uint p1);
 
     /// <summary>
@@ -679,8 +660,7 @@ unsafe internal partial class Module1
     /// characters gives 6.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int lstrlenA(sbyte* p0);
 
     /// <summary>
@@ -688,8 +668,7 @@ unsafe internal partial class Module1
     /// count reach zero, even under concurrent releases.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int InterlockedDecrement(int* p0);
 
     /// <summary>
@@ -698,8 +677,7 @@ unsafe internal partial class Module1
     /// does not exist.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int LoadStringA(HINSTANCE__* p0, uint p1, sbyte* p2, int p3);
 
     /// <summary>
@@ -707,8 +685,7 @@ unsafe internal partial class Module1
     /// with FixedAddressValueType provides.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int InterlockedIncrement(int* p0);
 
     /// <summary>
@@ -718,8 +695,7 @@ unsafe internal partial class Module1
     /// characters plus the terminator need 4 units.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int MultiByteToWideChar(uint p0, uint p1, sbyte* p2, int p3, char* p4, int p5);
 
     /// <summary>
@@ -728,16 +704,14 @@ unsafe internal partial class Module1
     /// receives whether it was used. Both must be null when the target is UTF-8.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
 
     /// <summary>
     /// Orders two strings by whole multibyte characters, and zero means equal.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int _mbscmp(byte* p0, byte* p1);
 
     /// <summary>
@@ -745,8 +719,7 @@ unsafe internal partial class Module1
     /// abcdef with abc and p2 of 3 returns zero.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int strncmp(sbyte* p0, sbyte* p1, uint p2);
 
     /// <summary>
@@ -754,8 +727,7 @@ unsafe internal partial class Module1
     /// own.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe sbyte* _strlwr(sbyte* p0);
 
     /// <summary>
@@ -763,16 +735,14 @@ unsafe internal partial class Module1
     /// result names the button pressed, or zero on failure.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int MessageBoxA(WindowHandle* p0, sbyte* p1, sbyte* p2, uint p3);
 
     /// <summary>
     /// Releases blocks from malloc, calloc or realloc only, and passing null does nothing.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void free(void* p0);
 
     /// <summary>
@@ -780,14 +750,12 @@ unsafe internal partial class Module1
     /// overflows or memory runs out.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void* calloc(uint p0, uint p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
-    public static extern unsafe sbyte* FindSubstring(sbyte* p0, sbyte* p1);
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "strstr")]
+    public static extern unsafe sbyte* SearchSubstring(sbyte* p0, sbyte* p1);
 
     /// <summary>
     /// The argument must be representable as unsigned char or be EOF, so a byte from an sbyte
@@ -795,21 +763,18 @@ unsafe internal partial class Module1
     /// unchanged.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern int toupper(int p0);
 
     /// <summary>
     /// Uppercases byte by byte in place and returns p0.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe sbyte* _strupr(sbyte* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "strchr")]
     public static extern unsafe sbyte* FindChar(sbyte* p0, int p1);
 
     /// <summary>
@@ -817,8 +782,7 @@ unsafe internal partial class Module1
     /// instead.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int CloseHandle(void* p0);
 
     /// <summary>
@@ -827,8 +791,7 @@ unsafe internal partial class Module1
     /// be null.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int ReadFile(void* p0, void* p1, uint p2, uint* p3, _OVERLAPPED* p4);
 
     /// <summary>
@@ -836,8 +799,7 @@ unsafe internal partial class Module1
     /// path and an error code.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int OpenFile(sbyte* p0, _OFSTRUCT* p1, uint p2);
 
     /// <summary>
@@ -846,16 +808,14 @@ unsafe internal partial class Module1
     /// p1 of 10 returns 21. Any result not below p1 means nothing usable was written.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe uint GetSystemDirectoryA(sbyte* p0, uint p1);
 
     /// <summary>
     /// Follows the same argument range rule as toupper.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern int isalpha(int p0);
 
     /// <summary>
@@ -863,18 +823,15 @@ unsafe internal partial class Module1
     /// argument.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall, EntryPoint = "ConstructExceptionCopy")]
     public static extern unsafe std.exception* ConstructException(std.exception* p0, std.exception* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     public static extern unsafe void DestroyException(std.exception* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void ReleaseMemory(void* p0);
 
     /// <summary>
@@ -883,48 +840,39 @@ unsafe internal partial class Module1
     /// ThisCall with p0 as the object.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     public static extern unsafe std.ElementRecord* ConstructRecord(std.ElementRecord* p0, sbyte* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall, EntryPoint = "ConstructRecordCopy")]
     public static extern unsafe std.ElementRecord* ConstructRecord(std.ElementRecord* p0, std.ElementRecord* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     public static extern unsafe void DestroyRecord(std.ElementRecord* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     public static extern unsafe std.ElementRecord* AppendRecord(std.ElementRecord* p0, sbyte* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     public static extern unsafe sbyte* GetRecordText(std.ElementRecord* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     public static extern unsafe std.AssignableBlock* AssignBlock(std.AssignableBlock* p0, std.AssignableBlock* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall, EntryPoint = "AppendRecordCopy")]
     public static extern unsafe std.ElementRecord* AppendRecord(std.ElementRecord* p0, std.ElementRecord* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall, EntryPoint = "ConstructRecordEmpty")]
     public static extern unsafe std.ElementRecord* ConstructRecord(std.ElementRecord* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     public static extern unsafe void CopyRecord(std.ElementRecord* p0, std.ElementRecord* p1);
 
     /// <summary>
@@ -932,8 +880,7 @@ unsafe internal partial class Module1
     /// caller.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe void _CxxThrowException(void* p0, _s__ThrowInfo* p1);
 
     /// <summary>
@@ -941,36 +888,30 @@ unsafe internal partial class Module1
     /// system checks nothing about their arguments.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void __CxxUnregisterExceptionObject(void* p0, int p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern int __CxxQueryExceptionSize();
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int __CxxDetectRethrow(void* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int __CxxRegisterExceptionObject(void* p0, void* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int __CxxExceptionFilter(void* p0, void* p1, int p2, void* p3);
 
     /// <summary>
     /// Invokes the runtime's invalid-parameter handler, which by default ends the process.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern void _invalid_parameter_noinfo();
 
     /// <summary>
@@ -979,16 +920,14 @@ unsafe internal partial class Module1
     /// window procedure.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int DispatchMessageA(tagMSG* p0);
 
     /// <summary>
     /// Turns key presses into character messages before they are dispatched.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int TranslateMessage(tagMSG* p0);
 
     /// <summary>
@@ -997,8 +936,7 @@ unsafe internal partial class Module1
     /// from the queue.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int PeekMessageA(tagMSG* p0, WindowHandle* p1, uint p2, uint p3, uint p4);
 
     /// <summary>
@@ -1006,8 +944,7 @@ unsafe internal partial class Module1
     /// the result goes into a separate variable before it replaces the original pointer.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void* realloc(void* p0, uint p1);
 
     /// <summary>
@@ -1015,8 +952,7 @@ unsafe internal partial class Module1
     /// blocks.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe uint _msize(void* p0);
 
     /// <summary>
@@ -1024,8 +960,7 @@ unsafe internal partial class Module1
     /// error.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int fputs(sbyte* p0, _iobuf* p1);
 
     /// <summary>
@@ -1034,8 +969,7 @@ unsafe internal partial class Module1
     /// negative times.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe tm* _localtime64(long* p0);
 
     /// <summary>
@@ -1043,8 +977,7 @@ unsafe internal partial class Module1
     /// unless p0 is null.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe long _time64(long* p0);
 
     /// <summary>
@@ -1053,8 +986,7 @@ unsafe internal partial class Module1
     /// bytes that returns 600 leaves 400 to send from offset 600.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int send(uint p0, sbyte* p1, int p2, int p3);
 
     /// <summary>
@@ -1062,8 +994,7 @@ unsafe internal partial class Module1
     /// means a write error.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe uint fwrite(void* p0, uint p1, uint p2, _iobuf* p3);
 
     /// <summary>
@@ -1071,16 +1002,14 @@ unsafe internal partial class Module1
     /// runtime call gives that call's reason.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int* _errno();
 
     /// <summary>
     /// Compares at most p2 bytes ignoring ASCII case, and zero means the compared parts are equal.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int _strnicmp(sbyte* p0, sbyte* p1, uint p2);
 
     /// <summary>
@@ -1089,8 +1018,7 @@ unsafe internal partial class Module1
     /// alone cannot tell the string 0 from text without digits.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int atoi(sbyte* p0);
 
     /// <summary>
@@ -1098,8 +1026,7 @@ unsafe internal partial class Module1
     /// same character, and the two must not be split when cutting or scanning a string.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern int IsDBCSLeadByte(byte p0);
 
     /// <summary>
@@ -1107,32 +1034,28 @@ unsafe internal partial class Module1
     /// bytes or more gets no terminator: hello with p2 of 3 leaves hel unterminated.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe sbyte* strncpy(sbyte* p0, sbyte* p1, uint p2);
 
     /// <summary>
     /// Follows the same argument range rule as toupper.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern int isspace(int p0);
 
     /// <summary>
     /// Follows the same argument range rule as toupper.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern int isdigit(int p0);
 
     /// <summary>
     /// Parses like atoi into a 32-bit long, which is the same width as int on Windows.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int atol(sbyte* p0);
 
     /// <summary>
@@ -1141,8 +1064,7 @@ unsafe internal partial class Module1
     /// which means wait rather than failure.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int recv(uint p0, sbyte* p1, int p2, int p3);
 
     /// <summary>
@@ -1151,8 +1073,7 @@ unsafe internal partial class Module1
     /// timeval polls. The result is the ready count, or zero on timeout.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int select(int p0, fd_set* p1, fd_set* p2, fd_set* p3, timeval* p4);
 
     /// <summary>
@@ -1160,8 +1081,7 @@ unsafe internal partial class Module1
     /// used afterwards.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern int closesocket(uint p0);
 
     /// <summary>
@@ -1170,8 +1090,7 @@ unsafe internal partial class Module1
     /// when select reports the socket writable.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int connect(uint p0, sockaddr* p1, int p2);
 
     /// <summary>
@@ -1180,8 +1099,7 @@ unsafe internal partial class Module1
     /// 4,294,967,000 and a current value of 500 give 796 ms.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern uint GetTickCount();
 
     /// <summary>
@@ -1189,8 +1107,7 @@ unsafe internal partial class Module1
     /// 25 (0x0019) becomes 0x1900, which would read as 6400 if used unconverted.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern ushort htons(ushort p0);
 
     /// <summary>
@@ -1198,8 +1115,7 @@ unsafe internal partial class Module1
     /// blocking again. Other commands return their values through p2.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int ioctlsocket(uint p0, int p1, uint* p2);
 
     /// <summary>
@@ -1208,8 +1124,7 @@ unsafe internal partial class Module1
     /// with the reason from WSAGetLastError.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe hostent* gethostbyname(sbyte* p0);
 
     /// <summary>
@@ -1217,8 +1132,7 @@ unsafe internal partial class Module1
     /// value below zero can never detect that failure.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern uint socket(int p0, int p1, int p2);
 
     /// <summary>
@@ -1226,8 +1140,7 @@ unsafe internal partial class Module1
     /// the process and makes any open sockets unusable.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern int WSACleanup();
 
     /// <summary>
@@ -1235,8 +1148,7 @@ unsafe internal partial class Module1
     /// replaces it.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern int WSAGetLastError();
 
     /// <summary>
@@ -1244,8 +1156,7 @@ unsafe internal partial class Module1
     /// 0x0202. It returns zero on success, and only then may other Winsock calls be used.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int WSAStartup(ushort p0, WSAData* p1);
 
     /// <summary>
@@ -1253,13 +1164,11 @@ unsafe internal partial class Module1
     /// another exception, or with a pointer to a string pointer.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
     public static extern unsafe std.exception* ConstructException(std.exception* p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.ThisCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall, EntryPoint = "ConstructExceptionText")]
     public static extern unsafe std.exception* ConstructException(std.exception* p0, sbyte** p1);
 
     /// <summary>
@@ -1268,8 +1177,7 @@ unsafe internal partial class Module1
     /// code.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int memmove_s(void* p0, uint p1, void* p2, uint p3);
 
     /// <summary>
@@ -1277,13 +1185,11 @@ unsafe internal partial class Module1
     /// gives -1 with the reason in errno.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int _read(int p0, void* p1, uint p2);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern int _close(int p0);
 
     /// <summary>
@@ -1291,8 +1197,7 @@ unsafe internal partial class Module1
     /// a file is created. The call returns a descriptor, or -1.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int _sopen(sbyte* p0, int p1, int p2, int p3);
 
     /// <summary>
@@ -1300,13 +1205,11 @@ unsafe internal partial class Module1
     /// only sizes within that range are reported.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int _fstat64i32(int p0, _stat64i32* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl, EntryPoint = "strrchr")]
     public static extern unsafe sbyte* FindLastChar(sbyte* p0, int p1);
 
     /// <summary>
@@ -1316,21 +1219,18 @@ unsafe internal partial class Module1
     /// loses the first loop's place.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe sbyte* strtok(sbyte* p0, sbyte* p1);
 
     /// <summary>
     /// Returns uninitialized memory, or null when the allocation fails.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void* malloc(uint p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int RegCloseKey(HKEY__* p0);
 
     /// <summary>
@@ -1340,8 +1240,7 @@ unsafe internal partial class Module1
     /// too small.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int RegQueryValueExA(HKEY__* p0, sbyte* p1, uint* p2, uint* p3, byte* p4, uint* p5);
 
     /// <summary>
@@ -1349,8 +1248,7 @@ unsafe internal partial class Module1
     /// error. p3 is the access mask, and the key handle written to *p4 is closed with RegCloseKey.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int RegOpenKeyExA(HKEY__* p0, sbyte* p1, uint p2, uint p3, HKEY__** p4);
 
     /// <summary>
@@ -1358,8 +1256,7 @@ unsafe internal partial class Module1
     /// ERROR_NO_MORE_ITEMS. Each name arrives in p2, which holds p3 bytes.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int RegEnumKeyA(HKEY__* p0, uint p1, sbyte* p2, uint p3);
 
     /// <summary>
@@ -1367,8 +1264,7 @@ unsafe internal partial class Module1
     /// comes back short, not before the read.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int feof(_iobuf* p0);
 
     /// <summary>
@@ -1376,8 +1272,7 @@ unsafe internal partial class Module1
     /// tail returns 1,000, and feof then tells end of file from an error.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe uint fread(void* p0, uint p1, uint p2, _iobuf* p3);
 
     /// <summary>
@@ -1386,8 +1281,7 @@ unsafe internal partial class Module1
     /// now, or is TIME_ZONE_ID_INVALID on failure.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe uint GetTimeZoneInformation(_TIME_ZONE_INFORMATION* p0);
 
     /// <summary>
@@ -1395,8 +1289,7 @@ unsafe internal partial class Module1
     /// buffer shared with ctime that the next call overwrites.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe sbyte* asctime(tm* p0);
 
     /// <summary>
@@ -1404,8 +1297,7 @@ unsafe internal partial class Module1
     /// returns SOCKET_ERROR when the buffer is too short.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern unsafe int gethostname(sbyte* p0, int p1);
 
     /// <summary>
@@ -1414,8 +1306,7 @@ unsafe internal partial class Module1
     /// are unspecified.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe uint strftime(sbyte* p0, uint p1, sbyte* p2, tm* p3);
 
     /// <summary>
@@ -1423,16 +1314,14 @@ unsafe internal partial class Module1
     /// returns null for times it cannot convert.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe sbyte* _ctime64(long* p0);
 
     /// <summary>
     /// Follows the same argument range rule as toupper.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern int isprint(int p0);
 
     /// <summary>
@@ -1441,8 +1330,7 @@ unsafe internal partial class Module1
     /// invalid-parameter handler and returns an error code.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int strcpy_s(sbyte* p0, uint p1, sbyte* p2);
 
     /// <summary>
@@ -1450,8 +1338,7 @@ unsafe internal partial class Module1
     /// sizes below 2 GB.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern int _filelength(int p0);
 
     /// <summary>
@@ -1459,8 +1346,7 @@ unsafe internal partial class Module1
     /// and clears the end-of-file indicator that feof reports.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int fseek(_iobuf* p0, int p1, int p2);
 
     /// <summary>
@@ -1468,8 +1354,7 @@ unsafe internal partial class Module1
     /// file opened with fopen.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int _fileno(_iobuf* p0);
 
     /// <summary>
@@ -1477,21 +1362,19 @@ unsafe internal partial class Module1
     /// allowed and -1 otherwise, with errno telling a missing file from a denied one.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int _access(sbyte* p0, int p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern unsafe void* _getFiberPtrId();
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern void _amsg_exit(int p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig))]
+    [DllImport("win32")]
     public static extern void __security_init_cookie();
 
     /// <summary>
@@ -1499,33 +1382,27 @@ unsafe internal partial class Module1
     /// slice. Window messages on this thread are not processed while it sleeps.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.StdCall)]
     public static extern void Sleep(uint p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern void ThrowLoadException(string p0, Exception p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern void ThrowLoadException(string p0);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern void HandleModuleFailure();
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern void ThrowNestedLoadException(Exception p0, Exception p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern void RegisterUninitializer(EventHandler p0);
 
     /// <summary>
@@ -1533,21 +1410,18 @@ unsafe internal partial class Module1
     /// ending the process.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern void _cexit();
 
     /// <summary>
     /// Ends the process through the C++ termination handler and does not return.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern void terminate();
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe int __FrameUnwindFilter(_EXCEPTION_POINTERS* p0);
 
     /// <summary>
@@ -1555,8 +1429,7 @@ unsafe internal partial class Module1
     /// _decode_pointer restores it, and it is never called or dereferenced directly.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void* _encode_pointer(void* p0);
 
     /// <summary>
@@ -1564,8 +1437,7 @@ unsafe internal partial class Module1
     /// pointer.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void* _decode_pointer(void* p0);
 
     /// <summary>
@@ -1573,7 +1445,6 @@ unsafe internal partial class Module1
     /// it to test for emptiness without decoding.
     /// </summary>
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
-    [MethodImplAttribute((MethodImplOptions)(MethodImplOptions.Unmanaged))]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     public static extern unsafe void* _encoded_null();
 }

@@ -4,6 +4,50 @@ namespace MailLib
   public class Imap4 : System.ComponentModel.Component
   {
     // Methods
+    public Imap4(System.ComponentModel.IContainer container)
+    {
+      this.m_components = null;
+      container.Add(this);
+      this.InitializeComponent();
+      this.internalInit();
+    }
+    
+    public Imap4()
+    {
+      this.InitializeComponent();
+      this.internalInit();
+    }
+    
+    private unsafe void internalInit()
+    {
+      this.m_sRemotePort = 143;
+      this.m_ShowErrorMessage = MailLib.ShowErrorMessageValues.nmErrorMessageOn;
+      this.m_DocOutType = MailLib.DocOutTypeValues.nmDocOutFileName;
+      this.m_TraceOption = MailLib.TraceOptionValues.nmTraceOff;
+      this.m_bNumbering = true;
+      this.m_sslType = MailLib.SSLTypeValues.nmNoSSL;
+      this.m_bInitSocket = true;
+      
+      Imap4Core* pMemory = (Imap4Core*)Module1.@new(57696u);
+      Imap4Core* pCore;
+      try
+      {
+        pCore = (pMemory != null) ? Module1.ConstructImap4Core((Imap4Core*)pMemory) : null;
+      }
+      catch
+      {
+        Module1.delete((void*)pMemory);
+        throw;
+      }
+      
+      this.m_pCore = (Imap4Core*)pCore;
+    }
+    
+    private void InitializeComponent()
+    {
+      this.m_components = new System.ComponentModel.Container();
+    }
+    
     public unsafe void DecodeResult(out string DecodedText)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
@@ -841,6 +885,7 @@ namespace MailLib
     }
     
     // Fields
+    private System.ComponentModel.Container m_components;
     private unsafe Imap4Core* m_pCore;
     private short m_sRemotePort;
     private string m_RemoteHost;
@@ -1102,8 +1147,8 @@ namespace MailLib
       get
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-        sbyte* pResult = *(sbyte**)((byte*)pCore + 48);
-        return new string(pResult);
+        sbyte* pResult = ((CString*)((byte*)pCore + 48))->pchData;
+        return Module1.AnsiString(pResult);
       }
       set
       {
@@ -1314,8 +1359,8 @@ namespace MailLib
       get
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-        sbyte* pResult = *(sbyte**)((byte*)pCore + 76);
-        return new string(pResult);
+        sbyte* pResult = ((CString*)((byte*)pCore + 76))->pchData;
+        return Module1.AnsiString(pResult);
       }
     }
     
@@ -1636,7 +1681,7 @@ namespace std
     [System.Runtime.CompilerServices.SpecialName]
     public static unsafe void AssignFrom(AssignableBlock* target, AssignableBlock* source)
     {
-      Module1.aon(target, source);
+      Module1.AssignBlock(target, source);
     }
   }
 

@@ -1,9 +1,7 @@
 using System.Net.Mail;
 using System.Security;
 using System.Security.Cryptography;
-using Utilities.Common;
 using System.Net.Mime;
-using System.Data.SqlClient;
 using System.Net.NetworkInformation;
 
 

@@ -72,6 +72,10 @@ namespace MailLib {
             this.m_lConnectTimeOut = 0;
             this.m_SmtpAuthType = MailLib.SmtpAuthTypeValues.nmSmtpAuthNone;
             this.m_bInitSocket = true;
+            this.m_sslType = MailLib.SSLTypeValues.nmNoSSL;
+            this.m_To = new System.Collections.Generic.List<string>();
+            this.m_Cc = new System.Collections.Generic.List<string>();
+            this.m_Bcc = new System.Collections.Generic.List<string>();
             SmtpCore* memory = ((SmtpCore*)(Module1.@new(10468u)));
             bool constructed = false;
             SmtpCore* core;

@@ -1,0 +1,424 @@
+// The native half's foundation that the first commit calls and does not hold: MFC CString members,
+// std::vector allocation, the MD5 transform, trace and message pump, the cores' construction and
+// Init, the socket and SSL set-up that Smtp, Pop3 and Imap4 share, and the C++/CLI start-up cells.
+using System;
+using System.Runtime.InteropServices;
+using MailLib;
+
+internal unsafe partial class Module1
+{
+    internal static HINSTANCE__* sslLibrary;
+    internal static int sslInfoIndex;
+    internal static delegate*<void>* te;
+    internal static delegate*<void>* tf;
+    internal static int td;
+    internal static readonly sbyte* emptyStringChars = CreateEmptyString();
+    private static readonly VerifyHandler verifyHandler = VerifyCallback;
+    private delegate int VerifyHandler(int ok, x509_store_ctx_st* ctx);
+
+    /// <summary>Managed text crosses into native buffers through the ANSI code page, 932.</summary>
+    internal static readonly System.Text.Encoding Ansi = GetAnsi();
+
+    private static System.Text.Encoding GetAnsi()
+    {
+        System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+        return System.Text.Encoding.GetEncoding(932);
+    }
+
+    internal static string AnsiString(sbyte* text) => text == null ? null : new string(text, 0, lstrlenA(text), Ansi);
+
+    // The shared empty string: a slot, a locked header (nRefs -1) and the terminator, below 2 GB.
+    private static sbyte* CreateEmptyString()
+    {
+        int* block = (int*)LocalAlloc(0x40, 20);
+        block[1] = -1;
+        block[0] = (int)((byte*)block + 16);
+        return (sbyte*)block + 16;
+    }
+
+    internal static CString* GetEmptyString() => (CString*)((byte*)emptyStringChars - 16);
+
+    internal static void AssignCopy(CString* pThis, int nSrcLen, sbyte* lpszSrcData)
+    {
+        _CStringData* data = GetData(pThis);
+        if (data->nRefs > 1 || nSrcLen > data->nAllocLength)
+        {
+            CString fresh;
+            AllocateBuffer(&fresh, nSrcLen);
+            if (nSrcLen != 0)
+                memmove(fresh.pchData, lpszSrcData, (uint)nSrcLen);
+            ReleaseRef(pThis);
+            pThis->pchData = fresh.pchData;
+            return;
+        }
+        if (nSrcLen != 0)
+            memmove(pThis->pchData, lpszSrcData, (uint)nSrcLen);
+        data->nDataLength = nSrcLen;
+        pThis->pchData[nSrcLen] = 0;
+    }
+
+    internal static void CopyBeforeWrite(CString* pThis)
+    {
+        _CStringData* data = GetData(pThis);
+        if (data->nRefs > 1)
+        {
+            sbyte* old = pThis->pchData;
+            ReleaseData(data);
+            AllocateBuffer(pThis, data->nDataLength);
+            memmove(pThis->pchData, old, (uint)data->nDataLength + 1);
+        }
+    }
+
+    /// <summary>CString::GetBuffer: the characters, unshared and with room for nMinBufLength.</summary>
+    internal static sbyte* vk(CString* pThis, int nMinBufLength)
+    {
+        _CStringData* data = GetData(pThis);
+        if (data->nRefs > 1 || nMinBufLength > data->nAllocLength)
+        {
+            sbyte* old = pThis->pchData;
+            int length = data->nDataLength;
+            AllocateBuffer(pThis, Math.Max(nMinBufLength, length));
+            memmove(pThis->pchData, old, (uint)length + 1);
+            GetData(pThis)->nDataLength = length;
+            ReleaseData(data);
+        }
+        return pThis->pchData;
+    }
+
+    /// <summary>Assigns managed text to a CString through code page 932.</summary>
+    internal static void wx(string value, CString* target)
+    {
+        byte[] bytes = Ansi.GetBytes(value ?? "");
+        fixed (byte* source = bytes)
+            AssignCopy(target, bytes.Length, (sbyte*)source);
+    }
+
+    internal static void SetSize(CStringArray* pThis, int nNewSize, int nGrowBy)
+    {
+        if (nGrowBy != -1)
+            pThis->nGrowBy = nGrowBy;
+        if (nNewSize > pThis->nMaxSize)
+        {
+            int grow = pThis->nGrowBy > 0 ? pThis->nGrowBy : Math.Min(1024, Math.Max(4, pThis->nSize / 8));
+            int capacity = Math.Max(nNewSize, pThis->nMaxSize + grow);
+            CString* data = (CString*)@new((uint)capacity * 4);
+            if (pThis->nSize > 0)
+                memmove(data, pThis->pData, (uint)pThis->nSize * 4);
+            delete(pThis->pData);
+            pThis->pData = data;
+            pThis->nMaxSize = capacity;
+        }
+        for (int i = pThis->nSize; i < nNewSize; i++)
+            InitializeString(pThis->pData + i);
+        if (nNewSize < pThis->nSize)
+            ReleaseStrings(pThis->pData + nNewSize, pThis->nSize - nNewSize);
+        pThis->nSize = nNewSize;
+    }
+
+    internal static void InsertEmpty(CStringArray* pThis, int nIndex, int nCount)
+    {
+        int oldSize = pThis->nSize;
+        if (nIndex >= oldSize)
+        {
+            SetSize(pThis, nIndex + nCount, -1);
+            return;
+        }
+        SetSize(pThis, oldSize + nCount, -1);
+        memmove(pThis->pData + nIndex + nCount, pThis->pData + nIndex, (uint)(oldSize - nIndex) * 4);
+        for (int i = 0; i < nCount; i++)
+            InitializeString(pThis->pData + nIndex + i);
+    }
+
+    /// <summary>Base64: four characters to up to three bytes; returns the next output position.</summary>
+    internal static sbyte* DecodeQuad(sbyte* source, sbyte* dest)
+    {
+        int bits = 0, count = 0;
+        for (int i = 0; i < 4 && source[i] != 61; i++, count++)
+        {
+            int c = source[i];
+            bits = bits << 6 | (c >= 65 && c <= 90 ? c - 65 : c >= 97 && c <= 122 ? c - 71 : c >= 48 && c <= 57 ? c + 4 : c == 43 ? 62 : 63);
+        }
+        bits <<= 6 * (4 - count);
+        for (int i = 0; i < count - 1; i++)
+            *dest++ = (sbyte)(bits >> (16 - 8 * i));
+        return dest;
+    }
+
+    /// <summary>A B-encoded ISO-2022-JP text to Shift-JIS.</summary>
+    internal static int ConvertBuffer(sbyte* src, sbyte* dest)
+    {
+        sbyte* decoded = (sbyte*)calloc((uint)lstrlenA(src) + 4, 1);
+        Base64Encode(src, decoded);
+        int length = ConvertIso2022ToSjis(decoded, dest);
+        free(decoded);
+        return length;
+    }
+
+    internal static void aoo(ElementRecord* left, ElementRecord* right)
+    {
+        ElementRecord saved = *left;
+        *left = *right;
+        *right = saved;
+    }
+
+    internal static int* AllocateInts(EmptyBlockA* allocator, uint count) => (int*)@new(count * 4);
+    internal static ElementRecord* AllocateElements(EmptyBlockB* allocator, uint count) => (ElementRecord*)@new(count * 28);
+    internal static void ThrowIntVectorTooLong() => throw new InvalidOperationException("vector<T> too long");
+    internal static void ThrowElementVectorTooLong() => throw new InvalidOperationException("vector<T> too long");
+
+    /// <summary>The MD5 block transform (RFC 1321) over the four state words.</summary>
+    internal static void agj(uint* state, byte* block)
+    {
+        uint* x = stackalloc uint[16];
+        DecodeBytesToUint(x, block, 64);
+        uint a = state[0], b = state[1], c = state[2], d = state[3];
+        for (int i = 0; i < 64; i++)
+        {
+            uint f; int g;
+            if (i < 16) { f = (b & c) | (~b & d); g = i; }
+            else if (i < 32) { f = (d & b) | (~d & c); g = (5 * i + 1) & 15; }
+            else if (i < 48) { f = b ^ c ^ d; g = (3 * i + 5) & 15; }
+            else { f = c ^ (b | ~d); g = (7 * i) & 15; }
+            uint t = d; d = c; c = b;
+            b += System.Numerics.BitOperations.RotateLeft(a + f + Md5Sines[i] + x[g], Md5Shifts[(i >> 4) * 4 + (i & 3)]);
+            a = t;
+        }
+        state[0] += a; state[1] += b; state[2] += c; state[3] += d;
+    }
+
+    private static readonly int[] Md5Shifts = { 7, 12, 17, 22, 5, 9, 14, 20, 4, 11, 16, 23, 6, 10, 15, 21 };
+    private static readonly uint[] Md5Sines = CreateSines();
+    private static uint[] CreateSines()
+    {
+        uint[] table = new uint[64];
+        for (int i = 0; i < 64; i++)
+            table[i] = (uint)(long)Math.Floor(Math.Abs(Math.Sin(i + 1)) * 4294967296.0);
+        return table;
+    }
+
+    /// <summary>Appends a line to the trace file per TraceOption (1: as is, 2: with the time).</summary>
+    internal static void WriteTrace(int option, CString* fileName, sbyte* line)
+    {
+        if (option == 0 || *fileName->pchData == 0)
+            return;
+        _iobuf* file;
+        fixed (byte* mode = "ab\0"u8)
+            file = fopen(fileName->pchData, (sbyte*)mode);
+        if (file == null)
+            return;
+        if (option == 2)
+        {
+            byte[] stamp = Ansi.GetBytes(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss "));
+            fixed (byte* p = stamp)
+                fwrite(p, 1, (uint)stamp.Length, file);
+        }
+        int length = lstrlenA(line);
+        fwrite(line, 1, (uint)length, file);
+        if (length == 0 || line[length - 1] != 10)
+            fixed (byte* crlf = "\r\n"u8)
+                fwrite(crlf, 1, 2, file);
+        fclose(file);
+    }
+
+    internal static void TraceData(Imap4Core* core, sbyte* line) => WriteTrace(*(int*)((byte*)core + 180), (CString*)((byte*)core + 16), line);
+    internal static void ait(Pop3Core* core, sbyte* line) => WriteTrace(*(int*)((byte*)core + 28), (CString*)((byte*)core + 80), line);
+
+    /// <summary>Pumps the thread's message queue, as the transfer loops do when PumpMessage is set.</summary>
+    internal static void PumpMessages()
+    {
+        tagMSG msg;
+        while (PeekMessageA(&msg, null, 0, 0, 1) != 0)
+        {
+            TranslateMessage(&msg);
+            DispatchMessageA(&msg);
+        }
+    }
+
+    internal static void NotifyTransfer(Imap4Core* core) => PumpMessages();
+
+    /// <summary>Shows an error in the message box when ShowErrorMessage is on.</summary>
+    internal static void ShowError(int showErrorMessage, string text)
+    {
+        if (showErrorMessage == 0)
+            return;
+        byte[] bytes = Ansi.GetBytes(text + "\0");
+        fixed (byte* p = bytes)
+        fixed (byte* caption = "MailLib\0"u8)
+            MessageBox(null, (sbyte*)p, (sbyte*)caption, 0x10);
+    }
+
+    private static void InitializeStrings(byte* core, int first, int last)
+    {
+        for (int offset = first; offset <= last; offset += 4)
+            InitializeString((CString*)(core + offset));
+    }
+
+    internal static SmtpCore* ajv(SmtpCore* core)
+    {
+        byte* p = (byte*)core;
+        new Span<byte>(p, 10468).Clear();
+        InitializeStrings(p, 44, 108);
+        *(short*)(p + 126) = 25;
+        *(int*)(p + 16) = 1;
+        *(p + 124) = 1;
+        *(int*)(p + 10460) = -1;
+        return core;
+    }
+
+    internal static Pop3Core* agp(Pop3Core* core)
+    {
+        byte* p = (byte*)core;
+        new Span<byte>(p, 33768).Clear();
+        InitializeStrings(p, 48, 80);
+        *(short*)(p + 46) = 110;
+        *(int*)(p + 20) = 1;
+        *(int*)(p + 24) = 1;
+        *(p + 84) = 1;
+        *(p + 86) = 1;
+        *(p + 88) = 1;
+        *(int*)(p + 33248) = -1;
+        return core;
+    }
+
+    internal static Imap4Core* ConstructImap4Core(Imap4Core* core)
+    {
+        byte* p = (byte*)core;
+        new Span<byte>(p, 57696).Clear();
+        InitializeStrings(p, 4, 48);
+        *(short*)p = 143;
+        *(int*)(p + 176) = 1;
+        *(int*)(p + 184) = 1;
+        *(p + 158) = 1;
+        *(p + 160) = 1;
+        *(int*)(p + 57176) = -1;
+        return core;
+    }
+
+    internal static void ReleaseImap4Core(Imap4Core* core)
+    {
+        if (*(int*)((byte*)core + 208) != 0)
+            Disconnect(core);
+        ReleaseStrings((CString*)((byte*)core + 4), 12);
+    }
+
+    internal static void agq(Pop3Core* core)
+    {
+        if (*(int*)core != 0)
+            CloseConnection(core);
+        ReleaseStrings((CString*)((byte*)core + 48), 9);
+    }
+
+    private static short StartWinsock(bool initSocket)
+    {
+        WSAData data;
+        return (short)(initSocket && WSAStartup(0x0202, &data) != 0 ? 2011 : 0);
+    }
+
+    internal static short ajx(SmtpCore* core) => StartWinsock(*((byte*)core + 124) != 0);
+    internal static short aic(Pop3Core* core) => StartWinsock(*((byte*)core + 88) != 0);
+    internal static short yg(Imap4Core* core) => StartWinsock(*((byte*)core + 160) != 0);
+
+    /// <summary>
+    /// Opens a TCP connection to host:port, within timeout milliseconds when timeout is positive.
+    /// Returns the socket, or ~0 with the Winsock error in *lastSockError.
+    /// </summary>
+    internal static uint OpenSocket(sbyte* host, int port, int timeout, int* lastSockError)
+    {
+        hostent* entry = gethostbyname(host);
+        if (entry == null)
+        {
+            *lastSockError = 11001;
+            return uint.MaxValue;
+        }
+        uint sock = socket(2, 1, 0);
+        if (sock == uint.MaxValue)
+        {
+            *lastSockError = WSAGetLastError();
+            return sock;
+        }
+        sockaddr address = default;
+        address.sa_family = 2;
+        address.sin_port = htons((ushort)port);
+        address.sin_addr = *(uint*)entry->h_addr_list[0];
+        uint mode = timeout > 0 ? 1u : 0u;
+        ioctlsocket(sock, unchecked((int)0x8004667E), &mode);
+        int result = connect(sock, &address, 16);
+        if (result != 0 && timeout > 0 && WSAGetLastError() == 10035)
+        {
+            fd_set writable = default, failed = default;
+            writable.fd_count = failed.fd_count = 1;
+            writable.fd_array[0] = failed.fd_array[0] = sock;
+            timeval wait = new timeval { tv_sec = timeout / 1000, tv_usec = timeout % 1000 * 1000 };
+            int ready = select(0, null, &writable, &failed, &wait);
+            result = ready > 0 && writable.fd_count == 1 ? 0 : -1;
+            if (result != 0)
+                *lastSockError = ready == 0 ? 10060 : 10061;
+        }
+        else if (result != 0)
+            *lastSockError = WSAGetLastError();
+        mode = 0;
+        ioctlsocket(sock, unchecked((int)0x8004667E), &mode);
+        if (result != 0)
+        {
+            closesocket(sock);
+            return uint.MaxValue;
+        }
+        return sock;
+    }
+
+    /// <summary>
+    /// Starts TLS on a connected socket with the method sslType names; with sslVerify the server
+    /// certificate is checked against OpenSSL's default verify paths. The SslContextHandle and
+    /// _SSL_INFO go into the two 4-byte slots; a failure leaves its reason in lastSslError (512).
+    /// </summary>
+    internal static short StartSsl(uint sock, int sslType, int sslVerify, int* handleSlot, int* infoSlot, sbyte* lastSslError)
+    {
+        SSL_library_init();
+        SSL_load_error_strings();
+        SslContextHandle* handle = (SslContextHandle*)@new((uint)sizeof(SslContextHandle));
+        _SSL_INFO* info = (_SSL_INFO*)LocalAlloc(0x40, (uint)sizeof(_SSL_INFO));
+        *handleSlot = (int)handle;
+        *infoSlot = (int)info;
+        ssl_method_st* method = sslType == 1 ? TLSv1_client_method() : sslType == 2 ? SSLv3_client_method() : sslType == 3 ? SSLv2_client_method() : SSLv23_client_method();
+        string error = null;
+        if (method == null || (info->hCtx = SSL_CTX_new(method)) == null)
+            error = "SSL method not available";
+        else
+        {
+            info->nVerifyDepth = 9;
+            if (sslVerify != 0)
+            {
+                SSL_CTX_set_default_verify_paths(info->hCtx);
+                SSL_CTX_set_verify(info->hCtx, 1, Marshal.GetFunctionPointerForDelegate(verifyHandler));
+                SSL_CTX_set_verify_depth(info->hCtx, info->nVerifyDepth + 1);
+            }
+            info->hSsl = SSL_new(info->hCtx);
+            SSL_set_ex_data(info->hSsl, sslInfoIndex, info);
+            SSL_set_fd(info->hSsl, (int)sock);
+            int result = SSL_connect(info->hSsl);
+            if (result != 1)
+            {
+                int verify = SSL_get_verify_result(info->hSsl);
+                error = verify != 0 ? AnsiString(X509_verify_cert_error_string(verify)) : AnsiString(ERR_error_string(ERR_get_error(), null));
+            }
+        }
+        if (error == null)
+            return 0;
+        byte[] bytes = Ansi.GetBytes(error);
+        int length = Math.Min(bytes.Length, 511);
+        Marshal.Copy(bytes, 0, (IntPtr)lastSslError, length);
+        lastSslError[length] = 0;
+        return 2002;
+    }
+
+    [DllImport("win32")]
+    public static extern void SSL_CTX_set_verify(ssl_ctx_st* p0, int p1, IntPtr p2);
+
+    // The C++/CLI start-up cells behind Module1.5.
+    private static bool atExitReady;
+    internal static void anp() => atExitReady = true;
+    internal static bool anq() => atExitReady;
+    internal static void anu() { }
+    internal static void aoc(HandleCell* cell, object value) => *(int*)cell = (int)(IntPtr)GCHandle.Alloc(value);
+    internal static void _atexit_m_appdomain(delegate*<void> function) => AppDomain.CurrentDomain.ProcessExit += (sender, args) => function();
+}
