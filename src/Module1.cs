@@ -844,7 +844,7 @@ unsafe internal partial class Module1
     public static extern unsafe std.ElementRecord* ConstructRecord(std.ElementRecord* p0, sbyte* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall, EntryPoint = "ConstructRecordCopy")]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall, EntryPoint = "ConstructRecordFrom")]
     public static extern unsafe std.ElementRecord* ConstructRecord(std.ElementRecord* p0, std.ElementRecord* p1);
 
     [SuppressUnmanagedCodeSecurity]
@@ -864,7 +864,7 @@ unsafe internal partial class Module1
     public static extern unsafe std.AssignableBlock* AssignBlock(std.AssignableBlock* p0, std.AssignableBlock* p1);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall, EntryPoint = "AppendRecordCopy")]
+    [DllImport("win32", SetLastError = true, CallingConvention = CallingConvention.ThisCall, EntryPoint = "AppendRecordFrom")]
     public static extern unsafe std.ElementRecord* AppendRecord(std.ElementRecord* p0, std.ElementRecord* p1);
 
     [SuppressUnmanagedCodeSecurity]
