@@ -114,7 +114,7 @@ namespace MailLib {
         }
         
         public string GetHeaderItem(string itemName) {
-            return null;
+            return Module1.HeaderField(m_Header, itemName);
         }
         
         public string Subject {
