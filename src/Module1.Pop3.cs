@@ -1,20 +1,372 @@
 // Pop3Core: the POP3 protocol logic behind the Pop3 component.
+// Beyond the fixed offsets the core keeps at 40 the address of a 256-byte block (@new) that holds
+// the greeting's APOP timestamp <...>.
 using System;
+using System.Collections.Generic;
+using System.Data;
+using System.IO;
 using MailLib;
 
 internal unsafe partial class Module1
 {
-    internal static short aie(Pop3Core* core) => throw new NotImplementedException();
-    internal static short aif(Pop3Core* core) => throw new NotImplementedException();
-    internal static short aig(Pop3Core* core) => throw new NotImplementedException();
-    internal static short aii(Pop3Core* core, short id) => throw new NotImplementedException();
-    internal static short aij(Pop3Core* core) => throw new NotImplementedException();
-    internal static short aik(Pop3Core* core) => throw new NotImplementedException();
-    internal static short ain(Pop3Core* core, ref System.Data.DataSet ds) => throw new NotImplementedException();
-    internal static System.Data.DataSet aio(Pop3Core* core, System.Data.DataSet ds, ref string[] headerItemList) => throw new NotImplementedException();
-    internal static short aiu(Pop3Core* core, short id) => throw new NotImplementedException();
-    internal static short aiv(Pop3Core* core, short id) => throw new NotImplementedException();
-    internal static short aix(Pop3Core* core, short id, string fileName) => throw new NotImplementedException();
-    internal static short ajc(Pop3Core* core, short id, ref string uidl) => throw new NotImplementedException();
-    internal static short ajg(Pop3Core* core, short id, ref Mail mail) => throw new NotImplementedException();
+    /// <summary>Connect: socket (ConnectTimeOut), TLS at once unless SSLType is nmNoSSL, the greeting and its APOP timestamp.</summary>
+    internal static short aie(Pop3Core* core)
+    {
+        byte* p = (byte*)core;
+        if (*(int*)p != 0)
+            return 0;
+        uint sock = OpenSocket(((CString*)(p + 52))->pchData, *(ushort*)(p + 46), *(int*)(p + 100), (int*)(p + 8));
+        if (sock == uint.MaxValue)
+            return Pop3Result(core, 2001);
+        *(int*)(p + 104) = (int)sock;
+        short result = *(int*)(p + 33248) == -1 ? (short)0
+            : StartSsl(sock, *(int*)(p + 33248), *(int*)(p + 33252), (int*)(p + 33216), (int*)(p + 33220), (sbyte*)(p + 33256));
+        if (result == 0)
+            result = ReadReply(core, 2003);
+        if (result != 0)
+        {
+            CloseConnection(core);
+            return Pop3Result(core, result);
+        }
+        if (*(int*)(p + 40) == 0)
+            *(int*)(p + 40) = (int)@new(256);
+        sbyte* timestamp = (sbyte*)*(int*)(p + 40);
+        sbyte* open = FindCharPointer((sbyte*)(p + 112), 60);
+        sbyte* close = open == null ? null : FindCharPointer(open, 62);
+        int length = close == null ? 0 : (int)(close - open) + 1;
+        if (length > 255)
+            length = 0;
+        memmove(timestamp, open, (uint)length);
+        timestamp[length] = 0;
+        *(int*)p = 1;
+        return 0;
+    }
+
+    /// <summary>Authenticate: USER/PASS, or with AuthType nmAuthApop the MD5 of timestamp and password.</summary>
+    internal static short aif(Pop3Core* core)
+    {
+        byte* p = (byte*)core;
+        string user = AnsiString(((CString*)(p + 56))->pchData);
+        sbyte* password = ((CString*)(p + 60))->pchData;
+        if (*(int*)(p + 32) != 1)
+        {
+            short result = Command(core, "USER " + user, 2004);
+            return Pop3Result(core, result != 0 ? result : Command(core, "PASS " + AnsiString(password), 2004));
+        }
+        if (*(int*)p == 0)
+            return Pop3Result(core, 2005);
+        sbyte* timestamp = (sbyte*)*(int*)(p + 40);
+        if (*timestamp == 0)
+        {
+            wx("the server offers no APOP timestamp", (CString*)(p + 76));
+            return Pop3Result(core, 2004);
+        }
+        MD5_CTX context;
+        byte* digest = stackalloc byte[16];
+        MD5Init(&context);
+        MD5Update(&context, (byte*)timestamp, (uint)lstrlenA(timestamp));
+        MD5Update(&context, (byte*)password, (uint)lstrlenA(password));
+        MD5Final(digest, &context);
+        return Pop3Result(core, Command(core, "APOP " + user + " " + Convert.ToHexStringLower(new ReadOnlySpan<byte>(digest, 16)), 2004));
+    }
+
+    /// <summary>Quit: QUIT, then the connection closes whatever the answer.</summary>
+    internal static short aig(Pop3Core* core)
+    {
+        short result = Command(core, "QUIT", 2003);
+        if (*(int*)core != 0)
+        {
+            CloseConnection(core);
+            *(int*)core = 0;
+        }
+        return Pop3Result(core, result);
+    }
+
+    internal static short aii(Pop3Core* core, short id) => Pop3Result(core, Command(core, "DELE " + id, 2003));
+    internal static short aij(Pop3Core* core) => Pop3Result(core, Command(core, "NOOP", 2003));
+    internal static short aik(Pop3Core* core) => Pop3Result(core, Command(core, "RSET", 2003));
+
+    /// <summary>
+    /// ListMail: a row per message of LIST (number, size) in the table aio made, the other columns filled
+    /// from the message's header (TOP n 0); MessageCount (offset 44) gets the number of rows.
+    /// </summary>
+    internal static short ain(Pop3Core* core, ref DataSet ds)
+    {
+        if (ds == null)
+        {
+            string[] defaults = null;
+            ds = aio(core, null, ref defaults);
+        }
+        DataTable table = ds.Tables[0];
+        short result = ListMessages(core, out string[] lines);
+        for (int i = 0; result == 0 && i < lines.Length; i++)
+        {
+            string[] fields = lines[i].Split(' ');
+            DataRow row = table.NewRow();
+            row[0] = int.Parse(fields[0]);
+            row[1] = int.Parse(fields[1]);
+            if (table.Columns.Count > 2)
+            {
+                result = FetchLines(core, "TOP " + fields[0] + " 0", out byte[] header);
+                string head = result == 0 ? SplitEntity(Bytes.GetString(header)).head : null;
+                for (int column = 2; head != null && column < table.Columns.Count; column++)
+                    row[column] = (object)DecodeHeaderText(Text(HeaderField(head, table.Columns[column].ColumnName))) ?? DBNull.Value;
+            }
+            table.Rows.Add(row);
+        }
+        return Pop3Result(core, result);
+    }
+
+    /// <summary>The DataSet for ListMail: table "Mail" with columns No, Size and the header items asked for (none asked: those ListMailFormat names, comma-separated).</summary>
+    internal static DataSet aio(Pop3Core* core, DataSet ds, ref string[] headerItemList)
+    {
+        string[] items = headerItemList != null && headerItemList.Length > 0 ? headerItemList
+            : (AnsiString(((CString*)((byte*)core + 64))->pchData) ?? "").Split(',');
+        ds ??= new DataSet("Pop3");
+        DataTable table = ds.Tables.Add("Mail");
+        table.Columns.Add("No", typeof(int));
+        table.Columns.Add("Size", typeof(int));
+        foreach (string item in items)
+            if (!string.IsNullOrWhiteSpace(item) && !table.Columns.Contains(item.Trim()))
+                table.Columns.Add(item.Trim(), typeof(string));
+        return ds;
+    }
+
+    /// <summary>RetrieveAsText: the whole message, as the server holds it, out per DocOutType.</summary>
+    internal static short aiu(Pop3Core* core, short id)
+    {
+        short result = RetrieveMessage(core, id, out byte[] raw);
+        return Pop3Result(core, result != 0 ? result : OutputDocument(core, id, raw));
+    }
+
+    /// <summary>RetrieveMailBody: the body per Format (decoded or raw), IncludeHeader and MimeMark, out per DocOutType.</summary>
+    internal static short aiv(Pop3Core* core, short id)
+    {
+        byte* p = (byte*)core;
+        short result = RetrieveMessage(core, id, out byte[] raw);
+        if (result == 0)
+            result = OutputDocument(core, id, Ansi.GetBytes(DecodeBody(raw, *(int*)(p + 36) == 0, *(p + 87) != 0, *(p + 84) != 0)));
+        return Pop3Result(core, result);
+    }
+
+    /// <summary>SaveAttachment: the attachment FileName names (else the first one), decoded, written to FileName.</summary>
+    internal static short aix(Pop3Core* core, short id, string fileName)
+    {
+        byte[] raw = null;
+        short result = string.IsNullOrEmpty(fileName) ? (short)2007 : RetrieveMessage(core, id, out raw);
+        if (result == 0)
+        {
+            string name = fileName.Substring(fileName.LastIndexOfAny(new[] { '\\', '/' }) + 1);
+            int index = Math.Max(0, ParseMail(raw).Attachments.FindIndex(a => string.Equals(a.FileName, name, StringComparison.OrdinalIgnoreCase)));
+            byte[] data = GetAttachmentData(raw, index);
+            result = data == null ? (short)2007 : WriteDocumentFile(fileName, data);
+        }
+        return Pop3Result(core, result);
+    }
+
+    /// <summary>GetUIDL: the unique id of UIDL n.</summary>
+    internal static short ajc(Pop3Core* core, short id, ref string uidl)
+    {
+        short result = Command(core, "UIDL " + id, 2003);
+        if (result == 0)
+            uidl = ReplyToken(core, 2);
+        return Pop3Result(core, result);
+    }
+
+    /// <summary>RetrieveMail: the message parsed into a Mail.</summary>
+    internal static short ajg(Pop3Core* core, short id, ref Mail mail)
+    {
+        short result = RetrieveMessage(core, id, out byte[] raw);
+        if (result == 0)
+            mail = ParseMail(raw);
+        return Pop3Result(core, result);
+    }
+
+    /// <summary>A method's return code; a failure also goes to ShowError (LastErrorText or LastSSLError where they tell it).</summary>
+    internal static short Pop3Result(Pop3Core* core, short code)
+    {
+        if (code != 0)
+            ShowError(*(int*)((byte*)core + 20), code == 2003 || code == 2004 ? AnsiString(((CString*)((byte*)core + 76))->pchData)
+                : code == 2002 ? AnsiString((sbyte*)core + 33256) : "Pop3 error " + code);
+        return code;
+    }
+
+    /// <summary>Waits until the socket can be read (timeout at offset 96) or written (92); false, LastSockError 10060, when the time runs out.</summary>
+    internal static bool WaitForSocket(Pop3Core* core, int timeoutOffset)
+    {
+        int timeout = *(int*)((byte*)core + timeoutOffset);
+        if (timeout <= 0)
+            return true;
+        fd_set set = default;
+        set.fd_count = 1;
+        set.fd_array[0] = (uint)*(int*)((byte*)core + 104);
+        timeval wait = new timeval { tv_sec = timeout / 1000, tv_usec = timeout % 1000 * 1000 };
+        if (select(0, timeoutOffset == 96 ? &set : null, timeoutOffset == 92 ? &set : null, null, &wait) > 0)
+            return true;
+        *(int*)((byte*)core + 8) = 10060;
+        return false;
+    }
+
+    /// <summary>Sends a command line (CRLF added) on the socket or the SSL session and traces it; 2009 when sending fails.</summary>
+    internal static short SendCommand(Pop3Core* core, string command)
+    {
+        byte* p = (byte*)core;
+        byte[] line = Ansi.GetBytes(command + "\r\n\0");
+        fixed (byte* data = line)
+        {
+            for (int offset = 0; offset < line.Length - 1;)
+            {
+                uint ssl = (uint)*(int*)(p + 33216);
+                int sent = !WaitForSocket(core, 92) ? 0 : ssl != 0
+                    ? SslWrite((SslContextHandle*)ssl, (_SSL_INFO*)*(int*)(p + 33220), (sbyte*)data + offset, line.Length - 1 - offset)
+                    : send((uint)*(int*)(p + 104), (sbyte*)data + offset, line.Length - 1 - offset, 0);
+                if (sent <= 0)
+                {
+                    if (sent < 0)
+                        *(int*)(p + 8) = WSAGetLastError();
+                    return 2009;
+                }
+                offset += sent;
+            }
+            data[line.Length - 3] = 0;
+            ait(core, (sbyte*)data);
+        }
+        if (*(p + 85) != 0)
+            PumpMessages();
+        return 0;
+    }
+
+    /// <summary>Reads a status line within ReceiveTimeOut: +OK gives 0; otherwise the line goes to LastErrorText and errorCode comes back.</summary>
+    internal static short ReadReply(Pop3Core* core, short errorCode)
+    {
+        sbyte* line = WaitForSocket(core, 96) ? ReadLine(core) : null;
+        if (line == null)
+            return 2010;
+        if (*line == 43)
+            return 0;
+        AssignFrom((CString*)((byte*)core + 76), line);
+        return errorCode;
+    }
+
+    /// <summary>A command and its status line; 2005 when not connected.</summary>
+    internal static short Command(Pop3Core* core, string command, short errorCode)
+    {
+        if (*(int*)core == 0)
+            return 2005;
+        short result = SendCommand(core, command);
+        return result != 0 ? result : ReadReply(core, errorCode);
+    }
+
+    /// <summary>A command with a multiline answer: its lines up to the lone dot, dot-unstuffed, each ending in CRLF.</summary>
+    internal static short FetchLines(Pop3Core* core, string command, out byte[] data)
+    {
+        data = null;
+        short result = Command(core, command, 2003);
+        if (result != 0)
+            return result;
+        var text = new MemoryStream();
+        while (true)
+        {
+            sbyte* line = ReadLine(core);
+            if (line == null)
+                return 2010;
+            if (*line == 46 && *++line == 0)
+                break;
+            text.Write(new ReadOnlySpan<byte>(line, lstrlenA(line)));
+            text.Write("\r\n"u8);
+            if (*((byte*)core + 85) != 0)
+                PumpMessages();
+        }
+        data = text.ToArray();
+        return 0;
+    }
+
+    /// <summary>A space-separated token of the last status line ("+OK" is token 0).</summary>
+    internal static string ReplyToken(Pop3Core* core, int index)
+    {
+        string[] tokens = AnsiString((sbyte*)core + 112).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        return index < tokens.Length ? tokens[index] : null;
+    }
+
+    /// <summary>STAT and LIST: "n size" for each message not marked deleted; MessageCount (offset 44) gets their number.</summary>
+    internal static short ListMessages(Pop3Core* core, out string[] lines)
+    {
+        lines = null;
+        short listed = 0, result = Command(core, "STAT", 2003);
+        int.TryParse(ReplyToken(core, 1), out int count);
+        if (result == 0)
+            result = Command(core, "LIST", 2003);
+        if (result == 0 && ReadMessageIds(core, count, &listed, ref lines) != 0)
+            result = 2010;
+        if (result == 0)
+            Array.Resize(ref lines, listed);
+        return result;
+    }
+
+    /// <summary>
+    /// RETR id. With MessagePartial nmMsgPartial a message/partial fragment comes back merged with the
+    /// mailbox's other fragments (LIST, their headers read with TOP n 0); 2007 when fragments are missing.
+    /// </summary>
+    internal static short RetrieveMessage(Pop3Core* core, short id, out byte[] raw)
+    {
+        short result = FetchLines(core, "RETR " + id, out raw);
+        if (result != 0 || *(int*)((byte*)core + 16) != 1 || !IsPartialMessage(raw))
+            return result;
+        var fragments = new List<byte[]> { raw };
+        result = ListMessages(core, out string[] lines);
+        for (int i = 0; result == 0 && i < lines.Length; i++)
+        {
+            string n = lines[i].Split(' ')[0];
+            byte[] header = null;
+            if (n != id.ToString())
+                result = FetchLines(core, "TOP " + n + " 0", out header);
+            if (result == 0 && header != null && IsPartialMessage(header))
+            {
+                result = FetchLines(core, "RETR " + n, out byte[] fragment);
+                fragments.Add(fragment);
+            }
+        }
+        raw = result == 0 ? MergePartial(fragments) : null;
+        return result == 0 && raw == null ? (short)2007 : result;
+    }
+
+    private static bool IsPartialMessage(byte[] message) => ContentType(SplitEntity(Bytes.GetString(message)).head) == "message/partial";
+
+    /// <summary>Text out per DocOutType: into DocOutput, or into the file DocOutFilePath\DocOutFileName, with Numbering the message number before its extension.</summary>
+    internal static short OutputDocument(Pop3Core* core, short id, byte[] text)
+    {
+        byte* p = (byte*)core;
+        if (*(int*)(p + 24) == 0)
+        {
+            fixed (byte* data = text)
+                AssignCopy((CString*)(p + 48), text.Length, (sbyte*)data);
+            return 0;
+        }
+        string name = AnsiString(((CString*)(p + 72))->pchData), folder = AnsiString(((CString*)(p + 68))->pchData);
+        if (name.Length == 0)
+            return 2007;
+        if (*(p + 86) != 0)
+            name = Path.GetFileNameWithoutExtension(name) + id + Path.GetExtension(name);
+        byte[] safeName = Ansi.GetBytes(name + "\0");
+        fixed (byte* data = safeName)
+            SanitizeFileName(core, (sbyte*)data);
+        name = Ansi.GetString(safeName, 0, Array.IndexOf(safeName, (byte)0));
+        return WriteDocumentFile(folder.Length == 0 ? name : folder.TrimEnd('\\', '/') + "\\" + name, text);
+    }
+
+    /// <summary>Writes bytes to a file through the C runtime (backslashes act as separators); 2006 when that fails.</summary>
+    internal static short WriteDocumentFile(string path, byte[] data)
+    {
+        byte[] name = Ansi.GetBytes(path + "\0");
+        _iobuf* file;
+        fixed (byte* fileName = name, mode = "wb\0"u8)
+            file = fopen((sbyte*)fileName, (sbyte*)mode);
+        if (file == null)
+            return 2006;
+        uint written = 0;
+        fixed (byte* bytes = data)
+            if (data.Length > 0)
+                written = fwrite(bytes, 1, (uint)data.Length, file);
+        return (short)(fclose(file) == 0 && written == data.Length ? 0 : 2006);
+    }
 }

@@ -93,6 +93,7 @@ namespace MailLib
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       short returnValue = Module1.abf((Imap4Core*)pCore, (int)lMailNo);
+      this.m_Result = Module1.AnsiString(((CString*)((byte*)pCore + 40))->pchData);
       return returnValue;
     }
     
@@ -100,6 +101,7 @@ namespace MailLib
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       short returnValue = Module1.abe((Imap4Core*)pCore, (int)MailNo, (int)PartNo);
+      this.m_Result = Module1.AnsiString(((CString*)((byte*)pCore + 40))->pchData);
       return returnValue;
     }
     
@@ -112,6 +114,7 @@ namespace MailLib
       Size = null;
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       short returnValue = Module1.aai((Imap4Core*)pCore, (int)nMailNo, ref nCount, ref ContType, ref Names, ref Encoding, ref Size, false);
+      this.KeepStructure(ContType, Names, Encoding, Size);
       return returnValue;
     }
     
@@ -124,7 +127,16 @@ namespace MailLib
       Encoding = null;
       Size = null;
       short returnValue = Module1.aai((Imap4Core*)pCore, (int)nMailNo, ref nCount, ref ContType, ref Names, ref Encoding, ref Size, false);
+      this.KeepStructure(ContType, Names, Encoding, Size);
       return returnValue;
+    }
+    
+    private void KeepStructure(string[] contType, string[] names, string[] encodings, string[] sizes)
+    {
+      this.m_varContType = contType;
+      this.m_varNames = names;
+      this.m_varEncodings = encodings;
+      this.m_varSizes = sizes == null ? null : System.Array.ConvertAll(sizes, size => int.TryParse(size, out int n) ? n : 0);
     }
     
     public unsafe short Authenticate(string MechanismName)
@@ -217,6 +229,7 @@ namespace MailLib
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       Body = null;
       short returnValue = Module1.zh((Imap4Core*)pCore, (int)nMailNo, ref Body, false);
+      this.m_bstrMailBody = Body;
       return returnValue;
     }
     
@@ -225,6 +238,7 @@ namespace MailLib
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       Header = null;
       short returnValue = Module1.zg((Imap4Core*)pCore, (int)nMailNo, ref Header, false);
+      this.m_bstrMailHeader = Header;
       return returnValue;
     }
     
@@ -292,6 +306,8 @@ namespace MailLib
       Result = null;
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       short returnValue = Module1.aah((Imap4Core*)pCore, MailBox, SearhArg, ref Result, ref Count);
+      this.m_varMailBoxes = Result;
+      this.m_lNumOfMailBoxes = Count;
       return returnValue;
     }
     
@@ -301,6 +317,8 @@ namespace MailLib
       Result = null;
       Count = 0;
       short returnValue = Module1.aah((Imap4Core*)pCore, MailBox, SearhArg, ref Result, ref Count);
+      this.m_varMailBoxes = Result;
+      this.m_lNumOfMailBoxes = Count;
       return returnValue;
     }
     
@@ -310,6 +328,8 @@ namespace MailLib
       Result = null;
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       short returnValue = Module1.aag((Imap4Core*)pCore, MailBox, SearchArg, ref Result, ref Count);
+      this.m_varMailBoxes = Result;
+      this.m_lNumOfMailBoxes = Count;
       return returnValue;
     }
     
@@ -319,6 +339,8 @@ namespace MailLib
       Result = null;
       Count = 0;
       short returnValue = Module1.aag((Imap4Core*)pCore, MailBox, SearchArg, ref Result, ref Count);
+      this.m_varMailBoxes = Result;
+      this.m_lNumOfMailBoxes = Count;
       return returnValue;
     }
     
@@ -489,11 +511,11 @@ namespace MailLib
       }
     }
     
-    public int LastSockError
+    public unsafe int LastSockError
     {
       get
       {
-        return (int)this.m_dwLastSockError;
+        return *(int*)((byte*)this.m_pCore + 132);
       }
     }
     
@@ -553,35 +575,35 @@ namespace MailLib
       }
     }
     
-    public string LastErrorText
+    public unsafe string LastErrorText
     {
       get
       {
-        return this.m_LastErrorText;
+        return Module1.AnsiString(((CString*)((byte*)this.m_pCore + 24))->pchData);
       }
     }
     
-    public int NumOfMails
+    public unsafe int NumOfMails
     {
       get
       {
-        return this.m_lNumOfMails;
+        return *(int*)((byte*)this.m_pCore + 140);
       }
     }
     
-    public int NumOfRecents
+    public unsafe int NumOfRecents
     {
       get
       {
-        return this.m_lNumOfRecents;
+        return *(int*)((byte*)this.m_pCore + 144);
       }
     }
     
-    public int NumOfUnseen
+    public unsafe int NumOfUnseen
     {
       get
       {
-        return this.m_lNumOfUnseen;
+        return *(int*)((byte*)this.m_pCore + 148);
       }
     }
     
@@ -641,11 +663,11 @@ namespace MailLib
       }
     }
     
-    public int LastOSError
+    public unsafe int LastOSError
     {
       get
       {
-        return (int)this.m_dwLastOSError;
+        return *(int*)((byte*)this.m_pCore + 136);
       }
     }
     
@@ -1118,7 +1140,8 @@ namespace MailLib
     {
       get
       {
-        return this.m_sMessageCount;
+        Pop3Core* pCore = (Pop3Core*)this.m_pCore;
+        return *(short*)((byte*)pCore + 44);
       }
       set
       {
