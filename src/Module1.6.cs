@@ -259,6 +259,7 @@ internal unsafe partial class Module1
         new Span<byte>(p, 10468).Clear();
         InitializeStrings(p, 44, 108);
         *(short*)(p + 126) = 25;
+        *(int*)(p + 24) = 1;
         *(int*)(p + 16) = 1;
         *(p + 124) = 1;
         *(int*)(p + 10460) = -1;
@@ -306,6 +307,7 @@ internal unsafe partial class Module1
         if (*(int*)core != 0)
             CloseConnection(core);
         ReleaseStrings((CString*)((byte*)core + 48), 9);
+        delete((void*)*(uint*)((byte*)core + 40));
     }
 
     private static short StartWinsock(bool initSocket)

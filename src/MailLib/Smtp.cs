@@ -528,6 +528,9 @@ namespace MailLib {
         }
         
         public unsafe short SendMessage() {
+            Module1.wx(string.Join(", ", m_To), ((CString*)(((byte*)(m_pCore)) + 48)));
+            Module1.wx(string.Join(", ", m_Cc), ((CString*)(((byte*)(m_pCore)) + 52)));
+            Module1.wx(string.Join(", ", m_Bcc), ((CString*)(((byte*)(m_pCore)) + 56)));
             return Module1.ajz(m_pCore);
         }
         
