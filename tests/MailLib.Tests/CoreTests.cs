@@ -37,19 +37,13 @@ public unsafe class CoreTests
 
     static string Md5(byte[] input)
     {
-        byte* context = (byte*)Module1.calloc(88, 1), bits = (byte*)Module1.calloc(8, 1), pad = (byte*)Module1.calloc(64, 1), digest = (byte*)Module1.calloc(16, 1);
+        byte* context = (byte*)Module1.calloc(88, 1), digest = (byte*)Module1.calloc(16, 1);
         byte* data = (byte*)Module1.calloc((uint)input.Length + 1, 1);
         input.CopyTo(new Span<byte>(data, input.Length));
         Module1.MD5Init((MD5_CTX*)context);
         Module1.MD5Update((MD5_CTX*)context, data, 1);
         Module1.MD5Update((MD5_CTX*)context, data + 1, (uint)input.Length - 1);
-        // MD5Final: pad to 56 mod 64, append the bit count, then the state as bytes.
-        Module1.EncodeUintToBytes(bits, (uint*)(context + 16), 8);
-        uint index = *(uint*)(context + 16) >> 3 & 63;
-        pad[0] = 0x80;
-        Module1.MD5Update((MD5_CTX*)context, pad, index < 56 ? 56 - index : 120 - index);
-        Module1.MD5Update((MD5_CTX*)context, bits, 8);
-        Module1.EncodeUintToBytes(digest, (uint*)context, 16);
+        Module1.MD5Final(digest, (MD5_CTX*)context);
         return Convert.ToHexStringLower(new ReadOnlySpan<byte>(digest, 16));
     }
 

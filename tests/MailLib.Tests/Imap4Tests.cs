@@ -5,12 +5,11 @@ using System.Runtime.InteropServices;
 using System.Text;
 using MailLib;
 using Xunit;
+using static TestServers;
 
 // Imap4 against the test Dovecot (tests/servers/start); each test works in a mailbox of its own.
 public class Imap4Tests
 {
-    [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-    static readonly string Servers = Environment.GetEnvironmentVariable("MAILLIB_SRV") ?? "/tmp/maillib-servers";
 
     static Imap4 Open(bool login = true, SSLTypeValues ssl = SSLTypeValues.nmNoSSL, string password = "alicepw")
     {

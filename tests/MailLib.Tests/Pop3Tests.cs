@@ -9,12 +9,11 @@ using System.Runtime.InteropServices;
 using System.Text;
 using MailLib;
 using Xunit;
+using static TestServers;
 
 // Pop3 against the test Dovecot (tests/servers/start); mail is filed straight into alice's Maildir and found by its Subject.
 public class Pop3Tests
 {
-    [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-    static readonly string Servers = Environment.GetEnvironmentVariable("MAILLIB_SRV") ?? "/tmp/maillib-servers";
     const string Japanese = "\u001b$B%F%9%H\u001b(B"; // テスト in ISO-2022-JP
     static readonly byte[] Data = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
 
@@ -25,8 +24,6 @@ public class Pop3Tests
         Process.Start("chown", $"mail:mail {path}")!.WaitForExit();
         return subject;
     }
-
-    static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N")[..8];
 
     static string DeliverMultipart(string subject) => Deliver(subject, "MIME-Version: 1.0\r\nContent-Type: multipart/mixed; boundary=\"b1\"\r\n\r\n" +
         $"--b1\r\nContent-Type: text/plain; charset=ISO-2022-JP\r\n\r\n{Japanese}\r\n" +

@@ -7,13 +7,12 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using MailLib;
 using Xunit;
+using static TestServers;
 
 // Smtp against the test smtp-server (tests/servers/start); each mail goes to smtp@localhost (a Maildir no other test reads)
 // and is found there by a unique subject.
 public class SmtpTests
 {
-    [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
-    static readonly string Servers = Environment.GetEnvironmentVariable("MAILLIB_SRV") ?? "/tmp/maillib-servers";
     static readonly Encoding Jis = GetJis();
     static Encoding GetJis() { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); return Encoding.GetEncoding(50221); }
 
@@ -24,8 +23,6 @@ public class SmtpTests
         Assert.Equal(0, smtp.Init());
         return smtp;
     }
-
-    static string Unique(string name) => name + " " + Guid.NewGuid().ToString("N")[..8];
 
     // Sends with a unique ASCII subject (unless one is set) and returns the filed mail of user (Latin1, raw bytes).
     static string Send(Smtp smtp, string user = "smtp", string marker = null)
