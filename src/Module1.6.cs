@@ -27,6 +27,9 @@ internal unsafe partial class Module1
 
     internal static string AnsiString(sbyte* text) => text == null ? null : new string(text, 0, lstrlenA(text), Ansi);
 
+    /// <summary>The text of the CString at offset in a core.</summary>
+    internal static string CoreText(void* core, int offset) => AnsiString(((CString*)((byte*)core + offset))->pchData);
+
     // The shared empty string: a slot, a locked header (nRefs -1) and the terminator, below 2 GB.
     private static sbyte* CreateEmptyString()
     {
@@ -57,17 +60,7 @@ internal unsafe partial class Module1
         pThis->pchData[nSrcLen] = 0;
     }
 
-    internal static void CopyBeforeWrite(CString* pThis)
-    {
-        _CStringData* data = GetData(pThis);
-        if (data->nRefs > 1)
-        {
-            sbyte* old = pThis->pchData;
-            ReleaseData(data);
-            AllocateBuffer(pThis, data->nDataLength);
-            memmove(pThis->pchData, old, (uint)data->nDataLength + 1);
-        }
-    }
+    internal static void CopyBeforeWrite(CString* pThis) => vk(pThis, 0);
 
     /// <summary>CString::GetBuffer: the characters, unshared and with room for nMinBufLength.</summary>
     internal static sbyte* vk(CString* pThis, int nMinBufLength)
@@ -194,6 +187,96 @@ internal unsafe partial class Module1
         for (int i = 0; i < 64; i++)
             table[i] = (uint)(long)Math.Floor(Math.Abs(Math.Sin(i + 1)) * 4294967296.0);
         return table;
+    }
+
+    /// <summary>HMAC-MD5 (RFC 2104) over MD5Init/MD5Update/MD5Final.</summary>
+    internal static byte[] HmacMd5(byte[] key, byte[] text)
+    {
+        if (key.Length > 64)
+            key = Md5Digest(key);
+        byte[] inner = new byte[64 + text.Length], outer = new byte[64 + 16];
+        for (int i = 0; i < 64; i++)
+        {
+            byte k = i < key.Length ? key[i] : (byte)0;
+            inner[i] = (byte)(k ^ 0x36);
+            outer[i] = (byte)(k ^ 0x5C);
+        }
+        text.CopyTo(inner, 64);
+        Md5Digest(inner).CopyTo(outer, 64);
+        return Md5Digest(outer);
+    }
+
+    private static byte[] Md5Digest(byte[] data)
+    {
+        MD5_CTX context;
+        byte[] digest = new byte[16];
+        fixed (byte* output = digest, input = data)
+        {
+            MD5Init(&context);
+            MD5Update(&context, input, (uint)data.Length);
+            MD5Final(output, &context);
+        }
+        return digest;
+    }
+
+    /// <summary>MD5Final (RFC 1321): pads to 56 mod 64, appends the bit count, writes the state as the digest, clears the context.</summary>
+    internal static void MD5Final(byte* digest, MD5_CTX* context)
+    {
+        byte* bits = stackalloc byte[8];
+        byte* padding = stackalloc byte[64];
+        new Span<byte>(padding, 64).Clear();
+        padding[0] = 0x80;
+        EncodeUintToBytes(bits, (uint*)((byte*)context + 16), 8);
+        uint index = *(uint*)((byte*)context + 16) >> 3 & 63;
+        MD5Update(context, padding, index < 56 ? 56 - index : 120 - index);
+        MD5Update(context, bits, 8);
+        EncodeUintToBytes(digest, (uint*)context, 16);
+        new Span<byte>(context, 88).Clear();
+    }
+
+    /// <summary>
+    /// Output per DocOutType (the int at type): into the CString at property, or into the file folder\name (the
+    /// CStrings at those offsets; the numbering flag puts number before the name's extension; sanitize passes the
+    /// name through SanitizeFileName). 0; 2007 without a name; 2006 when the file can't be written.
+    /// </summary>
+    internal static short WriteOutput(byte* core, int type, int property, int name, int folder, int numbering, int number, byte[] data, bool sanitize, out string fileName)
+    {
+        fileName = CoreText(core, name);
+        if (*(int*)(core + type) == 0)
+        {
+            fixed (byte* text = data)
+                AssignCopy((CString*)(core + property), data.Length, (sbyte*)text);
+            return 0;
+        }
+        string path = CoreText(core, folder);
+        if (fileName.Length == 0)
+            return 2007;
+        if (core[numbering] != 0)
+            fileName = System.IO.Path.GetFileNameWithoutExtension(fileName) + number + System.IO.Path.GetExtension(fileName);
+        if (sanitize)
+        {
+            byte[] safeName = Ansi.GetBytes(fileName + "\0");
+            fixed (byte* text = safeName)
+                SanitizeFileName((Pop3Core*)core, (sbyte*)text);
+            fileName = Ansi.GetString(safeName, 0, Array.IndexOf(safeName, (byte)0));
+        }
+        return WriteDocumentFile(path.Length == 0 ? fileName : path.TrimEnd('\\', '/') + "\\" + fileName, data);
+    }
+
+    /// <summary>Writes bytes to a file through the C runtime (backslashes act as separators); 2006 when that fails.</summary>
+    internal static short WriteDocumentFile(string path, byte[] data)
+    {
+        byte[] name = Ansi.GetBytes(path + "\0");
+        _iobuf* file;
+        fixed (byte* fileName = name, mode = "wb\0"u8)
+            file = fopen((sbyte*)fileName, (sbyte*)mode);
+        if (file == null)
+            return 2006;
+        uint written = 0;
+        fixed (byte* bytes = data)
+            if (data.Length > 0)
+                written = fwrite(bytes, 1, (uint)data.Length, file);
+        return (short)(fclose(file) == 0 && written == data.Length ? 0 : 2006);
     }
 
     /// <summary>Appends a line to the trace file per TraceOption (1: as is, 2: with the time).</summary>
@@ -369,6 +452,21 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
+    /// Waits until the socket can be read (data OpenSSL already holds counts) or written, within timeout
+    /// milliseconds; true at once when timeout is 0 or less.
+    /// </summary>
+    internal static bool WaitSocket(uint sock, _SSL_INFO* info, int timeout, bool read)
+    {
+        if (timeout <= 0 || read && info != null && SSL_pending(info->hSsl) > 0)
+            return true;
+        fd_set set = default;
+        set.fd_count = 1;
+        set.fd_array[0] = sock;
+        timeval wait = new timeval { tv_sec = timeout / 1000, tv_usec = timeout % 1000 * 1000 };
+        return select(0, read ? &set : null, read ? null : &set, null, &wait) > 0;
+    }
+
+    /// <summary>
     /// Starts TLS on a connected socket with the method sslType names; with sslVerify the server
     /// certificate is checked against OpenSSL's default verify paths. The SslContextHandle and
     /// _SSL_INFO go into the two 4-byte slots; a failure leaves its reason in lastSslError (512).
@@ -412,6 +510,9 @@ internal unsafe partial class Module1
         lastSslError[length] = 0;
         return 2002;
     }
+
+    [DllImport("win32")]
+    public static extern int SSL_pending(ssl_st* ssl);
 
     [DllImport("win32")]
     public static extern void SSL_CTX_set_verify(ssl_ctx_st* p0, int p1, IntPtr p2);

@@ -18,7 +18,6 @@ internal unsafe partial class Module1
     }
 
     private static CString* ImapSlot(Imap4Core* core, int offset) => (CString*)((byte*)core + offset);
-    private static string ImapText(Imap4Core* core, int offset) => AnsiString(ImapSlot(core, offset)->pchData);
     private static string ImapTag(Imap4Core* core) => "A" + (*(int*)((byte*)core + 188)).ToString("D4");
     private static string Quote(string text) => "\"" + (text ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
@@ -148,7 +147,7 @@ internal unsafe partial class Module1
 
     internal static short yj(Imap4Core* core)
     {
-        short result = ImapCommand(core, "LOGIN " + Quote(ImapText(core, 8)) + " " + Quote(ImapText(core, 12)), null);
+        short result = ImapCommand(core, "LOGIN " + Quote(CoreText(core, 8)) + " " + Quote(CoreText(core, 12)), null);
         return result == 2003 ? (short)2004 : result;
     }
 
@@ -166,7 +165,7 @@ internal unsafe partial class Module1
     /// <summary>AUTHENTICATE with PLAIN, LOGIN or CRAM-MD5, answering each "+" challenge from UserID and Password.</summary>
     internal static short ym(Imap4Core* core, string mechanism)
     {
-        string name = (mechanism ?? "").ToUpperInvariant(), user = ImapText(core, 8), password = ImapText(core, 12);
+        string name = (mechanism ?? "").ToUpperInvariant(), user = CoreText(core, 8), password = CoreText(core, 12);
         if (name != "PLAIN" && name != "LOGIN" && name != "CRAM-MD5")
             return ImapFailure(core, 2007, "unsupported mechanism " + mechanism);
         short result = ImapCommand(core, "AUTHENTICATE " + name, null);
@@ -204,7 +203,7 @@ internal unsafe partial class Module1
         int* counts = (int*)((byte*)core + 140);
         counts[0] = counts[1] = counts[2] = 0;
         ImapReply reply = new ImapReply(), unseen = new ImapReply();
-        short result = ImapCommand(core, command + Quote(ImapText(core, 20)), reply, true);
+        short result = ImapCommand(core, command + Quote(CoreText(core, 20)), reply, true);
         SetResult(core, reply);
         if (result == 0 && (result = ImapCommand(core, "SEARCH UNSEEN", unseen)) == 0)
             counts[2] = SearchNumbers(unseen).Length;
@@ -414,21 +413,10 @@ internal unsafe partial class Module1
     /// <summary>Output per DocOutType: into Result, or into DocOutFilePath\DocOutFileName (with Numbering the message number before its extension).</summary>
     private static short OutputImapDocument(Imap4Core* core, int msgNum, byte[] data)
     {
-        byte* p = (byte*)core;
-        if (*(int*)(p + 184) == 0)
-        {
-            fixed (byte* text = data)
-                AssignCopy(ImapSlot(core, 40), data.Length, (sbyte*)text);
-            return 0;
-        }
-        string name = ImapText(core, 44), folder = ImapText(core, 48);
-        if (name.Length == 0)
-            return ImapFailure(core, 2007, "DocOutFileName is empty");
-        if (*(p + 158) != 0)
-            name = Path.GetFileNameWithoutExtension(name) + msgNum + Path.GetExtension(name);
-        short result = WriteDocumentFile(folder.Length == 0 ? name : folder.TrimEnd('\\', '/') + "\\" + name, data);
-        *(int*)(p + 136) = result == 0 ? 0 : Marshal.GetLastSystemError();
-        return result == 0 ? result : ImapFailure(core, result, "cannot write " + name);
+        short result = WriteOutput((byte*)core, 184, 40, 44, 48, 158, msgNum, data, false, out string name);
+        if (*(int*)((byte*)core + 184) != 0 && result != 2007)
+            *(int*)((byte*)core + 136) = result == 0 ? 0 : Marshal.GetLastSystemError();
+        return result == 0 ? result : ImapFailure(core, result, result == 2007 ? "DocOutFileName is empty" : "cannot write " + name);
     }
 
     /// <summary>FetchMailAttachment: top-level part partNo of the message, decoded, out per DocOutType.</summary>
@@ -445,7 +433,7 @@ internal unsafe partial class Module1
     /// </summary>
     internal static short yv(Imap4Core* core, ref int count, ref string[] mailList, ref int[] flagList)
     {
-        string[] fields = (ImapText(core, 28).Length == 0 ? "Date,From,Subject" : ImapText(core, 28)).Split(',').Select(field => field.Trim()).ToArray();
+        string[] fields = (CoreText(core, 28).Length == 0 ? "Date,From,Subject" : CoreText(core, 28)).Split(',').Select(field => field.Trim()).ToArray();
         bool quick = *((byte*)core + 156) != 0;
         string section = "BODY[HEADER.FIELDS (" + string.Join(" ", fields).ToUpperInvariant() + ")]";
         ImapReply reply = new ImapReply();
@@ -503,7 +491,7 @@ internal unsafe partial class Module1
     /// <summary>DecodeText and DecodeResult: Result with its encoded-words and ISO-2022-JP turned into text.</summary>
     internal static short abu(Imap4Core* core, ref string text)
     {
-        text = DecodeHeaderText(ImapText(core, 40));
+        text = DecodeHeaderText(CoreText(core, 40));
         return 0;
     }
 }

@@ -295,12 +295,14 @@ internal unsafe partial class Module1
         return output.AsSpan(0, length).ToArray();
     }
 
-    /// <summary>A header's addresses, split at commas outside quotes, angle brackets and comments, decoded.</summary>
-    private static List<string> Addresses(string value)
+    /// <summary>A header's addresses, split, decoded.</summary>
+    private static List<string> Addresses(string value) =>
+        value == null ? new List<string>() : SplitAddresses(value).ConvertAll(address => DecodeHeaderText(Text(address)));
+
+    /// <summary>Splits an address list at the commas outside quotes, angle brackets and comments.</summary>
+    internal static List<string> SplitAddresses(string value)
     {
         var addresses = new List<string>();
-        if (value == null)
-            return addresses;
         int depth = 0, start = 0;
         bool quoted = false;
         for (int i = 0; i <= value.Length; i++)
@@ -316,7 +318,7 @@ internal unsafe partial class Module1
             {
                 string address = value.Substring(start, i - start).Trim();
                 if (address.Length > 0)
-                    addresses.Add(DecodeHeaderText(Text(address)));
+                    addresses.Add(address);
                 start = i + 1;
             }
         }

@@ -46,7 +46,7 @@ internal unsafe partial class Module1
     internal static short aif(Pop3Core* core)
     {
         byte* p = (byte*)core;
-        string user = AnsiString(((CString*)(p + 56))->pchData);
+        string user = CoreText(core, 56);
         sbyte* password = ((CString*)(p + 60))->pchData;
         if (*(int*)(p + 32) != 1)
         {
@@ -121,7 +121,7 @@ internal unsafe partial class Module1
     internal static DataSet aio(Pop3Core* core, DataSet ds, ref string[] headerItemList)
     {
         string[] items = headerItemList != null && headerItemList.Length > 0 ? headerItemList
-            : (AnsiString(((CString*)((byte*)core + 64))->pchData) ?? "").Split(',');
+            : CoreText(core, 64).Split(',');
         ds ??= new DataSet("Pop3");
         DataTable table = ds.Tables.Add("Mail");
         table.Columns.Add("No", typeof(int));
@@ -186,7 +186,7 @@ internal unsafe partial class Module1
     internal static short Pop3Result(Pop3Core* core, short code)
     {
         if (code != 0)
-            ShowError(*(int*)((byte*)core + 20), code == 2003 || code == 2004 ? AnsiString(((CString*)((byte*)core + 76))->pchData)
+            ShowError(*(int*)((byte*)core + 20), code == 2003 || code == 2004 ? CoreText(core, 76)
                 : code == 2002 ? AnsiString((sbyte*)core + 33256) : "Pop3 error " + code);
         return code;
     }
@@ -194,16 +194,10 @@ internal unsafe partial class Module1
     /// <summary>Waits until the socket can be read (timeout at offset 96) or written (92); false, LastSockError 10060, when the time runs out.</summary>
     internal static bool WaitForSocket(Pop3Core* core, int timeoutOffset)
     {
-        int timeout = *(int*)((byte*)core + timeoutOffset);
-        if (timeout <= 0)
+        byte* p = (byte*)core;
+        if (WaitSocket((uint)*(int*)(p + 104), (_SSL_INFO*)*(int*)(p + 33220), *(int*)(p + timeoutOffset), timeoutOffset == 96))
             return true;
-        fd_set set = default;
-        set.fd_count = 1;
-        set.fd_array[0] = (uint)*(int*)((byte*)core + 104);
-        timeval wait = new timeval { tv_sec = timeout / 1000, tv_usec = timeout % 1000 * 1000 };
-        if (select(0, timeoutOffset == 96 ? &set : null, timeoutOffset == 92 ? &set : null, null, &wait) > 0)
-            return true;
-        *(int*)((byte*)core + 8) = 10060;
+        *(int*)(p + 8) = 10060;
         return false;
     }
 
@@ -332,41 +326,6 @@ internal unsafe partial class Module1
 
     private static bool IsPartialMessage(byte[] message) => ContentType(SplitEntity(Bytes.GetString(message)).head) == "message/partial";
 
-    /// <summary>Text out per DocOutType: into DocOutput, or into the file DocOutFilePath\DocOutFileName, with Numbering the message number before its extension.</summary>
-    internal static short OutputDocument(Pop3Core* core, short id, byte[] text)
-    {
-        byte* p = (byte*)core;
-        if (*(int*)(p + 24) == 0)
-        {
-            fixed (byte* data = text)
-                AssignCopy((CString*)(p + 48), text.Length, (sbyte*)data);
-            return 0;
-        }
-        string name = AnsiString(((CString*)(p + 72))->pchData), folder = AnsiString(((CString*)(p + 68))->pchData);
-        if (name.Length == 0)
-            return 2007;
-        if (*(p + 86) != 0)
-            name = Path.GetFileNameWithoutExtension(name) + id + Path.GetExtension(name);
-        byte[] safeName = Ansi.GetBytes(name + "\0");
-        fixed (byte* data = safeName)
-            SanitizeFileName(core, (sbyte*)data);
-        name = Ansi.GetString(safeName, 0, Array.IndexOf(safeName, (byte)0));
-        return WriteDocumentFile(folder.Length == 0 ? name : folder.TrimEnd('\\', '/') + "\\" + name, text);
-    }
-
-    /// <summary>Writes bytes to a file through the C runtime (backslashes act as separators); 2006 when that fails.</summary>
-    internal static short WriteDocumentFile(string path, byte[] data)
-    {
-        byte[] name = Ansi.GetBytes(path + "\0");
-        _iobuf* file;
-        fixed (byte* fileName = name, mode = "wb\0"u8)
-            file = fopen((sbyte*)fileName, (sbyte*)mode);
-        if (file == null)
-            return 2006;
-        uint written = 0;
-        fixed (byte* bytes = data)
-            if (data.Length > 0)
-                written = fwrite(bytes, 1, (uint)data.Length, file);
-        return (short)(fclose(file) == 0 && written == data.Length ? 0 : 2006);
-    }
+    /// <summary>Text out per DocOutType: into DocOutput, or into the file DocOutFilePath\DocOutFileName (name sanitized), Numbering as for Imap4.</summary>
+    internal static short OutputDocument(Pop3Core* core, short id, byte[] text) => WriteOutput((byte*)core, 24, 48, 72, 68, 86, id, text, true, out _);
 }

@@ -16,10 +16,6 @@ internal unsafe partial class Module1
     private static readonly Dictionary<IntPtr, string[]> keptFragments = new Dictionary<IntPtr, string[]>();
     private static readonly Regex HalfWidthKana = new Regex("[\uFF61-\uFF9F]+");
 
-    [DllImport("win32")]
-    public static extern int SSL_pending(ssl_st* ssl);
-
-    private static string SmtpText(SmtpCore* core, int offset) => AnsiString(((CString*)((byte*)core + offset))->pchData);
     private static bool IsAscii(string text) => Encoding.UTF8.GetByteCount(text) == text.Length;
 
     /// <summary>Connect: socket, implicit TLS when SSLType is set, greeting, EHLO (HELO when refused), AUTH.</summary>
@@ -45,9 +41,7 @@ internal unsafe partial class Module1
             result = SmtpExpect(core, 220, 2003);
         if (result == 0)
         {
-            string domain = SmtpText(core, 68);
-            if (domain.Length == 0)
-                domain = System.Net.Dns.GetHostName();
+            string domain = SmtpDomain(core);
             result = SmtpCommand(core, "EHLO " + domain, 250, 2003);
             if (result == 2003)
                 result = SmtpCommand(core, "HELO " + domain, 250, 2003);
@@ -63,7 +57,7 @@ internal unsafe partial class Module1
     private static short SmtpAuthenticate(SmtpCore* core)
     {
         int type = *(int*)((byte*)core + 40);
-        string user = SmtpText(core, 104), password = SmtpText(core, 108);
+        string user = CoreText(core, 104), password = CoreText(core, 108);
         if (type == 3)
             return SmtpCommand(core, "AUTH PLAIN " + Convert.ToBase64String(Ansi.GetBytes("\0" + user + "\0" + password)), 235, 2004);
         if (type == 2)
@@ -83,60 +77,15 @@ internal unsafe partial class Module1
         return SmtpCommand(core, Convert.ToBase64String(Ansi.GetBytes(user + " " + digest)), 235, 2004);
     }
 
-    /// <summary>HMAC-MD5 (RFC 2104) over MD5Init/MD5Update/MD5Final.</summary>
-    private static byte[] HmacMd5(byte[] key, byte[] text)
-    {
-        if (key.Length > 64)
-            key = Md5Digest(key);
-        byte[] inner = new byte[64 + text.Length], outer = new byte[64 + 16];
-        for (int i = 0; i < 64; i++)
-        {
-            byte k = i < key.Length ? key[i] : (byte)0;
-            inner[i] = (byte)(k ^ 0x36);
-            outer[i] = (byte)(k ^ 0x5C);
-        }
-        text.CopyTo(inner, 64);
-        Md5Digest(inner).CopyTo(outer, 64);
-        return Md5Digest(outer);
-    }
-
-    private static byte[] Md5Digest(byte[] data)
-    {
-        MD5_CTX context;
-        byte[] digest = new byte[16];
-        fixed (byte* output = digest, input = data)
-        {
-            MD5Init(&context);
-            MD5Update(&context, input, (uint)data.Length);
-            MD5Final(output, &context);
-        }
-        return digest;
-    }
-
-    /// <summary>MD5Final (RFC 1321): pads to 56 mod 64, appends the bit count, writes the state as the digest, clears the context.</summary>
-    internal static void MD5Final(byte* digest, MD5_CTX* context)
-    {
-        byte* bits = stackalloc byte[8];
-        byte* padding = stackalloc byte[64];
-        new Span<byte>(padding, 64).Clear();
-        padding[0] = 0x80;
-        EncodeUintToBytes(bits, (uint*)((byte*)context + 16), 8);
-        uint index = *(uint*)((byte*)context + 16) >> 3 & 63;
-        MD5Update(context, padding, index < 56 ? 56 - index : 120 - index);
-        MD5Update(context, bits, 8);
-        EncodeUintToBytes(digest, (uint*)context, 16);
-        new Span<byte>(context, 88).Clear();
-    }
-
     /// <summary>SendMessage: the next kept fragment (split sending) or the message composed afresh.</summary>
     internal static short ajz(SmtpCore* core)
     {
         if (!alu(core))
             return SmtpFailure(core, 2005);
-        string from = SmtpText(core, 64);
+        string from = CoreText(core, 64);
         List<string> recipients = new List<string>();
         foreach (int offset in new[] { 48, 52, 56 })
-            foreach (string entry in SplitAddresses(SmtpText(core, offset)))
+            foreach (string entry in SplitAddresses(CoreText(core, offset)))
                 recipients.Add(entry.LastIndexOf('<') < 0 ? entry : entry.Substring(entry.LastIndexOf('<') + 1).TrimEnd('>', ' '));
         if (from.Length == 0 || recipients.Count == 0)
             return SmtpFailure(core, 2007);
@@ -173,7 +122,7 @@ internal unsafe partial class Module1
     {
         byte* p = (byte*)core;
         int notify = *(int*)(p + 32);
-        string envelopeId = SmtpText(core, 100), dsn = "", notifyText = "";
+        string envelopeId = CoreText(core, 100), dsn = "", notifyText = "";
         if (notify != 0)
         {
             dsn = (*(int*)(p + 36) == 1 ? " RET=FULL" : " RET=HDRS") + (envelopeId.Length > 0 ? " ENVID=" + XText(envelopeId) : "");
@@ -214,11 +163,11 @@ internal unsafe partial class Module1
         bool keepKana = *(int*)(p + 12) == 1;
         outerHead = message = null;
         StringBuilder head = new StringBuilder();
-        string from = SmtpText(core, 64), fromName = SmtpText(core, 88), subject = SmtpText(core, 80);
+        string from = CoreText(core, 64), fromName = CoreText(core, 88), subject = CoreText(core, 80);
         head.Append("From: " + (fromName.Length == 0 ? from : EncodeAddress("\"" + fromName + "\" <" + from + ">", keepKana)) + "\r\n");
         foreach ((string field, int offset) in new[] { ("To", 48), ("Cc", 52) })
         {
-            List<string> entries = SplitAddresses(SmtpText(core, offset));
+            List<string> entries = SplitAddresses(CoreText(core, offset));
             for (int i = 0; i < entries.Count; i++)
                 entries[i] = EncodeAddress(entries[i], keepKana);
             if (entries.Count > 0)
@@ -237,11 +186,11 @@ internal unsafe partial class Module1
             byte[] bytes = Encoding.ASCII.GetBytes(id + "\0");
             Marshal.Copy(bytes, 0, (IntPtr)(p + 9948), Math.Min(bytes.Length, 512));
         }
-        foreach (string line in SmtpText(core, 60).Split('\n'))
+        foreach (string line in CoreText(core, 60).Split('\n'))
             if (line.Trim().Length > 0)
                 head.Append(Encoding.Latin1.GetString(Ansi.GetBytes(line.TrimEnd('\r'))) + "\r\n");
         head.Append("MIME-Version: 1.0\r\n");
-        string text = SmtpText(core, 72).Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\r\n");
+        string text = CoreText(core, 72).Replace("\r\n", "\n").Replace('\r', '\n').Replace("\n", "\r\n");
         if (text.Length > 0 && !text.EndsWith("\r\n"))
             text += "\r\n";
         bool ascii = IsAscii(text);
@@ -252,7 +201,7 @@ internal unsafe partial class Module1
             message = head + textEntity;
             return 0;
         }
-        string path = SmtpText(core, 76);
+        string path = CoreText(core, 76);
         if (path.Length == 0)
             return 2007;
         byte[] data;
@@ -267,7 +216,7 @@ internal unsafe partial class Module1
         }
         string name = path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1);
         name = "\"" + (*(int*)(p + 24) == 1 ? EncodeWords(name, keepKana, int.MaxValue) : Iso2022Text(name, keepKana)) + "\"";
-        string contentType = SmtpText(core, 84), description = SmtpText(core, 92);
+        string contentType = CoreText(core, 84), description = CoreText(core, 92);
         bool qp = *(int*)p == 1;
         string boundary = "----=_MailLib_" + Guid.NewGuid().ToString("N");
         head.Append("Content-Type: multipart/mixed; boundary=\"" + boundary + "\"\r\n\r\n");
@@ -284,7 +233,7 @@ internal unsafe partial class Module1
 
     private static string SmtpDomain(SmtpCore* core)
     {
-        string domain = SmtpText(core, 68);
+        string domain = CoreText(core, 68);
         return domain.Length > 0 ? domain : System.Net.Dns.GetHostName();
     }
 
@@ -327,27 +276,6 @@ internal unsafe partial class Module1
     {
         int angle = entry.LastIndexOf('<');
         return angle < 0 || IsAscii(entry) ? entry : EncodeWords(entry.Substring(0, angle).Trim().Trim('"'), keepKana, 15) + " " + entry.Substring(angle);
-    }
-
-    /// <summary>Splits an address list at the commas outside quotes and angle brackets.</summary>
-    private static List<string> SplitAddresses(string list)
-    {
-        List<string> entries = new List<string>();
-        int start = 0;
-        bool quoted = false, angled = false;
-        for (int i = 0; i <= list.Length; i++)
-        {
-            char c = i < list.Length ? list[i] : ',';
-            quoted ^= c == '"';
-            angled = c == '<' || angled && c != '>';
-            if (c == ',' && !quoted && !angled)
-            {
-                if (list.Substring(start, i - start).Trim().Length > 0)
-                    entries.Add(list.Substring(start, i - start).Trim());
-                start = i + 1;
-            }
-        }
-        return entries;
     }
 
     /// <summary>Quoted-printable (RFC 2045 6.7): CRLF pairs stay line breaks, other bytes outside 33..126 and '=' as =XX, lines up to 76.</summary>
@@ -479,19 +407,8 @@ internal unsafe partial class Module1
     }
 
     /// <summary>Waits until the socket can be read or written within Receive/SendTimeOut (no wait when 0).</summary>
-    private static bool SmtpWait(SmtpCore* core, bool read)
-    {
-        byte* p = (byte*)core;
-        int timeout = *(int*)(p + (read ? 144 : 140));
-        _SSL_INFO* info = (_SSL_INFO*)*(uint*)(p + 164);
-        if (timeout <= 0 || read && info != null && SSL_pending(info->hSsl) > 0)
-            return true;
-        fd_set set = default;
-        set.fd_count = 1;
-        set.fd_array[0] = *(uint*)(p + 152);
-        timeval wait = new timeval { tv_sec = timeout / 1000, tv_usec = timeout % 1000 * 1000 };
-        return select(0, read ? &set : null, read ? null : &set, null, &wait) > 0;
-    }
+    private static bool SmtpWait(SmtpCore* core, bool read) =>
+        WaitSocket(*(uint*)((byte*)core + 152), (_SSL_INFO*)*(uint*)((byte*)core + 164), *(int*)((byte*)core + (read ? 144 : 140)), read);
 
     /// <summary>Sends text (one char a byte) over the socket or SSL, tracing it; 2009 on failure.</summary>
     private static short SmtpWrite(SmtpCore* core, string text)
