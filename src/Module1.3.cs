@@ -66,7 +66,7 @@ internal static unsafe sbyte* ReadLine(MailLib.Imap4Core* core)
     {
       received = recv((uint)(*(int*)((nint)core + 216)), pRecvBuf, 1, 0);
     }
-    if (received == -1)
+    if (received <= 0)
     {
       break;
     }
@@ -127,7 +127,7 @@ internal static unsafe short ReadLineInto(MailLib.Imap4Core* core, sbyte* lpBuf,
     {
       received = recv((uint)(*(int*)((nint)core + 216)), pRecvBuf, 1, 0);
     }
-    if (received == -1)
+    if (received <= 0)
     {
       break;
     }
@@ -190,7 +190,7 @@ internal static unsafe short ReadBlock(MailLib.Imap4Core* core, sbyte* lpBuf, in
       {
         nReceived = recv((uint)(*(int*)((nint)core + 216)), pCur, nRemaining, 0);
       }
-      if (nReceived == -1)
+      if (nReceived <= 0)
       {
         *(int*)((nint)core + 132) = WSAGetLastError();
         return 2010;

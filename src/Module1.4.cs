@@ -868,7 +868,7 @@ internal partial class Module1
         int received = ssl != 0U
           ? SslRead((SslContextHandle*) ssl, (_SSL_INFO*) *(int*) ((IntPtr) core + 33220), current, 1)
           : recv((uint) *(int*) ((IntPtr) core + 104), current, 1, 0);
-        if (received == -1)
+        if (received <= 0)
         {
           *(int*) ((IntPtr) core + 8) = WSAGetLastError();
           return null;

@@ -237,9 +237,9 @@ internal unsafe partial class Module1
     /// <summary>
     /// Output per DocOutType (the int at type): into the CString at property, or into the file folder\name (the
     /// CStrings at those offsets; the numbering flag puts number before the name's extension; sanitize passes the
-    /// name through SanitizeFileName). 0; 2007 without a name; 2006 when the file can't be written.
+    /// name through SanitizeFileName). 0; 2007 without a name; 2006 when the file can't be written (its error into the int at osError).
     /// </summary>
-    internal static short WriteOutput(byte* core, int type, int property, int name, int folder, int numbering, int number, byte[] data, bool sanitize, out string fileName)
+    internal static short WriteOutput(byte* core, int type, int property, int name, int folder, int numbering, int osError, int number, byte[] data, bool sanitize, out string fileName)
     {
         fileName = CoreText(core, name);
         if (*(int*)(core + type) == 0)
@@ -260,23 +260,22 @@ internal unsafe partial class Module1
                 SanitizeFileName((Pop3Core*)core, (sbyte*)text);
             fileName = Ansi.GetString(safeName, 0, Array.IndexOf(safeName, (byte)0));
         }
-        return WriteDocumentFile(path.Length == 0 ? fileName : path.TrimEnd('\\', '/') + "\\" + fileName, data);
+        return WriteDocumentFile(path.Length == 0 ? fileName : path.TrimEnd('\\', '/') + "\\" + fileName, data, (int*)(core + osError));
     }
 
-    /// <summary>Writes bytes to a file through the C runtime (backslashes act as separators); 2006 when that fails.</summary>
-    internal static short WriteDocumentFile(string path, byte[] data)
+    /// <summary>Writes bytes to a file (backslashes act as separators); 2006 when that fails, its Windows error code in *lastOSError.</summary>
+    internal static short WriteDocumentFile(string path, byte[] data, int* lastOSError)
     {
-        byte[] name = Ansi.GetBytes(path + "\0");
-        _iobuf* file;
-        fixed (byte* fileName = name, mode = "wb\0"u8)
-            file = fopen((sbyte*)fileName, (sbyte*)mode);
-        if (file == null)
+        try
+        {
+            System.IO.File.WriteAllBytes(path.Replace('\\', System.IO.Path.DirectorySeparatorChar), data);
+            return 0;
+        }
+        catch (Exception e)
+        {
+            *lastOSError = e.HResult & 0xFFFF;
             return 2006;
-        uint written = 0;
-        fixed (byte* bytes = data)
-            if (data.Length > 0)
-                written = fwrite(bytes, 1, (uint)data.Length, file);
-        return (short)(fclose(file) == 0 && written == data.Length ? 0 : 2006);
+        }
     }
 
     /// <summary>Appends a line to the trace file per TraceOption (1: as is, 2: with the time).</summary>
@@ -313,7 +312,7 @@ internal unsafe partial class Module1
         while (PeekMessageA(&msg, null, 0, 0, 1) != 0)
         {
             TranslateMessage(&msg);
-            DispatchMessageA(&msg);
+            DispatchMessage(&msg);
         }
     }
 
@@ -464,6 +463,31 @@ internal unsafe partial class Module1
         set.fd_array[0] = sock;
         timeval wait = new timeval { tv_sec = timeout / 1000, tv_usec = timeout % 1000 * 1000 };
         return select(0, read ? &set : null, read ? null : &set, null, &wait) > 0;
+    }
+
+    /// <summary>
+    /// Sends length bytes on the socket, or on the SSL session of sslSlots (SslContextHandle*, _SSL_INFO*), in pieces
+    /// of 4 KB, waiting up to timeout milliseconds before each (pump: the message queue is pumped first). 0, or 2009
+    /// with the Winsock error in *lastSockError (10060 when the time ran out).
+    /// </summary>
+    internal static short SendBytes(uint sock, int* sslSlots, byte* data, int length, int timeout, int* lastSockError, bool pump)
+    {
+        for (int sent = 0; sent < length;)
+        {
+            if (pump)
+                PumpMessages();
+            int piece = Math.Min(length - sent, 4096);
+            int count = !WaitSocket(sock, null, timeout, false) ? -2
+                : sslSlots[0] != 0 ? SslWrite((SslContextHandle*)sslSlots[0], (_SSL_INFO*)sslSlots[1], (sbyte*)data + sent, piece)
+                : send(sock, (sbyte*)data + sent, piece, 0);
+            if (count <= 0)
+            {
+                *lastSockError = count == -2 ? 10060 : WSAGetLastError();
+                return 2009;
+            }
+            sent += count;
+        }
+        return 0;
     }
 
     /// <summary>

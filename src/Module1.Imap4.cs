@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using MailLib;
 
@@ -21,9 +20,14 @@ internal unsafe partial class Module1
     private static string ImapTag(Imap4Core* core) => "A" + (*(int*)((byte*)core + 188)).ToString("D4");
     private static string Quote(string text) => "\"" + (text ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
-    /// <summary>Records a failure: its text into LastErrorText (core+24), and the message box when ShowErrorMessage is on.</summary>
+    /// <summary>Records a failure: its text into LastErrorText (core+24), and the message box when ShowErrorMessage is on; 2010 closes the connection.</summary>
     private static short ImapFailure(Imap4Core* core, short code, string text)
     {
+        if (code == 2010 && *(int*)((byte*)core + 208) != 0)
+        {
+            Disconnect(core);
+            *(int*)((byte*)core + 208) = 0;
+        }
         wx(text, ImapSlot(core, 24));
         ShowError(*(int*)((byte*)core + 176), text);
         return code;
@@ -34,6 +38,16 @@ internal unsafe partial class Module1
         byte[] bytes = Ansi.GetBytes(text + "\0");
         fixed (byte* line = bytes)
             return SendLine(core, (sbyte*)line) == 0 ? (short)0 : ImapFailure(core, 2009, "send failed");
+    }
+
+    /// <summary>Waits until the socket can be read within ReceiveTimeOut; false, LastSockError 10060, when the time runs out.</summary>
+    private static bool ImapWait(Imap4Core* core)
+    {
+        byte* p = (byte*)core;
+        if (WaitSocket((uint)*(int*)(p + 216), *(int*)(p + 57144) == 0 ? null : (_SSL_INFO*)*(int*)(p + 57148), *(int*)(p + 168), true))
+            return true;
+        *(int*)(p + 132) = 10060;
+        return false;
     }
 
     private static void SetResult(Imap4Core* core, ImapReply reply)
@@ -54,7 +68,7 @@ internal unsafe partial class Module1
         sbyte* line = (sbyte*)core + 33844;
         while (true)
         {
-            short result = ReadLineInto(core, line, 16382);
+            short result = ImapWait(core) ? ReadLineInto(core, line, 16382) : (short)2010;
             if (result != 0)
                 return ImapFailure(core, result, result == 2014 ? "line too long" : "receive failed");
             reply?.Raw.Write(new ReadOnlySpan<byte>(line, lstrlenA(line)));
@@ -81,7 +95,7 @@ internal unsafe partial class Module1
             if (open < 0 || !text.EndsWith('}') || !int.TryParse(text.AsSpan(open + 1, text.Length - open - 2), out int size))
                 continue;
             sbyte* block = (sbyte*)calloc((uint)size + 1, 1);
-            result = ReadBlock(core, block, size);
+            result = ImapWait(core) ? ReadBlock(core, block, size) : (short)2010;
             reply?.Raw.Write(new ReadOnlySpan<byte>(block, size));
             free(block);
             if (result != 0)
@@ -413,9 +427,7 @@ internal unsafe partial class Module1
     /// <summary>Output per DocOutType: into Result, or into DocOutFilePath\DocOutFileName (with Numbering the message number before its extension).</summary>
     private static short OutputImapDocument(Imap4Core* core, int msgNum, byte[] data)
     {
-        short result = WriteOutput((byte*)core, 184, 40, 44, 48, 158, msgNum, data, false, out string name);
-        if (*(int*)((byte*)core + 184) != 0 && result != 2007)
-            *(int*)((byte*)core + 136) = result == 0 ? 0 : Marshal.GetLastSystemError();
+        short result = WriteOutput((byte*)core, 184, 40, 44, 48, 158, 136, msgNum, data, false, out string name);
         return result == 0 ? result : ImapFailure(core, result, result == 2007 ? "DocOutFileName is empty" : "cannot write " + name);
     }
 
@@ -439,7 +451,7 @@ internal unsafe partial class Module1
         ImapReply reply = new ImapReply();
         short result = *(int*)((byte*)core + 140) == 0 ? (short)0
             : ImapCommand(core, "FETCH 1:* (FLAGS " + (quick ? "ENVELOPE" : section.Replace("BODY[", "BODY.PEEK[")) + ")", reply);
-        var answers = FetchAnswers(reply).Where(answer => answer.items.ContainsKey("FLAGS")).OrderBy(answer => answer.number).ToList();
+        var answers = FetchAnswers(reply).Where(answer => answer.items.ContainsKey(quick ? "ENVELOPE" : section)).OrderBy(answer => answer.number).ToList();
         mailList = answers.Select(answer => string.Join("\t", fields.Select(field => quick
             ? EnvelopeText(answer.items["ENVELOPE"] as List<object>, Array.IndexOf(EnvelopeFields, field.ToLowerInvariant()))
             : DecodeHeaderText(HeaderField(answer.items.GetValueOrDefault(section) as string, field)) ?? ""))).ToArray();

@@ -159,7 +159,7 @@ internal unsafe partial class Module1
             string name = fileName.Substring(fileName.LastIndexOfAny(new[] { '\\', '/' }) + 1);
             int index = Math.Max(0, ParseMail(raw).Attachments.FindIndex(a => string.Equals(a.FileName, name, StringComparison.OrdinalIgnoreCase)));
             byte[] data = GetAttachmentData(raw, index);
-            result = data == null ? (short)2007 : WriteDocumentFile(fileName, data);
+            result = data == null ? (short)2007 : WriteDocumentFile(fileName, data, (int*)((byte*)core + 12));
         }
         return Pop3Result(core, result);
     }
@@ -182,20 +182,25 @@ internal unsafe partial class Module1
         return Pop3Result(core, result);
     }
 
-    /// <summary>A method's return code; a failure also goes to ShowError (LastErrorText or LastSSLError where they tell it).</summary>
+    /// <summary>A method's return code; a failure also goes to ShowError (LastErrorText or LastSSLError where they tell it), and 2010 closes the connection.</summary>
     internal static short Pop3Result(Pop3Core* core, short code)
     {
+        if (code == 2010 && *(int*)core != 0)
+        {
+            CloseConnection(core);
+            *(int*)core = 0;
+        }
         if (code != 0)
             ShowError(*(int*)((byte*)core + 20), code == 2003 || code == 2004 ? CoreText(core, 76)
                 : code == 2002 ? AnsiString((sbyte*)core + 33256) : "Pop3 error " + code);
         return code;
     }
 
-    /// <summary>Waits until the socket can be read (timeout at offset 96) or written (92); false, LastSockError 10060, when the time runs out.</summary>
-    internal static bool WaitForSocket(Pop3Core* core, int timeoutOffset)
+    /// <summary>Waits until the socket can be read within ReceiveTimeOut; false, LastSockError 10060, when the time runs out.</summary>
+    internal static bool WaitForSocket(Pop3Core* core)
     {
         byte* p = (byte*)core;
-        if (WaitSocket((uint)*(int*)(p + 104), (_SSL_INFO*)*(int*)(p + 33220), *(int*)(p + timeoutOffset), timeoutOffset == 96))
+        if (WaitSocket((uint)*(int*)(p + 104), *(int*)(p + 33216) == 0 ? null : (_SSL_INFO*)*(int*)(p + 33220), *(int*)(p + 96), true))
             return true;
         *(int*)(p + 8) = 10060;
         return false;
@@ -208,32 +213,19 @@ internal unsafe partial class Module1
         byte[] line = Ansi.GetBytes(command + "\r\n\0");
         fixed (byte* data = line)
         {
-            for (int offset = 0; offset < line.Length - 1;)
-            {
-                uint ssl = (uint)*(int*)(p + 33216);
-                int sent = !WaitForSocket(core, 92) ? 0 : ssl != 0
-                    ? SslWrite((SslContextHandle*)ssl, (_SSL_INFO*)*(int*)(p + 33220), (sbyte*)data + offset, line.Length - 1 - offset)
-                    : send((uint)*(int*)(p + 104), (sbyte*)data + offset, line.Length - 1 - offset, 0);
-                if (sent <= 0)
-                {
-                    if (sent < 0)
-                        *(int*)(p + 8) = WSAGetLastError();
-                    return 2009;
-                }
-                offset += sent;
-            }
+            short result = SendBytes((uint)*(int*)(p + 104), (int*)(p + 33216), data, line.Length - 1, *(int*)(p + 92), (int*)(p + 8), *(p + 85) != 0);
+            if (result != 0)
+                return result;
             data[line.Length - 3] = 0;
             ait(core, (sbyte*)data);
         }
-        if (*(p + 85) != 0)
-            PumpMessages();
         return 0;
     }
 
     /// <summary>Reads a status line within ReceiveTimeOut: +OK gives 0; otherwise the line goes to LastErrorText and errorCode comes back.</summary>
     internal static short ReadReply(Pop3Core* core, short errorCode)
     {
-        sbyte* line = WaitForSocket(core, 96) ? ReadLine(core) : null;
+        sbyte* line = WaitForSocket(core) ? ReadLine(core) : null;
         if (line == null)
             return 2010;
         if (*line == 43)
@@ -261,7 +253,7 @@ internal unsafe partial class Module1
         var text = new MemoryStream();
         while (true)
         {
-            sbyte* line = ReadLine(core);
+            sbyte* line = WaitForSocket(core) ? ReadLine(core) : null;
             if (line == null)
                 return 2010;
             if (*line == 46 && *++line == 0)
@@ -327,5 +319,5 @@ internal unsafe partial class Module1
     private static bool IsPartialMessage(byte[] message) => ContentType(SplitEntity(Bytes.GetString(message)).head) == "message/partial";
 
     /// <summary>Text out per DocOutType: into DocOutput, or into the file DocOutFilePath\DocOutFileName (name sanitized), Numbering as for Imap4.</summary>
-    internal static short OutputDocument(Pop3Core* core, short id, byte[] text) => WriteOutput((byte*)core, 24, 48, 72, 68, 86, id, text, true, out _);
+    internal static short OutputDocument(Pop3Core* core, short id, byte[] text) => WriteOutput((byte*)core, 24, 48, 72, 68, 86, 12, id, text, true, out _);
 }

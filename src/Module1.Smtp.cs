@@ -406,11 +406,11 @@ internal unsafe partial class Module1
         return (short)(code == expected || expected == 250 && code == 251 ? 0 : failure);
     }
 
-    /// <summary>Waits until the socket can be read or written within Receive/SendTimeOut (no wait when 0).</summary>
-    private static bool SmtpWait(SmtpCore* core, bool read) =>
-        WaitSocket(*(uint*)((byte*)core + 152), (_SSL_INFO*)*(uint*)((byte*)core + 164), *(int*)((byte*)core + (read ? 144 : 140)), read);
+    /// <summary>Waits until the socket can be read within ReceiveTimeOut (no wait when 0).</summary>
+    private static bool SmtpWait(SmtpCore* core) =>
+        WaitSocket(*(uint*)((byte*)core + 152), (_SSL_INFO*)*(uint*)((byte*)core + 164), *(int*)((byte*)core + 144), true);
 
-    /// <summary>Sends text (one char a byte) over the socket or SSL, tracing it; 2009 on failure.</summary>
+    /// <summary>Sends text (one char a byte) over the socket or SSL in pieces within SendTimeOut, tracing it; 2009 on failure.</summary>
     private static short SmtpWrite(SmtpCore* core, string text)
     {
         byte* p = (byte*)core;
@@ -418,22 +418,8 @@ internal unsafe partial class Module1
         fixed (byte* data = bytes)
         {
             WriteTrace(*(int*)(p + 20), (CString*)(p + 96), (sbyte*)data);
-            for (int sent = 0, length = bytes.Length - 1; sent < length;)
-            {
-                if (*(int*)(p + 112) != 0)
-                    PumpMessages();
-                int count = !SmtpWait(core, false) ? -2
-                    : *(uint*)(p + 160) != 0 ? SslWrite((SslContextHandle*)*(uint*)(p + 160), (_SSL_INFO*)*(uint*)(p + 164), (sbyte*)data + sent, length - sent)
-                    : send(*(uint*)(p + 152), (sbyte*)data + sent, length - sent, 0);
-                if (count <= 0)
-                {
-                    *(int*)(p + 132) = count == -2 ? 10060 : WSAGetLastError();
-                    return 2009;
-                }
-                sent += count;
-            }
+            return SendBytes(*(uint*)(p + 152), (int*)(p + 160), data, bytes.Length - 1, *(int*)(p + 140), (int*)(p + 132), *(int*)(p + 112) != 0);
         }
-        return 0;
     }
 
     /// <summary>Reads one line into core+4272 (CR LF dropped, cut at the buffer's end) and traces it; null on failure.</summary>
@@ -447,7 +433,7 @@ internal unsafe partial class Module1
             {
                 if (*(int*)(p + 112) != 0)
                     PumpMessages();
-                int count = !SmtpWait(core, true) ? -2
+                int count = !SmtpWait(core) ? -2
                     : *(uint*)(p + 160) != 0 ? SslRead((SslContextHandle*)*(uint*)(p + 160), (_SSL_INFO*)*(uint*)(p + 164), (sbyte*)(p + 176), 4096)
                     : recv(*(uint*)(p + 152), (sbyte*)(p + 176), 4096, 0);
                 if (count <= 0)

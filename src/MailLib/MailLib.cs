@@ -77,7 +77,7 @@ namespace MailLib
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       short returnValue = Module1.abp((Imap4Core*)pCore);
-      this.m_Result = new string(Module1.vk((CString*)((byte*)pCore + 40), 0));
+      this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
       return returnValue;
     }
     
@@ -198,7 +198,7 @@ namespace MailLib
       short returnValue = Module1.aar((Imap4Core*)pCore);
       if (returnValue == 0)
       {
-        this.m_Result = new string(Module1.vk((CString*)((byte*)pCore + 40), 0));
+        this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
       }
       return returnValue;
     }
@@ -268,7 +268,7 @@ namespace MailLib
       short returnValue = Module1.zi((Imap4Core*)pCore, MsgNumSet, Attr, bUIDL);
       if (returnValue == 0)
       {
-        this.m_Result = new string(Module1.vk((CString*)((byte*)pCore + 40), 0));
+        this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
       }
       return returnValue;
     }
@@ -279,7 +279,7 @@ namespace MailLib
       short returnValue = Module1.zi((Imap4Core*)pCore, MsgNumSet, Attr, false);
       if (returnValue == 0)
       {
-        this.m_Result = new string(Module1.vk((CString*)((byte*)pCore + 40), 0));
+        this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
       }
       return returnValue;
     }
@@ -386,7 +386,7 @@ namespace MailLib
       this.m_lNumOfUnseen = *(int*)((byte*)pCore + 148);
       this.m_lNumOfRecents = *(int*)((byte*)pCore + 144);
       this.m_lNumOfMails = *(int*)((byte*)pCore + 140);
-      this.m_Result = new string(Module1.vk((CString*)((byte*)pCore + 40), 0));
+      this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
       return returnValue;
     }
     
@@ -397,7 +397,7 @@ namespace MailLib
       this.m_lNumOfUnseen = *(int*)((byte*)pCore + 148);
       this.m_lNumOfRecents = *(int*)((byte*)pCore + 144);
       this.m_lNumOfMails = *(int*)((byte*)pCore + 140);
-      this.m_Result = new string(Module1.vk((CString*)((byte*)pCore + 40), 0));
+      this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
       return returnValue;
     }
     
@@ -442,7 +442,7 @@ namespace MailLib
       short returnValue = Module1.abv((Imap4Core*)pCore, Options);
       if (returnValue == 0)
       {
-        this.m_Result = new string(Module1.vk((CString*)((byte*)pCore + 40), 0));
+        this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
       }
       return returnValue;
     }

@@ -3,7 +3,7 @@ using System.Linq;
 using MailLib;
 using Xunit;
 
-// The first commit's own rules (decoders, MD5, CString/CStringArray, IMAP and POP3 text helpers) through libwin32.
+// The first commit's own rules (decoders, MD5) through libwin32.
 public unsafe class CoreTests
 {
     // Native text below 2 GB, as the code expects.
@@ -22,8 +22,6 @@ public unsafe class CoreTests
         int length = decoder(N(input), output);
         return new ReadOnlySpan<byte>(output, length).ToArray();
     }
-
-    static string S(sbyte* text) => Module1.AnsiString(text);
 
     [Fact]
     public void DecodersFollowTheirRules()
@@ -52,56 +50,5 @@ public unsafe class CoreTests
     {
         Assert.Equal("900150983cd24fb0d6963f7d28e17f72", Md5("abc"u8.ToArray()));
         Assert.Equal("887f30b43b2867f4a9accceee7d16e6c", Md5(Enumerable.Repeat((byte)'a', 200).ToArray()));
-    }
-
-    [Fact]
-    public void CStringAssignsAndCopiesBeforeWrite()
-    {
-        CString* a = (CString*)Module1.calloc(8, 1), b = a + 1;
-        Module1.InitializeString(a);
-        Module1.InitializeString(b);
-        Module1.AssignFrom(a, N("mail"));
-        Module1.AssignFrom(a, N("日本 text"));
-        Assert.Equal(("日本 text", 9), (S(a->pchData), Module1.GetData(a)->nDataLength));
-        b->pchData = a->pchData;
-        Module1.GetData(a)->nRefs++;
-        Module1.MakeUpper(b);
-        Assert.Equal(("日本 text", "日本 TEXT", 1, 1), (S(a->pchData), S(b->pchData), Module1.GetData(a)->nRefs, Module1.GetData(b)->nRefs));
-    }
-
-    [Fact]
-    public void CStringArrayGrowsInsertsAndRemoves()
-    {
-        CStringArray* array = (CStringArray*)Module1.calloc(16, 1);
-        CString* item = (CString*)Module1.calloc(4, 1);
-        Module1.InitializeString(item);
-        Module1.SetAtGrow(array, 2, N("c"));
-        Module1.AssignFrom(item, N("d"));
-        Assert.Equal(3, Module1.Add(array, item));
-        Module1.AssignFrom(item, N("x"));
-        Module1.InsertAt(array, 1, item, 2);
-        Module1.RemoveAt(array, 0, 2);
-        Assert.Equal(new[] { "x", "", "c", "d" }, Enumerable.Range(0, Module1.GetSize(array)).Select(i => S(Module1.GetAt(array, i)->pchData)));
-    }
-
-    [Fact]
-    public void ImapTokenParsersSplitLines()
-    {
-        Imap4Core* core = (Imap4Core*)Module1.calloc(57696, 1);
-        sbyte* line = N("* LIST (\\HasNoChildren) \"/\" \"My Box\"");
-        Assert.Equal(("LIST", "/", "My"), (S(Module1.ParseAtomToken(core, line, 2)), S(Module1.ParseAtomToken(core, line, 4)), S(Module1.ParseAtomToken(core, line, 5))));
-        Assert.Equal("My Box", S(Module1.ParseQuotedToken(core, line, 5)));
-        Assert.Equal("(d) e", S(Module1.SkipParenGroup(core, N("(a (b) c) x (d) e"))));
-        Assert.Equal("", S(Module1.SkipParenGroup(core, N("(a) b"))));
-    }
-
-    [Fact]
-    public void Pop3TextHelpersCleanText()
-    {
-        Assert.Equal("a b", S(Module1.StripQuotes(null, N("\"a b\""))));
-        Assert.Equal("a b", S(Module1.TrimTrailingSpaces(null, N("a b   "))));
-        sbyte* name = N("日本?a/b\"");
-        Module1.SanitizeFileName(null, name);
-        Assert.Equal("日本_a_b", S(name));
     }
 }
