@@ -1,5 +1,5 @@
-/* Stands in for the MSVC heap (malloc, calloc, realloc, free, _msize, operator new and delete) and
-   for kernel32 LocalAlloc, LocalFree, InterlockedIncrement and InterlockedDecrement. Every block lies
+/* Stands in for the MSVC heap (calloc, free, operator new and delete) and for kernel32 LocalAlloc,
+   LocalFree and InterlockedDecrement. Every block lies
    below 2 GB, as the native code keeps pointers in 32-bit slots. Blocks up to 1 MB come from
    power-of-two size classes carved out of 16 MB low mappings; larger ones get a low mapping each. */
 #include "win32.h"
@@ -61,23 +61,9 @@ void low_free(void *p)
     pthread_mutex_unlock(&lock);
 }
 
-void *low_realloc(void *p, size_t n)
-{
-    uint32_t *h = (uint32_t *)((char *)p - HDR);
-    void *q;
-    if (!p) return low_alloc(n);
-    if (!n) return low_free(p), (void *)0;
-    if (h[1] <= TOP && n + HDR <= 1u << h[1]) return h[0] = n, p;
-    if ((q = low_alloc(n))) memcpy(q, p, n < h[0] ? n : h[0]), low_free(p);
-    return q;
-}
-
-EXPORT(void *, malloc, (uint32_t n)) { return low_alloc(n); }
-EXPORT(void *, realloc, (void *p, uint32_t n)) { return low_realloc(p, n); }
 EXPORT(void, free, (void *p)) { low_free(p); }
 void *new(uint32_t n) { return low_alloc(n); }
 void delete(void *p) { low_free(p); }
-uint32_t _msize(void *p) { return p ? ((uint32_t *)((char *)p - HDR))[0] : ~0u; }
 
 EXPORT(void *, calloc, (uint32_t n, uint32_t size))
 {
@@ -93,5 +79,4 @@ void *LocalAlloc(uint32_t flags, uint32_t n)   /* LMEM_ZEROINIT 0x40; blocks nev
 }
 
 void *LocalFree(void *p) { low_free(p); return 0; }
-int InterlockedIncrement(int *v) { return __atomic_add_fetch(v, 1, __ATOMIC_SEQ_CST); }
 int InterlockedDecrement(int *v) { return __atomic_sub_fetch(v, 1, __ATOMIC_SEQ_CST); }

@@ -9,9 +9,6 @@
 
 #pragma GCC visibility push(hidden)
 void *low_alloc(size_t n);
-void *low_realloc(void *p, size_t n);
 void low_free(void *p);
-long conv(const char *to, const char *from, const char *in, size_t len, char *out, size_t cap,
-          int unit, const char *bad, int *used);
 const char *upath(const char *path, char *buf);
 #pragma GCC visibility pop
