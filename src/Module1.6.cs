@@ -451,18 +451,22 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Waits until the socket can be read (data OpenSSL already holds counts) or written, within timeout
-    /// milliseconds; true at once when timeout is 0 or less.
+    /// Waits until the socket can be read (data that the SSL session of sslSlots, SslContextHandle* and _SSL_INFO*,
+    /// already holds counts) or written, within timeout milliseconds; true at once when timeout is 0 or less.
+    /// False, with 10060 in *lastSockError, when the time runs out.
     /// </summary>
-    internal static bool WaitSocket(uint sock, _SSL_INFO* info, int timeout, bool read)
+    internal static bool WaitSocket(uint sock, int* sslSlots, int timeout, bool read, int* lastSockError)
     {
-        if (timeout <= 0 || read && info != null && SSL_pending(info->hSsl) > 0)
+        if (timeout <= 0 || read && sslSlots[0] != 0 && SSL_pending(((_SSL_INFO*)sslSlots[1])->hSsl) > 0)
             return true;
         fd_set set = default;
         set.fd_count = 1;
         set.fd_array[0] = sock;
         timeval wait = new timeval { tv_sec = timeout / 1000, tv_usec = timeout % 1000 * 1000 };
-        return select(0, read ? &set : null, read ? null : &set, null, &wait) > 0;
+        if (select(0, read ? &set : null, read ? null : &set, null, &wait) > 0)
+            return true;
+        *lastSockError = 10060;
+        return false;
     }
 
     /// <summary>
@@ -476,13 +480,14 @@ internal unsafe partial class Module1
         {
             if (pump)
                 PumpMessages();
+            if (!WaitSocket(sock, sslSlots, timeout, false, lastSockError))
+                return 2009;
             int piece = Math.Min(length - sent, 4096);
-            int count = !WaitSocket(sock, null, timeout, false) ? -2
-                : sslSlots[0] != 0 ? SslWrite((SslContextHandle*)sslSlots[0], (_SSL_INFO*)sslSlots[1], (sbyte*)data + sent, piece)
+            int count = sslSlots[0] != 0 ? SslWrite((SslContextHandle*)sslSlots[0], (_SSL_INFO*)sslSlots[1], (sbyte*)data + sent, piece)
                 : send(sock, (sbyte*)data + sent, piece, 0);
             if (count <= 0)
             {
-                *lastSockError = count == -2 ? 10060 : WSAGetLastError();
+                *lastSockError = WSAGetLastError();
                 return 2009;
             }
             sent += count;

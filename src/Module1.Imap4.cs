@@ -41,14 +41,8 @@ internal unsafe partial class Module1
     }
 
     /// <summary>Waits until the socket can be read within ReceiveTimeOut; false, LastSockError 10060, when the time runs out.</summary>
-    private static bool ImapWait(Imap4Core* core)
-    {
-        byte* p = (byte*)core;
-        if (WaitSocket((uint)*(int*)(p + 216), *(int*)(p + 57144) == 0 ? null : (_SSL_INFO*)*(int*)(p + 57148), *(int*)(p + 168), true))
-            return true;
-        *(int*)(p + 132) = 10060;
-        return false;
-    }
+    private static bool ImapWait(Imap4Core* core) =>
+        WaitSocket((uint)*(int*)((byte*)core + 216), (int*)((byte*)core + 57144), *(int*)((byte*)core + 168), true, (int*)((byte*)core + 132));
 
     private static void SetResult(Imap4Core* core, ImapReply reply)
     {

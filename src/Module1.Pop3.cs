@@ -197,14 +197,8 @@ internal unsafe partial class Module1
     }
 
     /// <summary>Waits until the socket can be read within ReceiveTimeOut; false, LastSockError 10060, when the time runs out.</summary>
-    internal static bool WaitForSocket(Pop3Core* core)
-    {
-        byte* p = (byte*)core;
-        if (WaitSocket((uint)*(int*)(p + 104), *(int*)(p + 33216) == 0 ? null : (_SSL_INFO*)*(int*)(p + 33220), *(int*)(p + 96), true))
-            return true;
-        *(int*)(p + 8) = 10060;
-        return false;
-    }
+    internal static bool WaitForSocket(Pop3Core* core) =>
+        WaitSocket((uint)*(int*)((byte*)core + 104), (int*)((byte*)core + 33216), *(int*)((byte*)core + 96), true, (int*)((byte*)core + 8));
 
     /// <summary>Sends a command line (CRLF added) on the socket or the SSL session and traces it; 2009 when sending fails.</summary>
     internal static short SendCommand(Pop3Core* core, string command)

@@ -406,9 +406,9 @@ internal unsafe partial class Module1
         return (short)(code == expected || expected == 250 && code == 251 ? 0 : failure);
     }
 
-    /// <summary>Waits until the socket can be read within ReceiveTimeOut (no wait when 0).</summary>
+    /// <summary>Waits until the socket can be read within ReceiveTimeOut (no wait when 0); false, LastSockError 10060, when the time runs out.</summary>
     private static bool SmtpWait(SmtpCore* core) =>
-        WaitSocket(*(uint*)((byte*)core + 152), (_SSL_INFO*)*(uint*)((byte*)core + 164), *(int*)((byte*)core + 144), true);
+        WaitSocket(*(uint*)((byte*)core + 152), (int*)((byte*)core + 160), *(int*)((byte*)core + 144), true, (int*)((byte*)core + 132));
 
     /// <summary>Sends text (one char a byte) over the socket or SSL in pieces within SendTimeOut, tracing it; 2009 on failure.</summary>
     private static short SmtpWrite(SmtpCore* core, string text)
@@ -433,12 +433,13 @@ internal unsafe partial class Module1
             {
                 if (*(int*)(p + 112) != 0)
                     PumpMessages();
-                int count = !SmtpWait(core) ? -2
-                    : *(uint*)(p + 160) != 0 ? SslRead((SslContextHandle*)*(uint*)(p + 160), (_SSL_INFO*)*(uint*)(p + 164), (sbyte*)(p + 176), 4096)
+                if (!SmtpWait(core))
+                    return null;
+                int count = *(uint*)(p + 160) != 0 ? SslRead((SslContextHandle*)*(uint*)(p + 160), (_SSL_INFO*)*(uint*)(p + 164), (sbyte*)(p + 176), 4096)
                     : recv(*(uint*)(p + 152), (sbyte*)(p + 176), 4096, 0);
                 if (count <= 0)
                 {
-                    *(int*)(p + 132) = count == -2 ? 10060 : count == 0 ? 10054 : WSAGetLastError();
+                    *(int*)(p + 132) = count == 0 ? 10054 : WSAGetLastError();
                     return null;
                 }
                 *(int*)(p + 168) = count;
