@@ -862,6 +862,12 @@ internal unsafe partial class Module1
                 ch = *source;
                 if (ch == 61 && position + 3 <= length)
                 {
+                    if (source[1] == 13 && source[2] == 10)
+                    {
+                        source += 3;
+                        position += 3;
+                        continue;
+                    }
                     int high;
                     switch (source[1] - 48)
                     {

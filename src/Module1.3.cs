@@ -308,6 +308,10 @@ internal static unsafe sbyte* ParseAtomToken(MailLib.Imap4Core* core, sbyte* lpL
       if (spaceLoc != null)
       {
         tokenLen = (int)((nint)spaceLoc - (nint)pCur);
+        if (tokenLen > 1023)
+        {
+          tokenLen = 1023;
+        }
         strncpy(token, pCur, (uint)tokenLen);
         *(sbyte*)((nint)token + tokenLen) = 0;
       }
@@ -322,7 +326,8 @@ internal static unsafe sbyte* ParseAtomToken(MailLib.Imap4Core* core, sbyte* lpL
           pDest = (sbyte*)((nint)pDest + 1);
           pSrc = (sbyte*)((nint)pSrc + 1);
         }
-        while (qb != 0);
+        while (qb != 0 && (nint)pDest - (nint)token < 1023);
+        *(sbyte*)((nint)token + 1023) = 0;
       }
       StripToAtomChars(core, token);
       return token;
@@ -389,6 +394,10 @@ internal static unsafe sbyte* ParseQuotedToken(MailLib.Imap4Core* core, sbyte* l
       if (quoteLoc != null)
       {
         tokenLen = (int)((nint)quoteLoc - (nint)pCur);
+        if (tokenLen > 5119)
+        {
+          tokenLen = 5119;
+        }
         strncpy(token, pCur, (uint)tokenLen);
         *(sbyte*)((nint)token + tokenLen) = 0;
       }
@@ -403,7 +412,8 @@ internal static unsafe sbyte* ParseQuotedToken(MailLib.Imap4Core* core, sbyte* l
           pDest = (sbyte*)((nint)pDest + 1);
           pSrc = (sbyte*)((nint)pSrc + 1);
         }
-        while (qb != 0);
+        while (qb != 0 && (nint)pDest - (nint)token < 5119);
+        *(sbyte*)((nint)token + 5119) = 0;
       }
       StripToQuotedChars(core, token);
       return token;
@@ -660,7 +670,7 @@ internal static unsafe sbyte* CopyUntilSemicolon(MailLib.Imap4Core* core, sbyte*
   *pResult = 0;
   pDest = pResult;
   curChar = *lpSrc;
-  while (curChar != 0 && curChar != 59 && curChar != 13)
+  while (curChar != 0 && curChar != 59 && curChar != 13 && (nint)pDest - (nint)pResult < 255)
   {
     *pDest = curChar;
     pDest = (sbyte*)((nint)pDest + 1);
@@ -734,7 +744,7 @@ internal static unsafe sbyte* FindParamValue(MailLib.Imap4Core* core, sbyte* pSr
     if (curChar != quote)
     {
       offset = (int)((nint)pValue + 1 - (nint)pResult);
-      while (curChar != 13 && curChar != 0)
+      while (curChar != 13 && curChar != 0 && (nint)pDest - (nint)pResult < 259)
       {
         *pDest = curChar;
         pDest = (sbyte*)((nint)pDest + 1);
@@ -749,12 +759,12 @@ internal static unsafe sbyte* FindParamValue(MailLib.Imap4Core* core, sbyte* pSr
     return pResult;
   }
 
-  CopyUntilChar(core, pResult, pValue, 59);
+  CopyUntilChar(core, pResult, pValue, 59, 260);
   return pResult;
 }
 
 
-internal static unsafe void CopyUntilChar(MailLib.Imap4Core* core, sbyte* dest, sbyte* src, sbyte delimiter)
+internal static unsafe void CopyUntilChar(MailLib.Imap4Core* core, sbyte* dest, sbyte* src, sbyte delimiter, int destSize)
 {
   sbyte cur;
   sbyte* pOut;
@@ -765,7 +775,7 @@ internal static unsafe void CopyUntilChar(MailLib.Imap4Core* core, sbyte* dest, 
 
   if (cur != delimiter)
   {
-    while (cur != 13 && cur != 0)
+    while (cur != 13 && cur != 0 && (nint)pOut - (nint)dest < destSize - 1)
     {
       *pOut = cur;
       pOut = (sbyte*)((nint)pOut + 1);
@@ -1008,7 +1018,7 @@ internal static unsafe sbyte* ReadQuotedString(MailLib.Imap4Core* core, sbyte* l
     byteDiff = (int)((nint)seek - (nint)result);
     do
     {
-      if (curChar == '\"')
+      if (curChar == '\"' || (nint)dest - (nint)result >= 255)
       {
         break;
       }
@@ -1078,10 +1088,18 @@ internal static unsafe sbyte* SkipLine(MailLib.Imap4Core* core, sbyte* str)
   sbyte* next;
 
   lineEnd = FindChar(str, 10);
+  if (lineEnd == null)
+  {
+    return FindChar(str, 0); // no line feed: the text ends the line
+  }
   next = (sbyte*)((nint)lineEnd + 1);
   if (*next == '\t')
   {
     lineEnd = FindChar(next, 10);
+    if (lineEnd == null)
+    {
+      return FindChar(next, 0);
+    }
   }
   return (sbyte*)((nint)lineEnd + 1);
 }

@@ -934,9 +934,9 @@ internal partial class Module1
         int length = (int) (end - text);
         if (length > 0)
         {
-          memmove((void*) text, (void*) (text + 1), (uint) (length - 1));
+          memmove((void*) text, (void*) (text + 1), (uint) length);
           --length;
-          if (text[length - 1] == 34)
+          if (length > 0 && text[length - 1] == 34)
             text[length - 1] = 0;
         }
       }

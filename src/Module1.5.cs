@@ -77,7 +77,7 @@ internal partial class Module1 {
         uint m = ((uint)(*((int*)(b))));
         if ((m != 0u)) {
             System.IntPtr n = new System.IntPtr(m);
-            return ((System.ValueType)(System.Runtime.InteropServices.GCHandle.FromIntPtr(n)));
+            return ((System.ValueType)(System.Runtime.InteropServices.GCHandle.FromIntPtr(n).Target));
         }
         return default(System.ValueType);
     }

@@ -906,6 +906,16 @@ namespace MailLib
       this.Dispose(false);
     }
     
+    protected override unsafe void Dispose(bool disposing)
+    {
+      if (this.m_pCore != null)
+      {
+        Module1.DestroyImap4Core((Imap4Core*)this.m_pCore, 1U);
+        this.m_pCore = null;
+      }
+      base.Dispose(disposing);
+    }
+    
     // Fields
     private System.ComponentModel.Container m_components;
     private unsafe Imap4Core* m_pCore;
@@ -1076,7 +1086,7 @@ namespace MailLib
       return returnValue;
     }
     
-    protected override void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+    protected override unsafe void Dispose([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
     {
       if (disposing)
       {
@@ -1085,6 +1095,11 @@ namespace MailLib
         {
           container.Dispose();
         }
+      }
+      if (this.m_pCore != null)
+      {
+        Module1.DeletePop3Core((Pop3Core*)this.m_pCore, 1U);
+        this.m_pCore = null;
       }
       base.Dispose(disposing);
     }

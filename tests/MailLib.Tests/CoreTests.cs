@@ -30,6 +30,7 @@ public unsafe class CoreTests
         Assert.Equal(new byte[] { 0, 1, 2, 255 }, Run(&Module1.Base64Encode, "AAEC/w=="));
         Assert.Equal("A", Module1.Ansi.GetString(Run(&Module1.Base64Encode, "QQ==")));
         Assert.Equal(new byte[] { (byte)'a', (byte)'=', (byte)'b', 0xE3, 0x81, 0x82, (byte)'x', (byte)'=' }, Run(&Module1.QuotedPrintableDecode, "a=3Db=e3=81=82x="));
+        Assert.Equal("soft break", Module1.Ansi.GetString(Run(&Module1.QuotedPrintableDecode, "soft =\r\nbreak")));
         Assert.Equal(Convert.FromHexString("836583588367" + "B1" + "4142"), Run(&Module1.ConvertIso2022ToSjis, "\u001b$B%F%9%H\u001b(I1\u001b(BA\u001b(JB"));
     }
 

@@ -8,7 +8,8 @@ using System.Threading.Tasks;
 using MailLib;
 using Xunit;
 
-// Peers on 127.0.0.1 that close the connection or stall: each call ends in time with the code that tells why.
+// Peers on 127.0.0.1 that close the connection or stall: each call ends in time with the code that tells why;
+// a released component closes its own connection.
 public class PeerFailureTests
 {
     const ShowErrorMessageValues Off = ShowErrorMessageValues.nmErrorMessageOff;
@@ -56,6 +57,21 @@ public class PeerFailureTests
         Assert.Equal(0, imap.Init());
         Assert.Equal(2010, Within(5000, imap.Connect));
         Assert.False(imap.IsConnected());
+    }
+
+    [Fact]
+    public void ReleasingTheComponentClosesItsConnection()
+    {
+        var closed = new CountdownEvent(2);
+        var pop = new Pop3 { RemoteHost = "127.0.0.1", RemotePort = Peer(peer => { Say(peer, "+OK ready\r\n"); while (peer.Receive(new byte[64]) > 0) { } closed.Signal(); }), ShowErrorMessage = Off };
+        Assert.Equal(0, pop.Init());
+        Assert.Equal(0, pop.Connect());
+        pop.Dispose();
+        var imap = new Imap4 { RemoteHost = "127.0.0.1", RemotePort = Peer(peer => { Say(peer, "* OK ready\r\n"); while (peer.Receive(new byte[64]) > 0) { } closed.Signal(); }), ShowErrorMessage = Off };
+        Assert.Equal(0, imap.Init());
+        Assert.Equal(0, imap.Connect());
+        imap.ReleaseUnmanaged();
+        Assert.True(closed.Wait(5000), "the peer is still connected");
     }
 
     [Fact]
