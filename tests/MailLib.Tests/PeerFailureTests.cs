@@ -63,11 +63,12 @@ public class PeerFailureTests
     public void ReleasingTheComponentClosesItsConnection()
     {
         var closed = new CountdownEvent(2);
-        var pop = new Pop3 { RemoteHost = "127.0.0.1", RemotePort = Peer(peer => { Say(peer, "+OK ready\r\n"); while (peer.Receive(new byte[64]) > 0) { } closed.Signal(); }), ShowErrorMessage = Off };
+        short Holding(string greeting) => Peer(peer => { Say(peer, greeting); while (peer.Receive(new byte[64]) > 0) { } closed.Signal(); });
+        var pop = new Pop3 { RemoteHost = "127.0.0.1", RemotePort = Holding("+OK ready\r\n"), ShowErrorMessage = Off };
         Assert.Equal(0, pop.Init());
         Assert.Equal(0, pop.Connect());
         pop.Dispose();
-        var imap = new Imap4 { RemoteHost = "127.0.0.1", RemotePort = Peer(peer => { Say(peer, "* OK ready\r\n"); while (peer.Receive(new byte[64]) > 0) { } closed.Signal(); }), ShowErrorMessage = Off };
+        var imap = new Imap4 { RemoteHost = "127.0.0.1", RemotePort = Holding("* OK ready\r\n"), ShowErrorMessage = Off };
         Assert.Equal(0, imap.Init());
         Assert.Equal(0, imap.Connect());
         imap.ReleaseUnmanaged();
