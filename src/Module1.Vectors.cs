@@ -1,3 +1,4 @@
+// std::vector range, iterator and allocator helpers, MD5, and Pop3Core line I/O and parsing.
 using System;
 using System.Runtime.InteropServices;
 using MailLib;

@@ -546,7 +546,7 @@ internal unsafe partial class Module1
     [DllImport("win32")]
     public static extern void SSL_CTX_set_verify(ssl_ctx_st* p0, int p1, IntPtr p2);
 
-    // The C++/CLI start-up cells behind Module1.5.
+    // The C++/CLI start-up cells behind Module1.Runtime.cs.
     private static bool atExitReady;
     internal static void anp() => atExitReady = true;
     internal static bool anq() => atExitReady;

@@ -1,3 +1,4 @@
+// C++/CLI runtime plumbing: GC handle slots, the at-exit lists and method-token resolution.
 internal partial class Module1 {
 
     [System.Diagnostics.DebuggerStepThrough()]

@@ -1,3 +1,4 @@
+// Imap4Core line I/O and parsing, then the std::vector<int> and std::vector<std::string> members.
 using System;
 
 internal partial class Module1

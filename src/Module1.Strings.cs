@@ -1,3 +1,5 @@
+// SSL read, write and release; MFC CString and CStringArray members; code-page conversion, ISO-2022-JP to
+// Shift-JIS, Base64 and quoted-printable decoding; and the small wrappers the protocol code calls.
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
