@@ -9,9 +9,9 @@ internal unsafe partial class Module1
 {
     internal static HINSTANCE__* sslLibrary;
     internal static int sslInfoIndex;
-    internal static delegate*<void>* te;
-    internal static delegate*<void>* tf;
-    internal static int td;
+    internal static delegate*<void>* __onexitbegin_m;
+    internal static delegate*<void>* __onexitend_m;
+    internal static int __exit_list_size;
     internal static readonly sbyte* emptyStringChars = CreateEmptyString();
     private static readonly VerifyHandler verifyHandler = VerifyCallback;
     private delegate int VerifyHandler(int ok, x509_store_ctx_st* ctx);
@@ -60,10 +60,10 @@ internal unsafe partial class Module1
         pThis->pchData[nSrcLen] = 0;
     }
 
-    internal static void CopyBeforeWrite(CString* pThis) => vk(pThis, 0);
+    internal static void CopyBeforeWrite(CString* pThis) => GetBuffer(pThis, 0);
 
     /// <summary>CString::GetBuffer: the characters, unshared and with room for nMinBufLength.</summary>
-    internal static sbyte* vk(CString* pThis, int nMinBufLength)
+    internal static sbyte* GetBuffer(CString* pThis, int nMinBufLength)
     {
         _CStringData* data = GetData(pThis);
         if (data->nRefs > 1 || nMinBufLength > data->nAllocLength)
@@ -79,7 +79,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>Assigns managed text to a CString through code page 932.</summary>
-    internal static void wx(string value, CString* target)
+    internal static void AssignText(string value, CString* target)
     {
         byte[] bytes = Ansi.GetBytes(value ?? "");
         fixed (byte* source = bytes)
@@ -147,7 +147,7 @@ internal unsafe partial class Module1
         return length;
     }
 
-    internal static void aoo(ElementRecord* left, ElementRecord* right)
+    internal static void Swap(ElementRecord* left, ElementRecord* right)
     {
         ElementRecord saved = *left;
         *left = *right;
@@ -160,7 +160,7 @@ internal unsafe partial class Module1
     internal static void ThrowElementVectorTooLong() => throw new InvalidOperationException("vector<T> too long");
 
     /// <summary>The MD5 block transform (RFC 1321) over the four state words.</summary>
-    internal static void agj(uint* state, byte* block)
+    internal static void MD5Transform(uint* state, byte* block)
     {
         uint* x = stackalloc uint[16];
         DecodeBytesToUint(x, block, 64);
@@ -303,7 +303,7 @@ internal unsafe partial class Module1
     }
 
     internal static void TraceData(Imap4Core* core, sbyte* line) => WriteTrace(*(int*)((byte*)core + 180), (CString*)((byte*)core + 16), line);
-    internal static void ait(Pop3Core* core, sbyte* line) => WriteTrace(*(int*)((byte*)core + 28), (CString*)((byte*)core + 80), line);
+    internal static void TraceData(Pop3Core* core, sbyte* line) => WriteTrace(*(int*)((byte*)core + 28), (CString*)((byte*)core + 80), line);
 
     /// <summary>Pumps the thread's message queue, as the transfer loops do when PumpMessage is set.</summary>
     internal static void PumpMessages()
@@ -335,7 +335,7 @@ internal unsafe partial class Module1
             InitializeString((CString*)(core + offset));
     }
 
-    internal static SmtpCore* ajv(SmtpCore* core)
+    internal static SmtpCore* ConstructSmtpCore(SmtpCore* core)
     {
         byte* p = (byte*)core;
         new Span<byte>(p, 10468).Clear();
@@ -348,7 +348,7 @@ internal unsafe partial class Module1
         return core;
     }
 
-    internal static Pop3Core* agp(Pop3Core* core)
+    internal static Pop3Core* ConstructPop3Core(Pop3Core* core)
     {
         byte* p = (byte*)core;
         new Span<byte>(p, 33768).Clear();
@@ -384,7 +384,7 @@ internal unsafe partial class Module1
         ReleaseStrings((CString*)((byte*)core + 4), 12);
     }
 
-    internal static void agq(Pop3Core* core)
+    internal static void ReleasePop3Core(Pop3Core* core)
     {
         if (*(int*)core != 0)
             CloseConnection(core);
@@ -398,9 +398,9 @@ internal unsafe partial class Module1
         return (short)(initSocket && WSAStartup(0x0202, &data) != 0 ? 2011 : 0);
     }
 
-    internal static short ajx(SmtpCore* core) => StartWinsock(*((byte*)core + 124) != 0);
-    internal static short aic(Pop3Core* core) => StartWinsock(*((byte*)core + 88) != 0);
-    internal static short yg(Imap4Core* core) => StartWinsock(*((byte*)core + 160) != 0);
+    internal static short Init(SmtpCore* core) => StartWinsock(*((byte*)core + 124) != 0);
+    internal static short Init(Pop3Core* core) => StartWinsock(*((byte*)core + 88) != 0);
+    internal static short Init(Imap4Core* core) => StartWinsock(*((byte*)core + 160) != 0);
 
     /// <summary>
     /// Opens a TCP connection to host:port, within timeout milliseconds when timeout is positive.
@@ -548,9 +548,9 @@ internal unsafe partial class Module1
 
     // The C++/CLI start-up cells behind Module1.Runtime.cs.
     private static bool atExitReady;
-    internal static void anp() => atExitReady = true;
-    internal static bool anq() => atExitReady;
-    internal static void anu() { }
-    internal static void aoc(HandleCell* cell, object value) => *(int*)cell = (int)(IntPtr)GCHandle.Alloc(value);
+    internal static void InitializeAtExit() => atExitReady = true;
+    internal static bool IsAtExitInitialized() => atExitReady;
+    internal static void ExitHandler() { }
+    internal static void AllocHandleValue(HandleCell* cell, object value) => *(int*)cell = (int)(IntPtr)GCHandle.Alloc(value);
     internal static void _atexit_m_appdomain(delegate*<void> function) => AppDomain.CurrentDomain.ProcessExit += (sender, args) => function();
 }

@@ -28,7 +28,7 @@ internal unsafe partial class Module1
             Disconnect(core);
             *(int*)((byte*)core + 208) = 0;
         }
-        wx(text, ImapSlot(core, 24));
+        AssignText(text, ImapSlot(core, 24));
         ShowError(*(int*)((byte*)core + 176), text);
         return code;
     }
@@ -129,7 +129,7 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static short yi(Imap4Core* core)
+    internal static short Connect(Imap4Core* core)
     {
         byte* p = (byte*)core;
         if (*(int*)(p + 208) != 0)
@@ -153,13 +153,13 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static short yj(Imap4Core* core)
+    internal static short LogIn(Imap4Core* core)
     {
         short result = ImapCommand(core, "LOGIN " + Quote(CoreText(core, 8)) + " " + Quote(CoreText(core, 12)), null);
         return result == 2003 ? (short)2004 : result;
     }
 
-    internal static short yk(Imap4Core* core)
+    internal static short LogOut(Imap4Core* core)
     {
         short result = ImapCommand(core, "LOGOUT", null);
         if (*(int*)((byte*)core + 208) != 0)
@@ -171,7 +171,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>AUTHENTICATE with PLAIN, LOGIN or CRAM-MD5, answering each "+" challenge from UserID and Password.</summary>
-    internal static short ym(Imap4Core* core, string mechanism)
+    internal static short Authenticate(Imap4Core* core, string mechanism)
     {
         string name = (mechanism ?? "").ToUpperInvariant(), user = CoreText(core, 8), password = CoreText(core, 12);
         if (name != "PLAIN" && name != "LOGIN" && name != "CRAM-MD5")
@@ -188,22 +188,22 @@ internal unsafe partial class Module1
         return result == 2003 ? (short)2004 : result;
     }
 
-    internal static short yn(Imap4Core* core) => ImapCommand(core, "NOOP", null);
-    internal static short aar(Imap4Core* core) => ImapResultCommand(core, "CAPABILITY");
-    internal static short abp(Imap4Core* core) => ImapResultCommand(core, "NAMESPACE");
-    internal static short abv(Imap4Core* core, string command) => ImapResultCommand(core, command);
-    internal static short zz(Imap4Core* core) => OpenMailBox(core, "SELECT ");
-    internal static short aaa(Imap4Core* core) => OpenMailBox(core, "EXAMINE ");
-    internal static short aab(Imap4Core* core, string mailBox) => ImapCommand(core, "CREATE " + Quote(mailBox), null);
-    internal static short aac(Imap4Core* core, string mailBox) => ImapCommand(core, "DELETE " + Quote(mailBox), null);
-    internal static short aad(Imap4Core* core, string fromName, string toName) => ImapCommand(core, "RENAME " + Quote(fromName) + " " + Quote(toName), null);
-    internal static short aae(Imap4Core* core, string mailBox) => ImapCommand(core, "SUBSCRIBE " + Quote(mailBox), null);
-    internal static short aaf(Imap4Core* core, string mailBox) => ImapCommand(core, "UNSUBSCRIBE " + Quote(mailBox), null);
-    internal static short aag(Imap4Core* core, string mailBox, string searchArg, ref string[] result, ref int count) => ListNames(core, "LIST", mailBox, searchArg, ref result, ref count);
-    internal static short aah(Imap4Core* core, string mailBox, string searchArg, ref string[] result, ref int count) => ListNames(core, "LSUB", mailBox, searchArg, ref result, ref count);
-    internal static short aas(Imap4Core* core) => ImapCommand(core, "CHECK", null);
-    internal static short aau(Imap4Core* core) => ImapCommand(core, "CLOSE", null);
-    internal static short aap(Imap4Core* core) => ImapCommand(core, "EXPUNGE", null);
+    internal static short Noop(Imap4Core* core) => ImapCommand(core, "NOOP", null);
+    internal static short Capability(Imap4Core* core) => ImapResultCommand(core, "CAPABILITY");
+    internal static short Namespace(Imap4Core* core) => ImapResultCommand(core, "NAMESPACE");
+    internal static short Imap4Command(Imap4Core* core, string command) => ImapResultCommand(core, command);
+    internal static short SelectMailBox(Imap4Core* core) => OpenMailBox(core, "SELECT ");
+    internal static short ExamineMailBox(Imap4Core* core) => OpenMailBox(core, "EXAMINE ");
+    internal static short CreateMailBox(Imap4Core* core, string mailBox) => ImapCommand(core, "CREATE " + Quote(mailBox), null);
+    internal static short DeleteMailBox(Imap4Core* core, string mailBox) => ImapCommand(core, "DELETE " + Quote(mailBox), null);
+    internal static short RenameMailBox(Imap4Core* core, string fromName, string toName) => ImapCommand(core, "RENAME " + Quote(fromName) + " " + Quote(toName), null);
+    internal static short SubscribeMailBox(Imap4Core* core, string mailBox) => ImapCommand(core, "SUBSCRIBE " + Quote(mailBox), null);
+    internal static short UnsubscribeMailBox(Imap4Core* core, string mailBox) => ImapCommand(core, "UNSUBSCRIBE " + Quote(mailBox), null);
+    internal static short ListMailBox(Imap4Core* core, string mailBox, string searchArg, ref string[] result, ref int count) => ListNames(core, "LIST", mailBox, searchArg, ref result, ref count);
+    internal static short ListSubscribed(Imap4Core* core, string mailBox, string searchArg, ref string[] result, ref int count) => ListNames(core, "LSUB", mailBox, searchArg, ref result, ref count);
+    internal static short CheckMailBox(Imap4Core* core) => ImapCommand(core, "CHECK", null);
+    internal static short CloseMailBox(Imap4Core* core) => ImapCommand(core, "CLOSE", null);
+    internal static short Expunge(Imap4Core* core) => ImapCommand(core, "EXPUNGE", null);
 
     /// <summary>SELECT or EXAMINE MailBoxName: EXISTS and RECENT into core+140/144, the unseen count (SEARCH UNSEEN) into 148.</summary>
     private static short OpenMailBox(Imap4Core* core, string command)
@@ -239,7 +239,7 @@ internal unsafe partial class Module1
             .SelectMany(line => line.Substring(8).Split(' ', StringSplitOptions.RemoveEmptyEntries)).Select(int.Parse).ToArray();
 
     /// <summary>APPEND: the flags in parentheses, the date quoted, the text sent as a literal after the server's "+".</summary>
-    internal static short aav(Imap4Core* core, string mailBox, string flags, string dateTime, string mailText)
+    internal static short AppendToMailBox(Imap4Core* core, string mailBox, string flags, string dateTime, string mailText)
     {
         string command = "APPEND " + Quote(mailBox);
         if (!string.IsNullOrEmpty(flags))
@@ -253,7 +253,7 @@ internal unsafe partial class Module1
         return result != 0 ? result : ReadImapReply(core, ImapTag(core), null, false);
     }
 
-    internal static short aaw(Imap4Core* core, string criteria, ref int[] results, ref int count)
+    internal static short Search(Imap4Core* core, string criteria, ref int[] results, ref int count)
     {
         ImapReply reply = new ImapReply();
         short result = ImapCommand(core, "SEARCH " + criteria, reply);
@@ -262,7 +262,7 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static short abr(Imap4Core* core, string mailBox, ref int messages, ref int recent, ref int unseen)
+    internal static short Status(Imap4Core* core, string mailBox, ref int messages, ref int recent, ref int unseen)
     {
         ImapReply reply = new ImapReply();
         short result = ImapCommand(core, "STATUS " + Quote(mailBox) + " (MESSAGES RECENT UNSEEN)", reply);
@@ -361,23 +361,23 @@ internal unsafe partial class Module1
         return result;
     }
 
-    internal static short zi(Imap4Core* core, string msgSet, string attr, bool uid) => ImapResultCommand(core, (uid ? "UID FETCH " : "FETCH ") + msgSet + " " + attr);
+    internal static short FetchMail(Imap4Core* core, string msgSet, string attr, bool uid) => ImapResultCommand(core, (uid ? "UID FETCH " : "FETCH ") + msgSet + " " + attr);
 
-    internal static short zi(Imap4Core* core, int msgNum, ref Mail mail, bool uid)
+    internal static short FetchMail(Imap4Core* core, int msgNum, ref Mail mail, bool uid)
     {
         short result = FetchSection(core, msgNum, "", uid, out byte[] raw);
         mail = result == 0 ? ParseMail(raw) : null;
         return result;
     }
 
-    internal static short zg(Imap4Core* core, int msgNum, ref string header, bool uid)
+    internal static short FetchMailHeader(Imap4Core* core, int msgNum, ref string header, bool uid)
     {
         short result = FetchSection(core, msgNum, "HEADER", uid, out byte[] data);
         header = result == 0 ? Ansi.GetString(data) : null;
         return result;
     }
 
-    internal static short zh(Imap4Core* core, int msgNum, ref string body, bool uid)
+    internal static short FetchMailBody(Imap4Core* core, int msgNum, ref string body, bool uid)
     {
         short result = FetchSection(core, msgNum, "TEXT", uid, out byte[] data);
         body = result == 0 ? Ansi.GetString(data) : null;
@@ -385,7 +385,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>BODYSTRUCTURE: per top-level part its type, name (disposition filename or type name), transfer encoding and encoded size.</summary>
-    internal static short aai(Imap4Core* core, int msgNum, ref int count, ref string[] contType, ref string[] names, ref string[] encodings, ref string[] sizes, bool uid)
+    internal static short FetchMailStructure(Imap4Core* core, int msgNum, ref int count, ref string[] contType, ref string[] names, ref string[] encodings, ref string[] sizes, bool uid)
     {
         short result = FetchMessage(core, msgNum, "(BODYSTRUCTURE)", uid, out var items);
         if (result != 0)
@@ -426,7 +426,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>FetchMailAttachment: top-level part partNo of the message, decoded, out per DocOutType.</summary>
-    internal static short abe(Imap4Core* core, int msgNum, int partNo)
+    internal static short FetchMailAttachment(Imap4Core* core, int msgNum, int partNo)
     {
         short result = FetchSection(core, msgNum, "", false, out byte[] raw);
         byte[] data = result == 0 ? GetPartData(raw, partNo) : null;
@@ -437,7 +437,7 @@ internal unsafe partial class Module1
     /// ListMail over the selected mailbox: per message the decoded values of the header fields ListMailFormat names
     /// (comma-separated, default Date,From,Subject), tab-separated; with QuickList taken from the ENVELOPE alone.
     /// </summary>
-    internal static short yv(Imap4Core* core, ref int count, ref string[] mailList, ref int[] flagList)
+    internal static short ListMail(Imap4Core* core, ref int count, ref string[] mailList, ref int[] flagList)
     {
         string[] fields = (CoreText(core, 28).Length == 0 ? "Date,From,Subject" : CoreText(core, 28)).Split(',').Select(field => field.Trim()).ToArray();
         bool quick = *((byte*)core + 156) != 0;
@@ -469,12 +469,12 @@ internal unsafe partial class Module1
         }));
     }
 
-    internal static short aao(Imap4Core* core, string msgSet) => ImapCommand(core, "STORE " + msgSet + " +FLAGS (\\Deleted)", null);
-    internal static short aaq(Imap4Core* core, string msgSet, string command) => ImapCommand(core, "STORE " + msgSet + " " + command, null);
-    internal static short aat(Imap4Core* core, string msgSet, string target) => ImapCommand(core, "COPY " + msgSet + " " + Quote(target), null);
+    internal static short DeleteMail(Imap4Core* core, string msgSet) => ImapCommand(core, "STORE " + msgSet + " +FLAGS (\\Deleted)", null);
+    internal static short Store(Imap4Core* core, string msgSet, string command) => ImapCommand(core, "STORE " + msgSet + " " + command, null);
+    internal static short Copy(Imap4Core* core, string msgSet, string target) => ImapCommand(core, "COPY " + msgSet + " " + Quote(target), null);
 
     /// <summary>MergePartialMails: the message/partial fragments sharing message n's id (found by SEARCH) merged, out per DocOutType.</summary>
-    internal static short abf(Imap4Core* core, int msgNum)
+    internal static short MergePartialMails(Imap4Core* core, int msgNum)
     {
         short result = FetchSection(core, msgNum, "", false, out byte[] raw);
         string id = result == 0 ? Param(HeaderField(SplitEntity(Bytes.GetString(raw)).head, "Content-Type"), "id") : null;
@@ -495,7 +495,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>DecodeText and DecodeResult: Result with its encoded-words and ISO-2022-JP turned into text.</summary>
-    internal static short abu(Imap4Core* core, ref string text)
+    internal static short DecodeText(Imap4Core* core, ref string text)
     {
         text = DecodeHeaderText(CoreText(core, 40));
         return 0;

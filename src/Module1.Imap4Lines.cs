@@ -1106,7 +1106,7 @@ internal static unsafe sbyte* SkipLine(MailLib.Imap4Core* core, sbyte* str)
 }
 
 
-internal static unsafe bool HasData(MailLib.Imap4Core* core)
+internal static unsafe bool IsConnected(MailLib.Imap4Core* core)
 {
   bool res;
 

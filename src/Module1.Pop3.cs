@@ -10,7 +10,7 @@ using MailLib;
 internal unsafe partial class Module1
 {
     /// <summary>Connect: socket (ConnectTimeOut), TLS at once unless SSLType is nmNoSSL, the greeting and its APOP timestamp.</summary>
-    internal static short aie(Pop3Core* core)
+    internal static short Connect(Pop3Core* core)
     {
         byte* p = (byte*)core;
         if (*(int*)p != 0)
@@ -43,7 +43,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>Authenticate: USER/PASS, or with AuthType nmAuthApop the MD5 of timestamp and password.</summary>
-    internal static short aif(Pop3Core* core)
+    internal static short Authenticate(Pop3Core* core)
     {
         byte* p = (byte*)core;
         string user = CoreText(core, 56);
@@ -58,7 +58,7 @@ internal unsafe partial class Module1
         sbyte* timestamp = (sbyte*)*(int*)(p + 40);
         if (*timestamp == 0)
         {
-            wx("the server offers no APOP timestamp", (CString*)(p + 76));
+            AssignText("the server offers no APOP timestamp", (CString*)(p + 76));
             return Pop3Result(core, 2004);
         }
         MD5_CTX context;
@@ -71,7 +71,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>Quit: QUIT, then the connection closes whatever the answer.</summary>
-    internal static short aig(Pop3Core* core)
+    internal static short Quit(Pop3Core* core)
     {
         short result = Command(core, "QUIT", 2003);
         if (*(int*)core != 0)
@@ -82,20 +82,20 @@ internal unsafe partial class Module1
         return Pop3Result(core, result);
     }
 
-    internal static short aii(Pop3Core* core, short id) => Pop3Result(core, Command(core, "DELE " + id, 2003));
-    internal static short aij(Pop3Core* core) => Pop3Result(core, Command(core, "NOOP", 2003));
-    internal static short aik(Pop3Core* core) => Pop3Result(core, Command(core, "RSET", 2003));
+    internal static short Delete(Pop3Core* core, short id) => Pop3Result(core, Command(core, "DELE " + id, 2003));
+    internal static short Noop(Pop3Core* core) => Pop3Result(core, Command(core, "NOOP", 2003));
+    internal static short Reset(Pop3Core* core) => Pop3Result(core, Command(core, "RSET", 2003));
 
     /// <summary>
-    /// ListMail: a row per message of LIST (number, size) in the table aio made, the other columns filled
+    /// ListMail: a row per message of LIST (number, size) in the table CreateListDataSet made, the other columns filled
     /// from the message's header (TOP n 0); MessageCount (offset 44) gets the number of rows.
     /// </summary>
-    internal static short ain(Pop3Core* core, ref DataSet ds)
+    internal static short ListMail(Pop3Core* core, ref DataSet ds)
     {
         if (ds == null)
         {
             string[] defaults = null;
-            ds = aio(core, null, ref defaults);
+            ds = CreateListDataSet(core, null, ref defaults);
         }
         DataTable table = ds.Tables[0];
         short result = ListMessages(core, out string[] lines);
@@ -118,7 +118,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>The DataSet for ListMail: table "Mail" with columns No, Size and the header items asked for (none asked: those ListMailFormat names, comma-separated).</summary>
-    internal static DataSet aio(Pop3Core* core, DataSet ds, ref string[] headerItemList)
+    internal static DataSet CreateListDataSet(Pop3Core* core, DataSet ds, ref string[] headerItemList)
     {
         string[] items = headerItemList != null && headerItemList.Length > 0 ? headerItemList
             : CoreText(core, 64).Split(',');
@@ -133,14 +133,14 @@ internal unsafe partial class Module1
     }
 
     /// <summary>RetrieveAsText: the whole message, as the server holds it, out per DocOutType.</summary>
-    internal static short aiu(Pop3Core* core, short id)
+    internal static short RetrieveAsText(Pop3Core* core, short id)
     {
         short result = RetrieveMessage(core, id, out byte[] raw);
         return Pop3Result(core, result != 0 ? result : OutputDocument(core, id, raw));
     }
 
     /// <summary>RetrieveMailBody: the body per Format (decoded or raw), IncludeHeader and MimeMark, out per DocOutType.</summary>
-    internal static short aiv(Pop3Core* core, short id)
+    internal static short RetrieveMailBody(Pop3Core* core, short id)
     {
         byte* p = (byte*)core;
         short result = RetrieveMessage(core, id, out byte[] raw);
@@ -150,7 +150,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>SaveAttachment: the attachment FileName names (else the first one), decoded, written to FileName.</summary>
-    internal static short aix(Pop3Core* core, short id, string fileName)
+    internal static short SaveAttachment(Pop3Core* core, short id, string fileName)
     {
         byte[] raw = null;
         short result = string.IsNullOrEmpty(fileName) ? (short)2007 : RetrieveMessage(core, id, out raw);
@@ -165,7 +165,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>GetUIDL: the unique id of UIDL n.</summary>
-    internal static short ajc(Pop3Core* core, short id, ref string uidl)
+    internal static short GetUIDL(Pop3Core* core, short id, ref string uidl)
     {
         short result = Command(core, "UIDL " + id, 2003);
         if (result == 0)
@@ -174,7 +174,7 @@ internal unsafe partial class Module1
     }
 
     /// <summary>RetrieveMail: the message parsed into a Mail.</summary>
-    internal static short ajg(Pop3Core* core, short id, ref Mail mail)
+    internal static short RetrieveMail(Pop3Core* core, short id, ref Mail mail)
     {
         short result = RetrieveMessage(core, id, out byte[] raw);
         if (result == 0)
@@ -211,7 +211,7 @@ internal unsafe partial class Module1
             if (result != 0)
                 return result;
             data[line.Length - 3] = 0;
-            ait(core, (sbyte*)data);
+            TraceData(core, (sbyte*)data);
         }
         return 0;
     }

@@ -31,16 +31,16 @@ internal partial class Module1 {
     }
     
     internal static unsafe void RegisterAtExit() {
-        _atexit_m_appdomain(((delegate*<void>)(&anu)));
+        _atexit_m_appdomain(&ExitHandler);
     }
 
     [System.Diagnostics.DebuggerStepThrough()]
     [return: System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)]
     internal static bool EnsureAtExitReady() {
-        if ((anq() == false)) {
-            anp();
+        if (!IsAtExitInitialized()) {
+            InitializeAtExit();
         }
-        return anq();
+        return IsAtExitInitialized();
     }
 
     [System.Diagnostics.DebuggerStepThrough()]
@@ -49,9 +49,9 @@ internal partial class Module1 {
         int m = 0;
         if ((EnsureAtExitReady() == n)) {
             System.IntPtr b = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            te = ((delegate*<void>*)(_encode_pointer(b.ToPointer())));
-            tf = te;
-            td = 32;
+            __onexitbegin_m = (delegate*<void>*)_encode_pointer(b.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32;
             m = 1;
         }
         return m;
@@ -71,7 +71,7 @@ internal partial class Module1 {
     [System.Diagnostics.DebuggerStepThrough()]
     internal static unsafe void SetHandleValue(HandleCell* b, object value) {
         *((int*)(b)) = 0;
-        aoc(b, value);
+        AllocHandleValue(b, value);
     }
     [System.Diagnostics.DebuggerStepThrough()]
     internal static unsafe System.ValueType GetHandleValue(HandleCell* b) {
@@ -85,7 +85,7 @@ internal partial class Module1 {
     
     [System.Diagnostics.DebuggerStepThrough()]
     internal static System.ModuleHandle GetThisModuleHandle() {
-        return typeof(c.ThisModule).Module.ModuleHandle;
+        return typeof(CrtImplementationDetails.ThisModule).Module.ModuleHandle;
     }
     
     [System.Diagnostics.DebuggerStepThrough()]

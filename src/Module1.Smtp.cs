@@ -19,10 +19,10 @@ internal unsafe partial class Module1
     private static bool IsAscii(string text) => Encoding.UTF8.GetByteCount(text) == text.Length;
 
     /// <summary>Connect: socket, implicit TLS when SSLType is set, greeting, EHLO (HELO when refused), AUTH.</summary>
-    internal static short ajy(SmtpCore* core)
+    internal static short Connect(SmtpCore* core)
     {
         byte* p = (byte*)core;
-        if (alu(core))
+        if (IsConnected(core))
             return 0;
         *(int*)(p + 132) = 0;
         p[9436] = 0;
@@ -78,9 +78,9 @@ internal unsafe partial class Module1
     }
 
     /// <summary>SendMessage: the next kept fragment (split sending) or the message composed afresh.</summary>
-    internal static short ajz(SmtpCore* core)
+    internal static short SendMessage(SmtpCore* core)
     {
-        if (!alu(core))
+        if (!IsConnected(core))
             return SmtpFailure(core, 2005);
         string from = CoreText(core, 64);
         List<string> recipients = new List<string>();
@@ -307,19 +307,19 @@ internal unsafe partial class Module1
     }
 
     /// <summary>Quit: QUIT, then the connection closes whatever the answer.</summary>
-    internal static short aka(SmtpCore* core)
+    internal static short Quit(SmtpCore* core)
     {
-        if (!alu(core))
+        if (!IsConnected(core))
             return SmtpFailure(core, 2005);
         short result = SmtpCommand(core, "QUIT", 221, 2003);
         SmtpClose(core);
         return SmtpFailure(core, result);
     }
 
-    internal static short akc(SmtpCore* core) => SmtpFailure(core, alu(core) ? SmtpCommand(core, "NOOP", 250, 2003) : (short)2005);
+    internal static short Noop(SmtpCore* core) => SmtpFailure(core, IsConnected(core) ? SmtpCommand(core, "NOOP", 250, 2003) : (short)2005);
 
     /// <summary>CancelMultiMessage: drops kept fragment partNumber (1-based); 2007 when there is none such.</summary>
-    internal static short akd(SmtpCore* core, short partNumber)
+    internal static short CancelMultiMessage(SmtpCore* core, short partNumber)
     {
         if (!keptFragments.TryGetValue((IntPtr)core, out string[] kept) || partNumber < 1 || partNumber > kept.Length || kept[partNumber - 1] == null)
             return SmtpFailure(core, 2007);
@@ -329,17 +329,17 @@ internal unsafe partial class Module1
         return 0;
     }
 
-    internal static short ake(SmtpCore* core)
+    internal static short CancelAllMessage(SmtpCore* core)
     {
         keptFragments.Remove((IntPtr)core);
         return 0;
     }
 
-    internal static bool alu(SmtpCore* core) => *(int*)((byte*)core + 156) != 0;
+    internal static bool IsConnected(SmtpCore* core) => *(int*)((byte*)core + 156) != 0;
 
-    internal static short aly(SmtpCore* core)
+    internal static short Disconnect(SmtpCore* core)
     {
-        if (alu(core))
+        if (IsConnected(core))
             SmtpClose(core);
         return 0;
     }
@@ -367,7 +367,7 @@ internal unsafe partial class Module1
         if (code == 0)
             return 0;
         byte* p = (byte*)core;
-        if ((code == 2009 || code == 2010) && alu(core))
+        if ((code == 2009 || code == 2010) && IsConnected(core))
             SmtpClose(core);
         string text = code switch
         {

@@ -282,7 +282,7 @@ internal partial class Module1
         do
         {
           current = (ElementRecord*) ((IntPtr) current - 28);
-          aoo((ElementRecord*) ((IntPtr) current + offset), current);
+          Swap((ElementRecord*) ((IntPtr) current + offset), current);
         }
         while (current != _First);
       }
@@ -485,7 +485,7 @@ internal partial class Module1
         do
         {
           current = (ElementRecord*) ((IntPtr) current - 28);
-          aoo((ElementRecord*) ((IntPtr) current + offset), current);
+          Swap((ElementRecord*) ((IntPtr) current + offset), current);
         }
         while (current != _First);
       }
@@ -606,7 +606,7 @@ internal partial class Module1
       {
         _Last = (ElementRecord*) ((IntPtr) _Last - 28);
         _Dest = (ElementRecord*) ((IntPtr) _Dest - 28);
-        aoo(_Dest, _Last);
+        Swap(_Dest, _Last);
       }
       return _Dest;
     }
@@ -686,7 +686,7 @@ internal partial class Module1
       return end;
     }
 
-    internal static unsafe void SwapEntries(ElementRecord* _Left, ElementRecord* _Right) => aoo(_Left, _Right);
+    internal static unsafe void SwapEntries(ElementRecord* _Left, ElementRecord* _Right) => Swap(_Left, _Right);
 
     internal static unsafe void FillIntCountTagged(
       int* _First,
@@ -763,7 +763,7 @@ internal partial class Module1
           }
           while (i < partLen);
         }
-        agj((uint*) context, (byte*) ((IntPtr) context + 24));
+        MD5Transform((uint*) context, (byte*) ((IntPtr) context + 24));
         offset = partLen;
         uint blockEnd = partLen + 63U;
         if (blockEnd < inputLen)
@@ -771,7 +771,7 @@ internal partial class Module1
           byte* blockBase = input - 63;
           do
           {
-            agj((uint*) context, blockBase + blockEnd);
+            MD5Transform((uint*) context, blockBase + blockEnd);
             offset += 64U;
             blockEnd += 64U;
           }
@@ -850,7 +850,7 @@ internal partial class Module1
 
     internal static unsafe void* DeletePop3Core(Pop3Core* core, uint flags)
     {
-      agq(core);
+      ReleasePop3Core(core);
       if ((flags & 1U) != 0U)
         delete((void*) core);
       return (void*) core;
@@ -879,7 +879,7 @@ internal partial class Module1
           if (previous == 13 && *current == 10)
           {
             current[-1] = 0;
-            ait(core, (sbyte*) ((IntPtr) core + 112));
+            TraceData(core, (sbyte*) ((IntPtr) core + 112));
             return (sbyte*) ((IntPtr) core + 112);
           }
           previous = *current;
@@ -1019,7 +1019,7 @@ internal partial class Module1
 
     internal static unsafe void StripDirectory(Pop3Core* core, CString* path)
     {
-      sbyte* current = vk(path, 0);
+      sbyte* current = GetBuffer(path, 0);
       sbyte ch = *current;
       if (ch == 0)
         return;

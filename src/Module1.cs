@@ -33,7 +33,7 @@ unsafe internal partial class Module1
     /// ordering guarantee from the field itself.
     /// </summary>
     [FixedAddressValueType]
-    internal static c.Progress.State CurrentState;
+    internal static CrtImplementationDetails.Progress.State CurrentState;
 
     /// <summary>
     /// Like every static bool, it reads false until some code assigns it.
@@ -46,7 +46,7 @@ unsafe internal partial class Module1
     /// value between the three slots as a copy, not a shared reference.
     /// </summary>
     [FixedAddressValueType]
-    internal static c.Progress.State PreviousState;
+    internal static CrtImplementationDetails.Progress.State PreviousState;
 
     /// <summary>
     /// A plain int, so depth++ from managed code is a read-modify-write that is not atomic. Only
@@ -60,14 +60,14 @@ unsafe internal partial class Module1
     /// elsewhere does not alter the earlier copy.
     /// </summary>
     [FixedAddressValueType]
-    internal static c.Progress.State NextState;
+    internal static CrtImplementationDetails.Progress.State NextState;
 
     /// <summary>
     /// Zero-initialized like every static until assigned, so a reader that runs first sees the
     /// State value with all fields zero.
     /// </summary>
     [FixedAddressValueType]
-    internal static c.Progress.State DefaultState;
+    internal static CrtImplementationDetails.Progress.State DefaultState;
 
     /// <summary>
     /// Unsigned, so subtracting past zero in unchecked arithmetic wraps to a very large value
@@ -81,7 +81,7 @@ unsafe internal partial class Module1
     /// storage.
     /// </summary>
     [FixedAddressValueType]
-    internal static c.HandleCell ExitPoint;
+    internal static CrtImplementationDetails.HandleCell ExitPoint;
 
     /// <summary>
     /// Typed as a pointer to unmanaged parameterless function pointers. It can address a contiguous

@@ -3,7 +3,7 @@
 global using ElementRecord = std.ElementRecord;
 global using EmptyBlockA = std.EmptyBlockA;
 global using EmptyBlockB = std.EmptyBlockB;
-global using HandleCell = c.HandleCell;
+global using HandleCell = CrtImplementationDetails.HandleCell;
 using System.Runtime.InteropServices;
 
 namespace MailLib
@@ -103,7 +103,7 @@ internal struct _Unchanged_checked_iterator_base_type_tag { }
 
 // The C++/CLI runtime's handle cells (4-byte GCHandle slots) and module markers.
 [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct HandleSlot { }
-internal static class c
+internal static class CrtImplementationDetails
 {
     [StructLayout(LayoutKind.Sequential, Size = 4)] internal struct HandleCell { }
     internal struct ThisModule { }

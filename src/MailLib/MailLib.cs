@@ -52,14 +52,14 @@ namespace MailLib
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       DecodedText = null;
-      Module1.abu((Imap4Core*)pCore, ref DecodedText);
+      Module1.DecodeText(pCore, ref DecodedText);
     }
     
     public unsafe short DecodeText(out string Text)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       Text = null;
-      short returnValue = Module1.abu((Imap4Core*)pCore, ref Text);
+      short returnValue = Module1.DecodeText(pCore, ref Text);
       return returnValue;
     }
     
@@ -69,15 +69,15 @@ namespace MailLib
       NumOfMsg = 0;
       NumOfRecent = 0;
       NumOfUnseen = 0;
-      short returnValue = Module1.abr((Imap4Core*)pCore, MailBoxName, ref NumOfMsg, ref NumOfRecent, ref NumOfUnseen);
+      short returnValue = Module1.Status(pCore, MailBoxName, ref NumOfMsg, ref NumOfRecent, ref NumOfUnseen);
       return returnValue;
     }
     
     public unsafe short Namespace()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.abp((Imap4Core*)pCore);
-      this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
+      short returnValue = Module1.Namespace(pCore);
+      this.m_Result = Module1.AnsiString(Module1.GetBuffer((CString*)((byte*)pCore + 40), 0));
       return returnValue;
     }
     
@@ -85,14 +85,14 @@ namespace MailLib
     public unsafe bool IsConnected()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      bool returnValue = Module1.HasData((Imap4Core*)pCore);
+      bool returnValue = Module1.IsConnected(pCore);
       return returnValue;
     }
     
     public unsafe short MergePartialMails(int lMailNo)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.abf((Imap4Core*)pCore, (int)lMailNo);
+      short returnValue = Module1.MergePartialMails(pCore, lMailNo);
       this.m_Result = Module1.AnsiString(((CString*)((byte*)pCore + 40))->pchData);
       return returnValue;
     }
@@ -100,7 +100,7 @@ namespace MailLib
     public unsafe short FetchMailAttachment(int MailNo, int PartNo)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.abe((Imap4Core*)pCore, (int)MailNo, (int)PartNo);
+      short returnValue = Module1.FetchMailAttachment(pCore, MailNo, PartNo);
       this.m_Result = Module1.AnsiString(((CString*)((byte*)pCore + 40))->pchData);
       return returnValue;
     }
@@ -113,7 +113,7 @@ namespace MailLib
       Encoding = null;
       Size = null;
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aai((Imap4Core*)pCore, (int)nMailNo, ref nCount, ref ContType, ref Names, ref Encoding, ref Size, false);
+      short returnValue = Module1.FetchMailStructure(pCore, nMailNo, ref nCount, ref ContType, ref Names, ref Encoding, ref Size, false);
       this.KeepStructure(ContType, Names, Encoding, Size);
       return returnValue;
     }
@@ -126,7 +126,7 @@ namespace MailLib
       Names = null;
       Encoding = null;
       Size = null;
-      short returnValue = Module1.aai((Imap4Core*)pCore, (int)nMailNo, ref nCount, ref ContType, ref Names, ref Encoding, ref Size, false);
+      short returnValue = Module1.FetchMailStructure(pCore, nMailNo, ref nCount, ref ContType, ref Names, ref Encoding, ref Size, false);
       this.KeepStructure(ContType, Names, Encoding, Size);
       return returnValue;
     }
@@ -142,7 +142,7 @@ namespace MailLib
     public unsafe short Authenticate(string MechanismName)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.ym((Imap4Core*)pCore, MechanismName);
+      short returnValue = Module1.Authenticate(pCore, MechanismName);
       return returnValue;
     }
     
@@ -151,7 +151,7 @@ namespace MailLib
       int NumOfResults = 0;
       Results = null;
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aaw((Imap4Core*)pCore, Criteria, ref Results, ref NumOfResults);
+      short returnValue = Module1.Search(pCore, Criteria, ref Results, ref NumOfResults);
       return returnValue;
     }
     
@@ -160,45 +160,45 @@ namespace MailLib
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       Results = null;
       NumOfResults = 0;
-      short returnValue = Module1.aaw((Imap4Core*)pCore, Criteria, ref Results, ref NumOfResults);
+      short returnValue = Module1.Search(pCore, Criteria, ref Results, ref NumOfResults);
       return returnValue;
     }
     
     public unsafe short AppendToMailBox(string MailBoxName, string Flags, string DateTime, string MailText)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aav((Imap4Core*)pCore, MailBoxName, Flags, DateTime, MailText);
+      short returnValue = Module1.AppendToMailBox(pCore, MailBoxName, Flags, DateTime, MailText);
       return returnValue;
     }
     
     public unsafe short CloseMailBox()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aau((Imap4Core*)pCore);
+      short returnValue = Module1.CloseMailBox(pCore);
       return returnValue;
     }
     
     public unsafe short Copy(string MsgSetNo, string TargetMailBox)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aat((Imap4Core*)pCore, MsgSetNo, TargetMailBox);
+      short returnValue = Module1.Copy(pCore, MsgSetNo, TargetMailBox);
       return returnValue;
     }
     
     public unsafe short CheckMailBox()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aas((Imap4Core*)pCore);
+      short returnValue = Module1.CheckMailBox(pCore);
       return returnValue;
     }
     
     public unsafe short Capablity()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aar((Imap4Core*)pCore);
+      short returnValue = Module1.Capability(pCore);
       if (returnValue == 0)
       {
-        this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
+        this.m_Result = Module1.AnsiString(Module1.GetBuffer((CString*)((byte*)pCore + 40), 0));
       }
       return returnValue;
     }
@@ -206,21 +206,21 @@ namespace MailLib
     public unsafe short Store(string MailNumSet, string Command)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aaq((Imap4Core*)pCore, MailNumSet, Command);
+      short returnValue = Module1.Store(pCore, MailNumSet, Command);
       return returnValue;
     }
     
     public unsafe short Expunge()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aap((Imap4Core*)pCore);
+      short returnValue = Module1.Expunge(pCore);
       return returnValue;
     }
     
     public unsafe short DeleteMail(string MailNumSet)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aao((Imap4Core*)pCore, MailNumSet);
+      short returnValue = Module1.DeleteMail(pCore, MailNumSet);
       return returnValue;
     }
     
@@ -228,7 +228,7 @@ namespace MailLib
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       Body = null;
-      short returnValue = Module1.zh((Imap4Core*)pCore, (int)nMailNo, ref Body, false);
+      short returnValue = Module1.FetchMailBody(pCore, nMailNo, ref Body, false);
       this.m_bstrMailBody = Body;
       return returnValue;
     }
@@ -237,7 +237,7 @@ namespace MailLib
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       Header = null;
-      short returnValue = Module1.zg((Imap4Core*)pCore, (int)nMailNo, ref Header, false);
+      short returnValue = Module1.FetchMailHeader(pCore, nMailNo, ref Header, false);
       this.m_bstrMailHeader = Header;
       return returnValue;
     }
@@ -248,7 +248,7 @@ namespace MailLib
       MailList = null;
       FlagList = null;
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.yv((Imap4Core*)pCore, ref NumOfMails, ref MailList, ref FlagList);
+      short returnValue = Module1.ListMail(pCore, ref NumOfMails, ref MailList, ref FlagList);
       return returnValue;
     }
     
@@ -258,17 +258,17 @@ namespace MailLib
       NumOfMails = 0;
       MailList = null;
       FlagList = null;
-      short returnValue = Module1.yv((Imap4Core*)pCore, ref NumOfMails, ref MailList, ref FlagList);
+      short returnValue = Module1.ListMail(pCore, ref NumOfMails, ref MailList, ref FlagList);
       return returnValue;
     }
     
     public unsafe short FetchMail(string MsgNumSet, string Attr, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool bUIDL)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.zi((Imap4Core*)pCore, MsgNumSet, Attr, bUIDL);
+      short returnValue = Module1.FetchMail(pCore, MsgNumSet, Attr, bUIDL);
       if (returnValue == 0)
       {
-        this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
+        this.m_Result = Module1.AnsiString(Module1.GetBuffer((CString*)((byte*)pCore + 40), 0));
       }
       return returnValue;
     }
@@ -276,10 +276,10 @@ namespace MailLib
     public unsafe short FetchMail(string MsgNumSet, string Attr)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.zi((Imap4Core*)pCore, MsgNumSet, Attr, false);
+      short returnValue = Module1.FetchMail(pCore, MsgNumSet, Attr, false);
       if (returnValue == 0)
       {
-        this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
+        this.m_Result = Module1.AnsiString(Module1.GetBuffer((CString*)((byte*)pCore + 40), 0));
       }
       return returnValue;
     }
@@ -288,7 +288,7 @@ namespace MailLib
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       m = null;
-      short returnValue = Module1.zi((Imap4Core*)pCore, (int)msgNum, ref m, bUIDL);
+      short returnValue = Module1.FetchMail(pCore, msgNum, ref m, bUIDL);
       return returnValue;
     }
     
@@ -296,7 +296,7 @@ namespace MailLib
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       m = null;
-      short returnValue = Module1.zi((Imap4Core*)pCore, (int)msgNum, ref m, false);
+      short returnValue = Module1.FetchMail(pCore, msgNum, ref m, false);
       return returnValue;
     }
     
@@ -305,7 +305,7 @@ namespace MailLib
       int Count = 0;
       Result = null;
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aah((Imap4Core*)pCore, MailBox, SearhArg, ref Result, ref Count);
+      short returnValue = Module1.ListSubscribed(pCore, MailBox, SearhArg, ref Result, ref Count);
       this.m_varMailBoxes = Result;
       this.m_lNumOfMailBoxes = Count;
       return returnValue;
@@ -316,7 +316,7 @@ namespace MailLib
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       Result = null;
       Count = 0;
-      short returnValue = Module1.aah((Imap4Core*)pCore, MailBox, SearhArg, ref Result, ref Count);
+      short returnValue = Module1.ListSubscribed(pCore, MailBox, SearhArg, ref Result, ref Count);
       this.m_varMailBoxes = Result;
       this.m_lNumOfMailBoxes = Count;
       return returnValue;
@@ -327,7 +327,7 @@ namespace MailLib
       int Count = 0;
       Result = null;
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aag((Imap4Core*)pCore, MailBox, SearchArg, ref Result, ref Count);
+      short returnValue = Module1.ListMailBox(pCore, MailBox, SearchArg, ref Result, ref Count);
       this.m_varMailBoxes = Result;
       this.m_lNumOfMailBoxes = Count;
       return returnValue;
@@ -338,7 +338,7 @@ namespace MailLib
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
       Result = null;
       Count = 0;
-      short returnValue = Module1.aag((Imap4Core*)pCore, MailBox, SearchArg, ref Result, ref Count);
+      short returnValue = Module1.ListMailBox(pCore, MailBox, SearchArg, ref Result, ref Count);
       this.m_varMailBoxes = Result;
       this.m_lNumOfMailBoxes = Count;
       return returnValue;
@@ -347,102 +347,102 @@ namespace MailLib
     public unsafe short UnsubscribeMailBox(string MailBox)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aaf((Imap4Core*)pCore, MailBox);
+      short returnValue = Module1.UnsubscribeMailBox(pCore, MailBox);
       return returnValue;
     }
     
     public unsafe short SubscribeMailBox(string MailBox)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aae((Imap4Core*)pCore, MailBox);
+      short returnValue = Module1.SubscribeMailBox(pCore, MailBox);
       return returnValue;
     }
     
     public unsafe short RenameMailBox(string FromName, string ToName)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aad((Imap4Core*)pCore, FromName, ToName);
+      short returnValue = Module1.RenameMailBox(pCore, FromName, ToName);
       return returnValue;
     }
     
     public unsafe short DeleteMailBox(string MailBox)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aac((Imap4Core*)pCore, MailBox);
+      short returnValue = Module1.DeleteMailBox(pCore, MailBox);
       return returnValue;
     }
     
     public unsafe short CreateMailBox(string NewMailBox)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aab((Imap4Core*)pCore, NewMailBox);
+      short returnValue = Module1.CreateMailBox(pCore, NewMailBox);
       return returnValue;
     }
     
     public unsafe short ExamineMailBox()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.aaa((Imap4Core*)pCore);
+      short returnValue = Module1.ExamineMailBox(pCore);
       this.m_lNumOfUnseen = *(int*)((byte*)pCore + 148);
       this.m_lNumOfRecents = *(int*)((byte*)pCore + 144);
       this.m_lNumOfMails = *(int*)((byte*)pCore + 140);
-      this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
+      this.m_Result = Module1.AnsiString(Module1.GetBuffer((CString*)((byte*)pCore + 40), 0));
       return returnValue;
     }
     
     public unsafe short SelectMailBox()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.zz((Imap4Core*)pCore);
+      short returnValue = Module1.SelectMailBox(pCore);
       this.m_lNumOfUnseen = *(int*)((byte*)pCore + 148);
       this.m_lNumOfRecents = *(int*)((byte*)pCore + 144);
       this.m_lNumOfMails = *(int*)((byte*)pCore + 140);
-      this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
+      this.m_Result = Module1.AnsiString(Module1.GetBuffer((CString*)((byte*)pCore + 40), 0));
       return returnValue;
     }
     
     public unsafe short Noop()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.yn((Imap4Core*)pCore);
+      short returnValue = Module1.Noop(pCore);
       return returnValue;
     }
     
     public unsafe short Init()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.yg((Imap4Core*)pCore);
+      short returnValue = Module1.Init(pCore);
       return returnValue;
     }
     
     public unsafe short Connect()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.yi((Imap4Core*)pCore);
+      short returnValue = Module1.Connect(pCore);
       return returnValue;
     }
     
     public unsafe short LogOut()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.yk((Imap4Core*)pCore);
+      short returnValue = Module1.LogOut(pCore);
       return returnValue;
     }
     
     public unsafe short LogIn()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.yj((Imap4Core*)pCore);
+      short returnValue = Module1.LogIn(pCore);
       return returnValue;
     }
     
     public unsafe short Imap4Command(string Options)
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.abv((Imap4Core*)pCore, Options);
+      short returnValue = Module1.Imap4Command(pCore, Options);
       if (returnValue == 0)
       {
-        this.m_Result = Module1.AnsiString(Module1.vk((CString*)((byte*)pCore + 40), 0));
+        this.m_Result = Module1.AnsiString(Module1.GetBuffer((CString*)((byte*)pCore + 40), 0));
       }
       return returnValue;
     }
@@ -479,7 +479,7 @@ namespace MailLib
       {
         Imap4Core* pCore = (Imap4Core*)this.m_pCore;
         this.m_RemoteHost = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 4));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 4));
       }
     }
     
@@ -493,7 +493,7 @@ namespace MailLib
       {
         Imap4Core* pCore = (Imap4Core*)this.m_pCore;
         this.m_UserID = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 8));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 8));
       }
     }
     
@@ -507,7 +507,7 @@ namespace MailLib
       {
         Imap4Core* pCore = (Imap4Core*)this.m_pCore;
         this.m_Password = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 12));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 12));
       }
     }
     
@@ -557,7 +557,7 @@ namespace MailLib
       {
         Imap4Core* pCore = (Imap4Core*)this.m_pCore;
         this.m_TraceFileName = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 16));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 16));
       }
     }
     
@@ -571,7 +571,7 @@ namespace MailLib
       {
         Imap4Core* pCore = (Imap4Core*)this.m_pCore;
         this.m_MailBoxName = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 20));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 20));
       }
     }
     
@@ -617,7 +617,7 @@ namespace MailLib
       {
         Imap4Core* pCore = (Imap4Core*)this.m_pCore;
         this.m_ListMailFormat = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 28));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 28));
       }
     }
     
@@ -645,7 +645,7 @@ namespace MailLib
       {
         Imap4Core* pCore = (Imap4Core*)this.m_pCore;
         this.m_DocOutFilePath = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 48));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 48));
       }
     }
     
@@ -659,7 +659,7 @@ namespace MailLib
       {
         Imap4Core* pCore = (Imap4Core*)this.m_pCore;
         this.m_DocOutFileName = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 44));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 44));
       }
     }
     
@@ -755,7 +755,7 @@ namespace MailLib
       {
         Imap4Core* pCore = (Imap4Core*)this.m_pCore;
         this.m_Result = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 40));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 40));
       }
     }
     
@@ -979,7 +979,7 @@ namespace MailLib
     public unsafe short Init()
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.aic((Pop3Core*)pCore);
+      short returnValue = Module1.Init(pCore);
       return returnValue;
     }
     
@@ -993,42 +993,42 @@ namespace MailLib
     public unsafe short Connect()
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.aie((Pop3Core*)pCore);
+      short returnValue = Module1.Connect(pCore);
       return returnValue;
     }
     
     public unsafe short Quit()
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.aig((Pop3Core*)pCore);
+      short returnValue = Module1.Quit(pCore);
       return returnValue;
     }
     
     public unsafe short Authenticate()
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.aif((Pop3Core*)pCore);
+      short returnValue = Module1.Authenticate(pCore);
       return returnValue;
     }
     
     public unsafe short Noop()
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.aij((Pop3Core*)pCore);
+      short returnValue = Module1.Noop(pCore);
       return returnValue;
     }
     
     public unsafe short Reset()
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.aik((Pop3Core*)pCore);
+      short returnValue = Module1.Reset(pCore);
       return returnValue;
     }
     
     public unsafe short Delete(short id)
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.aii((Pop3Core*)pCore, (short)id);
+      short returnValue = Module1.Delete(pCore, id);
       return returnValue;
     }
     
@@ -1036,8 +1036,8 @@ namespace MailLib
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
       ds = null;
-      ds = Module1.aio((Pop3Core*)pCore, ds, ref headerItemList);
-      short returnValue = Module1.ain((Pop3Core*)pCore, ref ds);
+      ds = Module1.CreateListDataSet(pCore, ds, ref headerItemList);
+      short returnValue = Module1.ListMail(pCore, ref ds);
       return returnValue;
     }
     
@@ -1045,21 +1045,21 @@ namespace MailLib
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
       ds = null;
-      short returnValue = Module1.ain((Pop3Core*)pCore, ref ds);
+      short returnValue = Module1.ListMail(pCore, ref ds);
       return returnValue;
     }
     
     public unsafe short RetrieveMailBody(short MsgID)
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.aiv((Pop3Core*)pCore, (short)MsgID);
+      short returnValue = Module1.RetrieveMailBody(pCore, MsgID);
       return returnValue;
     }
     
     public unsafe short RetrieveAsText(short MsgID)
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.aiu((Pop3Core*)pCore, (short)MsgID);
+      short returnValue = Module1.RetrieveAsText(pCore, MsgID);
       return returnValue;
     }
     
@@ -1067,7 +1067,7 @@ namespace MailLib
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
       mail = null;
-      short returnValue = Module1.ajg((Pop3Core*)pCore, (short)msgID, ref mail);
+      short returnValue = Module1.RetrieveMail(pCore, msgID, ref mail);
       return returnValue;
     }
     
@@ -1075,14 +1075,14 @@ namespace MailLib
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
       uidl = null;
-      short returnValue = Module1.ajc((Pop3Core*)pCore, (short)sMsgId, ref uidl);
+      short returnValue = Module1.GetUIDL(pCore, sMsgId, ref uidl);
       return returnValue;
     }
     
     public unsafe short SaveAttachment(short sMsgId, string FileName)
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.aix((Pop3Core*)pCore, (short)sMsgId, FileName);
+      short returnValue = Module1.SaveAttachment(pCore, sMsgId, FileName);
       return returnValue;
     }
     
@@ -1128,7 +1128,7 @@ namespace MailLib
       Pop3Core* pCore;
       try
       {
-        pCore = (pMemory != null) ? Module1.agp((Pop3Core*)pMemory) : null;
+        pCore = (pMemory != null) ? Module1.ConstructPop3Core(pMemory) : null;
       }
       catch
       {
@@ -1176,7 +1176,7 @@ namespace MailLib
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
         this.m_RemoteHost = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 52));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 52));
       }
     }
     
@@ -1191,7 +1191,7 @@ namespace MailLib
       set
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 48));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 48));
       }
     }
     
@@ -1219,7 +1219,7 @@ namespace MailLib
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
         this.m_UserID = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 56));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 56));
       }
     }
     
@@ -1233,7 +1233,7 @@ namespace MailLib
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
         this.m_Password = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 60));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 60));
       }
     }
     
@@ -1247,7 +1247,7 @@ namespace MailLib
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
         this.m_ListMailFormat = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 64));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 64));
       }
     }
     
@@ -1275,7 +1275,7 @@ namespace MailLib
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
         this.m_DocOutFilePath = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 68));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 68));
       }
     }
     
@@ -1289,7 +1289,7 @@ namespace MailLib
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
         this.m_DocOutFileName = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 72));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 72));
       }
     }
     
@@ -1458,7 +1458,7 @@ namespace MailLib
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
         this.m_TraceFileName = value;
-        Module1.wx((string)value, (CString*)((byte*)pCore + 80));
+        Module1.AssignText(value, (CString*)((byte*)pCore + 80));
       }
     }
     

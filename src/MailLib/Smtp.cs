@@ -81,7 +81,7 @@ namespace MailLib {
             SmtpCore* core;
             try {
                 if ((memory != null)) {
-                    core = Module1.ajv(memory);
+                    core = Module1.ConstructSmtpCore(memory);
                 }
                 else {
                     core = null;
@@ -102,7 +102,7 @@ namespace MailLib {
             }
             set {
                 m_RemoteHost = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 44)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 44));
             }
         }
         
@@ -122,7 +122,7 @@ namespace MailLib {
             }
             set {
                 m_DomainAddress = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 68)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 68));
             }
         }
         
@@ -132,7 +132,7 @@ namespace MailLib {
             }
             set {
                 m_DocInput = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 72)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 72));
             }
         }
         
@@ -142,7 +142,7 @@ namespace MailLib {
             }
             set {
                 m_DocInFileName = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 76)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 76));
             }
         }
         
@@ -152,7 +152,7 @@ namespace MailLib {
             }
             set {
                 m_Subject = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 80)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 80));
             }
         }
         
@@ -162,7 +162,7 @@ namespace MailLib {
             }
             set {
                 m_From = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 64)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 64));
             }
         }
         
@@ -190,7 +190,7 @@ namespace MailLib {
             }
             set {
                 m_Header = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 60)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 60));
             }
         }
         
@@ -220,7 +220,7 @@ namespace MailLib {
             }
             set {
                 m_ContentType = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 84)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 84));
             }
         }
         
@@ -230,7 +230,7 @@ namespace MailLib {
             }
             set {
                 m_FromName = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 88)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 88));
             }
         }
         
@@ -240,7 +240,7 @@ namespace MailLib {
             }
             set {
                 m_ContentDescription = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 92)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 92));
             }
         }
         
@@ -363,7 +363,7 @@ namespace MailLib {
             }
             set {
                 m_TraceFileName = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 96)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 96));
             }
         }
         
@@ -417,7 +417,7 @@ namespace MailLib {
             }
             set {
                 m_EnvelopeID = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 100)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 100));
             }
         }
         
@@ -447,7 +447,7 @@ namespace MailLib {
             }
             set {
                 m_UserID = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 104)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 104));
             }
         }
         
@@ -457,7 +457,7 @@ namespace MailLib {
             }
             set {
                 m_Password = value;
-                Module1.wx(value, ((CString*)(((byte*)(m_pCore)) + 108)));
+                Module1.AssignText(value, (CString*)((byte*)m_pCore + 108));
             }
         }
         
@@ -518,45 +518,45 @@ namespace MailLib {
         public unsafe short Init() {
             SmtpCore* core = m_pCore;
             if ((core != null)) {
-                return Module1.ajx(core);
+                return Module1.Init(core);
             }
             return 0;
         }
         
         public unsafe short Connect() {
-            return Module1.ajy(m_pCore);
+            return Module1.Connect(m_pCore);
         }
         
         public unsafe short SendMessage() {
-            Module1.wx(string.Join(", ", m_To), ((CString*)(((byte*)(m_pCore)) + 48)));
-            Module1.wx(string.Join(", ", m_Cc), ((CString*)(((byte*)(m_pCore)) + 52)));
-            Module1.wx(string.Join(", ", m_Bcc), ((CString*)(((byte*)(m_pCore)) + 56)));
-            return Module1.ajz(m_pCore);
+            Module1.AssignText(string.Join(", ", m_To), (CString*)((byte*)m_pCore + 48));
+            Module1.AssignText(string.Join(", ", m_Cc), (CString*)((byte*)m_pCore + 52));
+            Module1.AssignText(string.Join(", ", m_Bcc), (CString*)((byte*)m_pCore + 56));
+            return Module1.SendMessage(m_pCore);
         }
         
         public unsafe short Quit() {
-            return Module1.aka(m_pCore);
+            return Module1.Quit(m_pCore);
         }
         
         public unsafe short Noop() {
-            return Module1.akc(m_pCore);
+            return Module1.Noop(m_pCore);
         }
         
         public unsafe short CancelMultiMessage(short partNumber) {
-            return Module1.akd(m_pCore, partNumber);
+            return Module1.CancelMultiMessage(m_pCore, partNumber);
         }
         
         public unsafe short CancelAllMessage() {
-            return Module1.ake(m_pCore);
+            return Module1.CancelAllMessage(m_pCore);
         }
         
         [return: MarshalAs(UnmanagedType.U1)]
         public unsafe bool IsConnected() {
-            return Module1.alu(m_pCore);
+            return Module1.IsConnected(m_pCore);
         }
         
         public unsafe short Disconnect() {
-            return Module1.aly(m_pCore);
+            return Module1.Disconnect(m_pCore);
         }
     }
 }
