@@ -7,23 +7,22 @@ internal partial class Module1
 internal static unsafe void Disconnect(MailLib.Imap4Core* core)
 {
   SslContextHandle* pSsl;
-  uint pNetInf;
-  uint uiClosed;
+  uint sslContext;
 
-  uiClosed = (uint)(*(int*)((nint)core + 57144));
+  sslContext = (uint)(*(int*)((nint)core + 57144));
 
-  if (uiClosed != 0U)
+  if (sslContext != 0U)
   {
-    SslShutdown((SslContextHandle*)uiClosed, (_SSL_INFO*)(*(int*)((nint)core + 57148)));
+    SslShutdown((SslContextHandle*)sslContext, (_SSL_INFO*)(*(int*)((nint)core + 57148)));
   }
   closesocket((uint)(*(int*)((nint)core + 216)));
   *(int*)((nint)core + 216) = 0;
 
-  pNetInf = (uint)(*(int*)((nint)core + 57144));
+  sslContext = (uint)(*(int*)((nint)core + 57144));
 
-  if (pNetInf != 0U)
+  if (sslContext != 0U)
   {
-    SslRelease((SslContextHandle*)pNetInf, (_SSL_INFO*)(*(int*)((nint)core + 57148)));
+    SslRelease((SslContextHandle*)sslContext, (_SSL_INFO*)(*(int*)((nint)core + 57148)));
     pSsl = (SslContextHandle*)(*(int*)((nint)core + 57144));
     if (pSsl != null)
     {
@@ -44,7 +43,7 @@ internal static unsafe sbyte* ReadLine(MailLib.Imap4Core* core)
   int received;
   int lineCount;
   uint tik;
-  uint uiClosed;
+  uint sslContext;
   sbyte* pRecvBuf;
   sbyte prevByte;
   MailLib.Imap4Core* pSslSlot;
@@ -57,11 +56,11 @@ internal static unsafe sbyte* ReadLine(MailLib.Imap4Core* core)
 
   while (true)
   {
-    uiClosed = (uint)(*(int*)pSslSlot);
+    sslContext = (uint)(*(int*)pSslSlot);
 
-    if (uiClosed != 0U)
+    if (sslContext != 0U)
     {
-      received = SslRead((SslContextHandle*)uiClosed, (_SSL_INFO*)(*(int*)((nint)core + 57148)), pRecvBuf, 1);
+      received = SslRead((SslContextHandle*)sslContext, (_SSL_INFO*)(*(int*)((nint)core + 57148)), pRecvBuf, 1);
     }
     else
     {
@@ -106,7 +105,7 @@ internal static unsafe short ReadLineInto(MailLib.Imap4Core* core, sbyte* lpBuf,
   int lineCount;
   sbyte* pRecvBuf;
   uint tik;
-  uint uiClosed;
+  uint sslContext;
   sbyte prevByte;
   MailLib.Imap4Core* pSslSlot;
 
@@ -118,11 +117,11 @@ internal static unsafe short ReadLineInto(MailLib.Imap4Core* core, sbyte* lpBuf,
 
   while (true)
   {
-    uiClosed = (uint)(*(int*)pSslSlot);
+    sslContext = (uint)(*(int*)pSslSlot);
 
-    if (uiClosed != 0U)
+    if (sslContext != 0U)
     {
-      received = SslRead((SslContextHandle*)uiClosed, (_SSL_INFO*)(*(int*)((nint)core + 57148)), pRecvBuf, 1);
+      received = SslRead((SslContextHandle*)sslContext, (_SSL_INFO*)(*(int*)((nint)core + 57148)), pRecvBuf, 1);
     }
     else
     {
@@ -170,7 +169,7 @@ internal static unsafe short ReadBlock(MailLib.Imap4Core* core, sbyte* lpBuf, in
   int nRemaining;
   sbyte* pCur;
   uint timeTick;
-  uint pNetInf;
+  uint sslContext;
   MailLib.Imap4Core* pSslSlot;
 
   timeTick = GetTickCount();
@@ -182,10 +181,10 @@ internal static unsafe short ReadBlock(MailLib.Imap4Core* core, sbyte* lpBuf, in
     pSslSlot = (MailLib.Imap4Core*)((nint)core + 57144);
     do
     {
-      pNetInf = (uint)(*(int*)pSslSlot);
-      if (pNetInf != 0U)
+      sslContext = (uint)(*(int*)pSslSlot);
+      if (sslContext != 0U)
       {
-        nReceived = SslRead((SslContextHandle*)pNetInf, (_SSL_INFO*)(*(int*)((nint)core + 57148)), pCur, nRemaining);
+        nReceived = SslRead((SslContextHandle*)sslContext, (_SSL_INFO*)(*(int*)((nint)core + 57148)), pCur, nRemaining);
       }
       else
       {
@@ -277,7 +276,7 @@ internal static unsafe sbyte* ParseAtomToken(MailLib.Imap4Core* core, sbyte* lpL
   sbyte* pCur;
   int spaceCnt;
   sbyte curByte;
-  sbyte qb;
+  sbyte copied;
   sbyte* pSrc;
   sbyte* pDest;
   sbyte* parenthesisStart;
@@ -322,12 +321,12 @@ internal static unsafe sbyte* ParseAtomToken(MailLib.Imap4Core* core, sbyte* lpL
         pDest = token;
         do
         {
-          qb = *pSrc;
-          *pDest = qb;
+          copied = *pSrc;
+          *pDest = copied;
           pDest = (sbyte*)((nint)pDest + 1);
           pSrc = (sbyte*)((nint)pSrc + 1);
         }
-        while (qb != 0 && (nint)pDest - (nint)token < 1023);
+        while (copied != 0 && (nint)pDest - (nint)token < 1023);
         *(sbyte*)((nint)token + 1023) = 0;
       }
       StripToAtomChars(core, token);
@@ -363,7 +362,7 @@ internal static unsafe sbyte* ParseQuotedToken(MailLib.Imap4Core* core, sbyte* l
   sbyte* pCur;
   int spaceCnt;
   sbyte curByte;
-  sbyte qb;
+  sbyte copied;
   sbyte* pSrc;
   sbyte* pDest;
   sbyte* parenthesisStart;
@@ -408,12 +407,12 @@ internal static unsafe sbyte* ParseQuotedToken(MailLib.Imap4Core* core, sbyte* l
         pDest = token;
         do
         {
-          qb = *pSrc;
-          *pDest = qb;
+          copied = *pSrc;
+          *pDest = copied;
           pDest = (sbyte*)((nint)pDest + 1);
           pSrc = (sbyte*)((nint)pSrc + 1);
         }
-        while (qb != 0 && (nint)pDest - (nint)token < 5119);
+        while (copied != 0 && (nint)pDest - (nint)token < 5119);
         *(sbyte*)((nint)token + 5119) = 0;
       }
       StripToQuotedChars(core, token);
@@ -550,34 +549,34 @@ internal static unsafe void StripToQuotedChars(MailLib.Imap4Core* core, sbyte* s
 
 internal static unsafe short AppendToBuffer(MailLib.Imap4Core* core, sbyte* lpLine)
 {
-    MailLib.Imap4Core* pMap;
+    sbyte* pDest;
     sbyte currentChar;
     sbyte* pSource;
 
-    pMap = (MailLib.Imap4Core*)((nint)core + 16604);
+    pDest = (sbyte*)((nint)core + 16604);
 
-    if (*(sbyte*)pMap != 0)
+    if (*pDest != 0)
     {
         do
         {
-            pMap = (MailLib.Imap4Core*)((nint)pMap + 1);
-        } while (*(sbyte*)pMap != 0);
+            pDest = (sbyte*)((nint)pDest + 1);
+        } while (*pDest != 0);
     }
 
     pSource = lpLine;
     currentChar = *lpLine;
 
-    *(sbyte*)pMap = currentChar;
+    *pDest = currentChar;
 
     if (currentChar != 0)
     {
         do
         {
-            pMap = (MailLib.Imap4Core*)((nint)pMap + 1);
+            pDest = (sbyte*)((nint)pDest + 1);
             pSource = (sbyte*)((nint)pSource + 1);
             sbyte nextChar = *pSource;
             currentChar = nextChar;
-            *(sbyte*)pMap = nextChar;
+            *pDest = nextChar;
         } while (currentChar != 0);
     }
     return 0;
@@ -840,7 +839,7 @@ internal static unsafe short SendLine(MailLib.Imap4Core* core, sbyte* lpLine)
   int remaining;
   sbyte* pSend;
   sbyte* pEnd;
-  uint uiClosed;
+  uint sslContext;
   uint tik;
   sbyte firstChar;
   MailLib.Imap4Core* pSslSlot;
@@ -863,11 +862,11 @@ internal static unsafe short SendLine(MailLib.Imap4Core* core, sbyte* lpLine)
     pSslSlot = (MailLib.Imap4Core*)((nint)core + 57144);
     do
     {
-      uiClosed = (uint)(*(int*)pSslSlot);
+      sslContext = (uint)(*(int*)pSslSlot);
 
-      if (uiClosed != 0U)
+      if (sslContext != 0U)
       {
-        sent = SslWrite((SslContextHandle*)uiClosed, (_SSL_INFO*)(*(int*)((nint)core + 57148)), pSend, remaining);
+        sent = SslWrite((SslContextHandle*)sslContext, (_SSL_INFO*)(*(int*)((nint)core + 57148)), pSend, remaining);
       }
       else
       {
@@ -1144,7 +1143,7 @@ internal static unsafe int ContainsDbcsLead(MailLib.Imap4Core* core, sbyte* str)
 }
 
 
-internal static unsafe IntRangeAllocator* ResetIntVector(IntRangeAllocator* vector)
+internal static unsafe IntVector* ResetIntVector(IntVector* vector)
 {
   *(int*)((nint)vector + 4) = 0;
   *(int*)((nint)vector + 8) = 0;
@@ -1153,7 +1152,7 @@ internal static unsafe IntRangeAllocator* ResetIntVector(IntRangeAllocator* vect
 }
 
 
-internal static unsafe void FreeIntVector(IntRangeAllocator* vector)
+internal static unsafe void FreeIntVector(IntVector* vector)
 {
   uint uiBegin;
 
@@ -1168,7 +1167,7 @@ internal static unsafe void FreeIntVector(IntRangeAllocator* vector)
 }
 
 
-internal static unsafe int* IntVectorAt(IntRangeAllocator* vector, uint _Pos)
+internal static unsafe int* IntVectorAt(IntVector* vector, uint _Pos)
 {
   uint uiBegin;
 
@@ -1209,7 +1208,7 @@ internal static unsafe ElementRecord* ElementVectorAt(ElementVector* vector, uin
 }
 
 
-internal static unsafe uint IntVectorCount(IntRangeAllocator* vector)
+internal static unsafe uint IntVectorCount(IntVector* vector)
 {
   int numES;
   uint uiBegin;
@@ -1227,7 +1226,7 @@ internal static unsafe uint IntVectorCount(IntRangeAllocator* vector)
 }
 
 
-internal static unsafe IntIterator* IntVectorBegin(IntRangeAllocator* vector, IntIterator* iterator)
+internal static unsafe IntIterator* IntVectorBegin(IntVector* vector, IntIterator* iterator)
 {
   int* pFirst;
 
@@ -1243,7 +1242,7 @@ internal static unsafe IntIterator* IntVectorBegin(IntRangeAllocator* vector, In
 }
 
 
-internal static unsafe IntIterator* IntVectorEnd(IntRangeAllocator* vector, IntIterator* iterator)
+internal static unsafe IntIterator* IntVectorEnd(IntVector* vector, IntIterator* iterator)
 {
   int* pLast;
 
@@ -1259,7 +1258,7 @@ internal static unsafe IntIterator* IntVectorEnd(IntRangeAllocator* vector, IntI
 }
 
 
-internal static unsafe uint IntVectorSize(IntRangeAllocator* vector)
+internal static unsafe uint IntVectorSize(IntVector* vector)
 {
   int numES;
   uint uiBegin;
@@ -1277,7 +1276,7 @@ internal static unsafe uint IntVectorSize(IntRangeAllocator* vector)
 }
 
 
-internal static unsafe bool ReserveIntVector(IntRangeAllocator* vector, uint _Capacity)
+internal static unsafe bool ReserveIntVector(IntVector* vector, uint _Capacity)
 {
   int* pBuffer;
 
@@ -1303,7 +1302,7 @@ internal static unsafe bool ReserveIntVector(IntRangeAllocator* vector, uint _Ca
 }
 
 
-internal static unsafe void ReleaseIntVector(IntRangeAllocator* vector)
+internal static unsafe void ReleaseIntVector(IntVector* vector)
 {
   uint uiBegin;
 
@@ -1318,7 +1317,7 @@ internal static unsafe void ReleaseIntVector(IntRangeAllocator* vector)
 }
 
 
-internal static unsafe int* FillInts(IntRangeAllocator* vector, int* _Ptr, uint _Count, int* _Val)
+internal static unsafe int* FillInts(IntVector* vector, int* _Ptr, uint _Count, int* _Val)
 {
   int* pCur;
   uint newCount;
@@ -1499,13 +1498,13 @@ internal static unsafe EmptyBlockB* GetElementAllocator(EmptyBlockB* allocator, 
 }
 
 
-internal static unsafe uint IntVectorMaxSize(IntRangeAllocator* vector)
+internal static unsafe uint IntVectorMaxSize(IntVector* vector)
 {
   return (uint)0x3fffffff;
 }
 
 
-internal static unsafe void ClearIntRange(IntRangeAllocator* vector, int* _First, int* _Last)
+internal static unsafe void ClearIntRange(IntVector* vector, int* _First, int* _Last)
 {
   return;
 }

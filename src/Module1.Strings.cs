@@ -7,7 +7,7 @@ using MailLib;
 
 internal unsafe partial class Module1
 {
-    internal static void UnloadLibrary(SslContextHandle* step)
+    internal static void UnloadLibrary(SslContextHandle* context)
     {
         ERR_free_strings();
         if (sslLibrary != null)
@@ -18,17 +18,17 @@ internal unsafe partial class Module1
     }
     internal static int VerifyCallback(int ok, x509_store_ctx_st* ctx)
     {
-        _SSL_INFO* step;
-        ssl_st* step2;
+        _SSL_INFO* info;
+        ssl_st* ssl;
         int depth;
         depth = X509_STORE_CTX_get_error_depth(ctx);
-        step2 = (ssl_st*)X509_STORE_CTX_get_ex_data(ctx, SSL_get_ex_data_X509_STORE_CTX_idx());
-        if (step2 != null)
+        ssl = (ssl_st*)X509_STORE_CTX_get_ex_data(ctx, SSL_get_ex_data_X509_STORE_CTX_idx());
+        if (ssl != null)
         {
-            step = (_SSL_INFO*)SSL_get_ex_data(step2, sslInfoIndex);
-            if (step != null)
+            info = (_SSL_INFO*)SSL_get_ex_data(ssl, sslInfoIndex);
+            if (info != null)
             {
-                if (depth > step->nVerifyDepth)
+                if (depth > info->nVerifyDepth)
                 {
                     ok = 0;
                     X509_STORE_CTX_set_error(ctx, 22);
@@ -68,7 +68,7 @@ internal unsafe partial class Module1
         }
         return (int)(end - buf);
     }
-    internal static int SslWrite(SslContextHandle* step, _SSL_INFO* pSi, sbyte* pszBuffer, int nBufferSize)
+    internal static int SslWrite(SslContextHandle* context, _SSL_INFO* pSi, sbyte* pszBuffer, int nBufferSize)
     {
         if (pSi != null)
         {
@@ -76,7 +76,7 @@ internal unsafe partial class Module1
         }
         return -1;
     }
-    internal static int SslRead(SslContextHandle* step, _SSL_INFO* pSi, sbyte* pszBuffer, int nBufferSize)
+    internal static int SslRead(SslContextHandle* context, _SSL_INFO* pSi, sbyte* pszBuffer, int nBufferSize)
     {
         if (pSi != null)
         {
@@ -84,7 +84,7 @@ internal unsafe partial class Module1
         }
         return -1;
     }
-    internal static int SslShutdown(SslContextHandle* step, _SSL_INFO* pSi)
+    internal static int SslShutdown(SslContextHandle* context, _SSL_INFO* pSi)
     {
         ssl_st* sslHandle;
         if (pSi != null)
@@ -98,7 +98,7 @@ internal unsafe partial class Module1
         }
         return -1;
     }
-    internal static int SslRelease(SslContextHandle* step, _SSL_INFO* pSi)
+    internal static int SslRelease(SslContextHandle* context, _SSL_INFO* pSi)
     {
         ssl_st* sslHandle;
         ssl_ctx_st* contextHandle;
@@ -125,14 +125,14 @@ internal unsafe partial class Module1
     {
         ReleaseRef(pOldData);
     }
-    internal static void* DeleteString(CString* step, uint flags)
+    internal static void* DeleteString(CString* pThis, uint flags)
     {
-        ReleaseRef(step);
+        ReleaseRef(pThis);
         if ((flags & 1) != 0)
         {
-            delete(step);
+            delete(pThis);
         }
-        return step;
+        return pThis;
     }
     internal static void ReleaseStrings(CString* pOldData, int nCount)
     {
@@ -1148,19 +1148,19 @@ internal unsafe partial class Module1
     {
         return FindChar(_Str, _Ch);
     }
-    internal static void* DestroyImap4Core(Imap4Core* step, uint flags)
+    internal static void* DestroyImap4Core(Imap4Core* core, uint flags)
     {
-        ReleaseImap4Core(step);
+        ReleaseImap4Core(core);
         if ((flags & 1) != 0)
         {
-            delete(step);
+            delete(core);
         }
-        return step;
+        return core;
     }
-    internal static std._Iterator_base* ResetIterator(std._Iterator_base* step)
+    internal static std._Iterator_base* ResetIterator(std._Iterator_base* pThis)
     {
-        step->_Unused = 0;
-        return step;
+        pThis->_Unused = 0;
+        return pThis;
     }
     internal static void* ConstructAt(uint __unnamed000, void* _Where)
     {
@@ -1169,22 +1169,22 @@ internal unsafe partial class Module1
     internal static void delete(void* _Ptr, void* _Where)
     {
     }
-    internal static sbyte* GetWhat(std.logic_error* step)
+    internal static sbyte* GetWhat(std.logic_error* pThis)
     {
-        return GetRecordText((ElementRecord*)((long)step + 12L));
+        return GetRecordText((ElementRecord*)((long)pThis + 12L));
     }
-    internal static void* DestroySsl(SslContextHandle* step, uint flags)
+    internal static void* DestroySsl(SslContextHandle* context, uint flags)
     {
-        UnloadLibrary(step);
+        UnloadLibrary(context);
         if ((flags & 1) != 0)
         {
-            delete(step);
+            delete(context);
         }
-        return step;
+        return context;
     }
-    internal static short CleanupSocketsFor(Imap4Core* step)
+    internal static short CleanupSocketsFor(Imap4Core* core)
     {
-        if (*(byte*)((long)step + 160L) != 0)
+        if (*(byte*)((long)core + 160L) != 0)
         {
             WSACleanup();
         }

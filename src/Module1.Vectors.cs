@@ -204,7 +204,7 @@ internal partial class Module1
     }
 
     internal static unsafe int* CopyIntRangeUninit(
-      IntRangeAllocator* allocator,
+      IntVector* vector,
       int* _First,
       int* _Last,
       int* _Ptr)

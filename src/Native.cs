@@ -81,7 +81,7 @@ internal unsafe struct hostent { public sbyte* h_name; public sbyte** h_aliases;
 [StructLayout(LayoutKind.Sequential, Size = 88)] internal struct MD5_CTX { }
 
 // std::vector<int> and std::vector<std::string> (16 bytes: proxy, first, last, end) and their helpers.
-[StructLayout(LayoutKind.Sequential, Size = 16)] internal struct IntRangeAllocator { }
+[StructLayout(LayoutKind.Sequential, Size = 16)] internal struct IntVector { }
 [StructLayout(LayoutKind.Sequential, Size = 16)] internal struct ElementVector { }
 [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct IntIterator { }
 [StructLayout(LayoutKind.Sequential, Size = 8)] internal struct IntIterator2 { }
