@@ -1,6 +1,6 @@
-// The native half's foundation that the first commit calls and does not hold: MFC CString members,
-// std::vector allocation, the MD5 transform, trace and message pump, the cores' construction and
-// Init, the socket and SSL set-up that Smtp, Pop3 and Imap4 share, and the C++/CLI start-up cells.
+// The native half's foundation: MFC CString members, std::vector allocation, the MD5 transform,
+// trace and message pump, the cores' construction and Init, the socket and SSL set-up that Smtp,
+// Pop3 and Imap4 share, and the C++/CLI start-up cells.
 using System;
 using System.Runtime.InteropServices;
 using MailLib;

@@ -1,7 +1,6 @@
 // Message parsing that Pop3 and Imap4 share: MIME entities, transfer encodings, charsets, RFC 2047
 // encoded-words and message/partial merging. Work is on byte strings (Latin-1, one char per byte);
-// the decoding itself goes through the first commit's Base64Encode, QuotedPrintableDecode and
-// ConvertIso2022ToSjis.
+// the decoding itself goes through Base64Encode, QuotedPrintableDecode and ConvertIso2022ToSjis.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -283,7 +282,7 @@ internal unsafe partial class Module1
         }
     }
 
-    /// <summary>Runs one of the first commit's NUL-terminated decoders over managed bytes.</summary>
+    /// <summary>Runs one of the NUL-terminated decoders over managed bytes.</summary>
     private static byte[] Decode(byte[] input, delegate*<sbyte*, sbyte*, int> decoder)
     {
         byte[] source = new byte[input.Length + 1];

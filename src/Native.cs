@@ -1,5 +1,5 @@
-// The native types of the mixed assembly that the first commit names and does not define: the
-// 32-bit MFC, MSVC runtime, std, Win32, Winsock and OpenSSL layouts the code reads at fixed offsets.
+// The native types of the mixed assembly: the 32-bit MFC, MSVC runtime, std, Win32, Winsock and
+// OpenSSL layouts the code reads at fixed offsets.
 global using ElementRecord = std.ElementRecord;
 global using EmptyBlockA = std.EmptyBlockA;
 global using EmptyBlockB = std.EmptyBlockB;

@@ -3,7 +3,7 @@ using System.Linq;
 using MailLib;
 using Xunit;
 
-// The first commit's own rules (decoders, MD5) through libwin32.
+// The native half's own rules (decoders, MD5) through libwin32.
 public unsafe class CoreTests
 {
     // Native text below 2 GB, as the code expects.

@@ -33,7 +33,7 @@ public class Imap4Tests
 
     const string Text = "From: alice@localhost\r\nTo: bob@localhost\r\nSubject: hello {0}\r\n\r\nbody {0}\r\n";
 
-    [Fact] // I1
+    [Fact]
     public void SessionLogsInRunsCommandsAndLogsOut()
     {
         Imap4 imap = Open(login: false);
@@ -71,7 +71,7 @@ public class Imap4Tests
         Assert.Equal(0, imap.LogOut());
     }
 
-    [Fact] // I2
+    [Fact]
     public void MailBoxesAreManagedAndCounted()
     {
         Imap4 imap = Open();
@@ -113,7 +113,7 @@ public class Imap4Tests
         imap.LogOut();
     }
 
-    [Fact] // I3
+    [Fact]
     public void AppendedMessageIsFoundBySearch()
     {
         Imap4 imap = Open();
@@ -132,7 +132,7 @@ public class Imap4Tests
         imap.LogOut();
     }
 
-    [Fact] // I8
+    [Fact]
     public void TlsVerifiesTheServerAndTraces()
     {
         string trace = Path.GetTempFileName();
@@ -177,7 +177,7 @@ public class Imap4Tests
         return box;
     }
 
-    [Fact] // I4
+    [Fact]
     public void FetchesGiveBackWhatWasStored()
     {
         Imap4 imap = Open();
@@ -223,7 +223,7 @@ public class Imap4Tests
         imap.LogOut();
     }
 
-    [Fact] // I5
+    [Fact]
     public void ListMailListsEveryMessageWithItsFlags()
     {
         Imap4 imap = Open();
@@ -245,7 +245,7 @@ public class Imap4Tests
         imap.LogOut();
     }
 
-    [Fact] // I6
+    [Fact]
     public void StoreCopyAndDeleteChangeTheMailBox()
     {
         Imap4 imap = Open();
@@ -266,7 +266,7 @@ public class Imap4Tests
         Assert.False(imap.IsConnected());
     }
 
-    [Fact] // I7
+    [Fact]
     public void MergePartialMailsRestoresTheSplitMail()
     {
         Imap4 imap = Open();

@@ -50,7 +50,7 @@ public class Pop3Tests
         return row == null ? (short)0 : (short)(int)row["No"];
     }
 
-    [Fact] // P1
+    [Fact]
     public void SessionLogsInWithUserPassAndApop()
     {
         Pop3 pop = Open(connect: false);
@@ -73,7 +73,7 @@ public class Pop3Tests
         Assert.Equal(0, pop.Terminate());
     }
 
-    [Fact] // P2
+    [Fact]
     public void ListMailGivesNumberSizeAndHeaders()
     {
         string subject = Deliver(Unique("list"));
@@ -93,7 +93,7 @@ public class Pop3Tests
         pop.Quit();
     }
 
-    [Fact] // P3
+    [Fact]
     public void RetrieveGivesTextAndBodyToPropertyAndFile()
     {
         string subject = DeliverMultipart(Unique("body"));
@@ -126,7 +126,7 @@ public class Pop3Tests
         pop.Quit();
     }
 
-    [Fact] // P4
+    [Fact]
     public void RetrieveMailParsesTheMessage()
     {
         string subject = DeliverMultipart(Unique("mail"));
@@ -141,7 +141,7 @@ public class Pop3Tests
         pop.Quit();
     }
 
-    [Fact] // P5
+    [Fact]
     public void SaveAttachmentWritesTheNamedOrFirstAttachment()
     {
         string subject = DeliverMultipart(Unique("file"));
@@ -155,7 +155,7 @@ public class Pop3Tests
         pop.Quit();
     }
 
-    [Fact] // P6
+    [Fact]
     public void UidlDeleteAndReset()
     {
         string subject = Deliver(Unique("delete"));
@@ -176,7 +176,7 @@ public class Pop3Tests
         pop.Quit();
     }
 
-    [Fact] // P7
+    [Fact]
     public void PartialMailComesBackWhole()
     {
         string subject = Unique("split"), id = Guid.NewGuid().ToString("N");
@@ -193,7 +193,7 @@ public class Pop3Tests
         pop.Quit();
     }
 
-    [Fact] // P8
+    [Fact]
     public void TlsVerifiesTheServerAndTraces()
     {
         string trace = Path.GetTempFileName();

@@ -47,7 +47,7 @@ public class SmtpTests
 
     static string Words(string text) => Regex.Replace(text, @"=\?ISO-2022-JP\?B\?([^?]*)\?=(\s+(?==\?))?", m => Jis.GetString(Convert.FromBase64String(m.Groups[1].Value)));
 
-    [Fact] // S1
+    [Fact]
     public void SessionConnectsNoopsAndQuits()
     {
         Smtp smtp = Open();
@@ -65,7 +65,7 @@ public class SmtpTests
         Assert.Equal(10061, closed.LastSockError);
     }
 
-    [Fact] // S2
+    [Fact]
     public void AuthenticatesWithPlainLoginAndCramMd5()
     {
         foreach (var type in new[] { SmtpAuthTypeValues.nmSmtpAuthPlain, SmtpAuthTypeValues.nmSmtpAuthLogin, SmtpAuthTypeValues.nmSmtpAuthCRAMMD5 })
@@ -83,7 +83,7 @@ public class SmtpTests
         }
     }
 
-    [Fact] // S3
+    [Fact]
     public void ImplicitTlsVerifiesTheServerCertificate()
     {
         setenv("SSL_CERT_FILE", Path.Combine(Servers, "cert.pem"), 1);
@@ -98,7 +98,7 @@ public class SmtpTests
         Assert.Contains("certificate", untrusted.LastSSLError);
     }
 
-    [Fact] // S4
+    [Fact]
     public void SendsPlainHtmlAndJapaneseMail()
     {
         Smtp smtp = Open();
@@ -131,7 +131,7 @@ public class SmtpTests
         Assert.Equal(0, smtp.Quit());
     }
 
-    [Fact] // S5
+    [Fact]
     public void SendsAFileAsBase64AndQuotedPrintable()
     {
         byte[] data = Enumerable.Range(0, 256).Select(i => (byte)i).Concat(Encoding.ASCII.GetBytes("\r\n.dot\r\n")).ToArray();
@@ -165,7 +165,7 @@ public class SmtpTests
         smtp.Quit();
     }
 
-    [Fact] // S6
+    [Fact]
     public void RequestsDeliveryStatusNotification()
     {
         Smtp smtp = Open();
@@ -177,7 +177,7 @@ public class SmtpTests
         smtp.Quit();
     }
 
-    [Fact] // S7
+    [Fact]
     public void SplitsAMessageIntoPartialMails()
     {
         Smtp smtp = Open();
@@ -209,7 +209,7 @@ public class SmtpTests
         smtp.Quit();
     }
 
-    [Fact] // S8
+    [Fact]
     public void TracesTheDialogue()
     {
         string trace = Path.GetTempFileName();
