@@ -242,7 +242,7 @@ internal unsafe partial class Module1
     internal static short WriteOutput(byte* core, int type, int property, int name, int folder, int numbering, int osError, int number, byte[] data, bool sanitize, out string fileName)
     {
         fileName = CoreText(core, name);
-        if (*(int*)(core + type) == 0)
+        if (*(DocOutTypeValues*)(core + type) == DocOutTypeValues.nmDocOutProperty)
         {
             fixed (byte* text = data)
                 AssignCopy((CString*)(core + property), data.Length, (sbyte*)text);
@@ -279,16 +279,16 @@ internal unsafe partial class Module1
     }
 
     /// <summary>Appends a line to the trace file per TraceOption (1: as is, 2: with the time).</summary>
-    internal static void WriteTrace(int option, CString* fileName, sbyte* line)
+    internal static void WriteTrace(TraceOptionValues option, CString* fileName, sbyte* line)
     {
-        if (option == 0 || *fileName->pchData == 0)
+        if (option == TraceOptionValues.nmTraceOff || *fileName->pchData == 0)
             return;
         _iobuf* file;
         fixed (byte* mode = "ab\0"u8)
             file = fopen(fileName->pchData, (sbyte*)mode);
         if (file == null)
             return;
-        if (option == 2)
+        if (option == TraceOptionValues.nmTraceToFileWithTime)
         {
             byte[] stamp = Ansi.GetBytes(DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss "));
             fixed (byte* p = stamp)
@@ -302,8 +302,8 @@ internal unsafe partial class Module1
         fclose(file);
     }
 
-    internal static void TraceData(Imap4Core* core, sbyte* line) => WriteTrace(*(int*)((byte*)core + 180), (CString*)((byte*)core + 16), line);
-    internal static void TraceData(Pop3Core* core, sbyte* line) => WriteTrace(*(int*)((byte*)core + 28), (CString*)((byte*)core + 80), line);
+    internal static void TraceData(Imap4Core* core, sbyte* line) => WriteTrace(*(TraceOptionValues*)((byte*)core + 180), (CString*)((byte*)core + 16), line);
+    internal static void TraceData(Pop3Core* core, sbyte* line) => WriteTrace(*(TraceOptionValues*)((byte*)core + 28), (CString*)((byte*)core + 80), line);
 
     /// <summary>Pumps the thread's message queue, as the transfer loops do when PumpMessage is set.</summary>
     internal static void PumpMessages()
@@ -319,9 +319,9 @@ internal unsafe partial class Module1
     internal static void NotifyTransfer(Imap4Core* core) => PumpMessages();
 
     /// <summary>Shows an error in the message box when ShowErrorMessage is on.</summary>
-    internal static void ShowError(int showErrorMessage, string text)
+    internal static void ShowError(ShowErrorMessageValues showErrorMessage, string text)
     {
-        if (showErrorMessage == 0)
+        if (showErrorMessage == ShowErrorMessageValues.nmErrorMessageOff)
             return;
         byte[] bytes = Ansi.GetBytes(text + "\0");
         fixed (byte* p = bytes)
@@ -341,10 +341,10 @@ internal unsafe partial class Module1
         new Span<byte>(p, 10468).Clear();
         InitializeStrings(p, 44, 108);
         *(short*)(p + 126) = 25;
-        *(int*)(p + 24) = 1;
-        *(int*)(p + 16) = 1;
+        *(FnEncodingValues*)(p + 24) = FnEncodingValues.nmBase64Encode;
+        *(ShowErrorMessageValues*)(p + 16) = ShowErrorMessageValues.nmErrorMessageOn;
         *(p + 124) = 1;
-        *(int*)(p + 10460) = -1;
+        *(SSLTypeValues*)(p + 10460) = SSLTypeValues.nmNoSSL;
         return core;
     }
 
@@ -354,12 +354,12 @@ internal unsafe partial class Module1
         new Span<byte>(p, 33768).Clear();
         InitializeStrings(p, 48, 80);
         *(short*)(p + 46) = 110;
-        *(int*)(p + 20) = 1;
-        *(int*)(p + 24) = 1;
+        *(ShowErrorMessageValues*)(p + 20) = ShowErrorMessageValues.nmErrorMessageOn;
+        *(DocOutTypeValues*)(p + 24) = DocOutTypeValues.nmDocOutFileName;
         *(p + 84) = 1;
         *(p + 86) = 1;
         *(p + 88) = 1;
-        *(int*)(p + 33248) = -1;
+        *(SSLTypeValues*)(p + 33248) = SSLTypeValues.nmNoSSL;
         return core;
     }
 
@@ -369,11 +369,11 @@ internal unsafe partial class Module1
         new Span<byte>(p, 57696).Clear();
         InitializeStrings(p, 4, 48);
         *(short*)p = 143;
-        *(int*)(p + 176) = 1;
-        *(int*)(p + 184) = 1;
+        *(ShowErrorMessageValues*)(p + 176) = ShowErrorMessageValues.nmErrorMessageOn;
+        *(DocOutTypeValues*)(p + 184) = DocOutTypeValues.nmDocOutFileName;
         *(p + 158) = 1;
         *(p + 160) = 1;
-        *(int*)(p + 57176) = -1;
+        *(SSLTypeValues*)(p + 57176) = SSLTypeValues.nmNoSSL;
         return core;
     }
 
@@ -500,7 +500,7 @@ internal unsafe partial class Module1
     /// certificate is checked against OpenSSL's default verify paths. The SslContextHandle and
     /// _SSL_INFO go into the two 4-byte slots; a failure leaves its reason in lastSslError (512).
     /// </summary>
-    internal static short StartSsl(uint sock, int sslType, int sslVerify, int* handleSlot, int* infoSlot, sbyte* lastSslError)
+    internal static short StartSsl(uint sock, SSLTypeValues sslType, SSLVerifyValues sslVerify, int* handleSlot, int* infoSlot, sbyte* lastSslError)
     {
         SSL_library_init();
         SSL_load_error_strings();
@@ -508,14 +508,15 @@ internal unsafe partial class Module1
         _SSL_INFO* info = (_SSL_INFO*)LocalAlloc(0x40, (uint)sizeof(_SSL_INFO));
         *handleSlot = (int)handle;
         *infoSlot = (int)info;
-        ssl_method_st* method = sslType == 1 ? TLSv1_client_method() : sslType == 2 ? SSLv3_client_method() : sslType == 3 ? SSLv2_client_method() : SSLv23_client_method();
+        ssl_method_st* method = sslType == SSLTypeValues.nmTLSv1 ? TLSv1_client_method() : sslType == SSLTypeValues.nmSSLv3 ? SSLv3_client_method()
+            : sslType == SSLTypeValues.nmSSLv2 ? SSLv2_client_method() : SSLv23_client_method();
         string error = null;
         if (method == null || (info->hCtx = SSL_CTX_new(method)) == null)
             error = "SSL method not available";
         else
         {
             info->nVerifyDepth = 9;
-            if (sslVerify != 0)
+            if (sslVerify == SSLVerifyValues.nmVerify)
             {
                 SSL_CTX_set_default_verify_paths(info->hCtx);
                 SSL_CTX_set_verify(info->hCtx, 1, Marshal.GetFunctionPointerForDelegate(verifyHandler));

@@ -29,7 +29,7 @@ internal unsafe partial class Module1
             *(int*)((byte*)core + 208) = 0;
         }
         AssignText(text, ImapSlot(core, 24));
-        ShowError(*(int*)((byte*)core + 176), text);
+        ShowError(*(ShowErrorMessageValues*)((byte*)core + 176), text);
         return code;
     }
 
@@ -141,7 +141,7 @@ internal unsafe partial class Module1
         *(int*)(p + 216) = (int)sock;
         *(int*)(p + 188) = 0;
         *(p + 57184) = 0;
-        short result = *(int*)(p + 57176) == -1 ? (short)0 : StartSsl(sock, *(int*)(p + 57176), *(int*)(p + 57180), (int*)(p + 57144), (int*)(p + 57148), (sbyte*)(p + 57184));
+        short result = *(SSLTypeValues*)(p + 57176) == SSLTypeValues.nmNoSSL ? (short)0 : StartSsl(sock, *(SSLTypeValues*)(p + 57176), *(SSLVerifyValues*)(p + 57180), (int*)(p + 57144), (int*)(p + 57148), (sbyte*)(p + 57184));
         if (result != 0)
             ImapFailure(core, result, AnsiString((sbyte*)(p + 57184)));
         else

@@ -19,8 +19,8 @@ internal unsafe partial class Module1
         if (sock == uint.MaxValue)
             return Pop3Result(core, 2001);
         *(int*)(p + 104) = (int)sock;
-        short result = *(int*)(p + 33248) == -1 ? (short)0
-            : StartSsl(sock, *(int*)(p + 33248), *(int*)(p + 33252), (int*)(p + 33216), (int*)(p + 33220), (sbyte*)(p + 33256));
+        short result = *(SSLTypeValues*)(p + 33248) == SSLTypeValues.nmNoSSL ? (short)0
+            : StartSsl(sock, *(SSLTypeValues*)(p + 33248), *(SSLVerifyValues*)(p + 33252), (int*)(p + 33216), (int*)(p + 33220), (sbyte*)(p + 33256));
         if (result == 0)
             result = ReadReply(core, 2003);
         if (result != 0)
@@ -48,7 +48,7 @@ internal unsafe partial class Module1
         byte* p = (byte*)core;
         string user = CoreText(core, 56);
         sbyte* password = ((CString*)(p + 60))->pchData;
-        if (*(int*)(p + 32) != 1)
+        if (*(PopAuthTypeValues*)(p + 32) != PopAuthTypeValues.nmAuthApop)
         {
             short result = Command(core, "USER " + user, 2004);
             return Pop3Result(core, result != 0 ? result : Command(core, "PASS " + AnsiString(password), 2004));
@@ -145,7 +145,7 @@ internal unsafe partial class Module1
         byte* p = (byte*)core;
         short result = RetrieveMessage(core, id, out byte[] raw);
         if (result == 0)
-            result = OutputDocument(core, id, Ansi.GetBytes(DecodeBody(raw, *(int*)(p + 36) == 0, *(p + 87) != 0, *(p + 84) != 0)));
+            result = OutputDocument(core, id, Ansi.GetBytes(DecodeBody(raw, *(ContentFormatValues*)(p + 36) == ContentFormatValues.nmDecoded, *(p + 87) != 0, *(p + 84) != 0)));
         return Pop3Result(core, result);
     }
 
@@ -191,7 +191,7 @@ internal unsafe partial class Module1
             *(int*)core = 0;
         }
         if (code != 0)
-            ShowError(*(int*)((byte*)core + 20), code == 2003 || code == 2004 ? CoreText(core, 76)
+            ShowError(*(ShowErrorMessageValues*)((byte*)core + 20), code == 2003 || code == 2004 ? CoreText(core, 76)
                 : code == 2002 ? AnsiString((sbyte*)core + 33256) : "Pop3 error " + code);
         return code;
     }
@@ -290,7 +290,7 @@ internal unsafe partial class Module1
     internal static short RetrieveMessage(Pop3Core* core, short id, out byte[] raw)
     {
         short result = FetchLines(core, "RETR " + id, out raw);
-        if (result != 0 || *(int*)((byte*)core + 16) != 1 || !IsPartialMessage(raw))
+        if (result != 0 || *(MessagePartialValues*)((byte*)core + 16) != MessagePartialValues.nmMsgPartial || !IsPartialMessage(raw))
             return result;
         var fragments = new List<byte[]> { raw };
         result = ListMessages(core, out string[] lines);

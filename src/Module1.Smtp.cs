@@ -35,8 +35,8 @@ internal unsafe partial class Module1
         *(uint*)(p + 152) = sock;
         *(int*)(p + 156) = 1;
         short result = 0;
-        if (*(int*)(p + 10460) != -1)
-            result = StartSsl(sock, *(int*)(p + 10460), *(int*)(p + 10464), (int*)(p + 160), (int*)(p + 164), (sbyte*)(p + 9436));
+        if (*(SSLTypeValues*)(p + 10460) != SSLTypeValues.nmNoSSL)
+            result = StartSsl(sock, *(SSLTypeValues*)(p + 10460), *(SSLVerifyValues*)(p + 10464), (int*)(p + 160), (int*)(p + 164), (sbyte*)(p + 9436));
         if (result == 0)
             result = SmtpExpect(core, 220, 2003);
         if (result == 0)
@@ -56,18 +56,18 @@ internal unsafe partial class Module1
     /// <summary>AUTH per SmtpAuthType: 1 CRAM-MD5, 2 LOGIN, 3 PLAIN; a refusal gives 2004.</summary>
     private static short SmtpAuthenticate(SmtpCore* core)
     {
-        int type = *(int*)((byte*)core + 40);
+        SmtpAuthTypeValues type = *(SmtpAuthTypeValues*)((byte*)core + 40);
         string user = CoreText(core, 104), password = CoreText(core, 108);
-        if (type == 3)
+        if (type == SmtpAuthTypeValues.nmSmtpAuthPlain)
             return SmtpCommand(core, "AUTH PLAIN " + Convert.ToBase64String(Ansi.GetBytes("\0" + user + "\0" + password)), 235, 2004);
-        if (type == 2)
+        if (type == SmtpAuthTypeValues.nmSmtpAuthLogin)
         {
             short result = SmtpCommand(core, "AUTH LOGIN", 334, 2004);
             if (result == 0)
                 result = SmtpCommand(core, Convert.ToBase64String(Ansi.GetBytes(user)), 334, 2004);
             return result != 0 ? result : SmtpCommand(core, Convert.ToBase64String(Ansi.GetBytes(password)), 235, 2004);
         }
-        if (type != 1)
+        if (type != SmtpAuthTypeValues.nmSmtpAuthCRAMMD5)
             return 0;
         short challenged = SmtpCommand(core, "AUTH CRAM-MD5", 334, 2004);
         if (challenged != 0)
@@ -90,7 +90,7 @@ internal unsafe partial class Module1
         if (from.Length == 0 || recipients.Count == 0)
             return SmtpFailure(core, 2007);
         short count = *(short*)((byte*)core + 128);
-        bool partial = *(int*)((byte*)core + 8) == 1 && count > 1;
+        bool partial = *(MessagePartialValues*)((byte*)core + 8) == MessagePartialValues.nmMsgPartial && count > 1;
         string[] kept = null;
         int next = -1;
         if (partial && keptFragments.TryGetValue((IntPtr)core, out kept))
@@ -121,12 +121,12 @@ internal unsafe partial class Module1
     private static short SmtpTransfer(SmtpCore* core, string from, List<string> recipients, string message)
     {
         byte* p = (byte*)core;
-        int notify = *(int*)(p + 32);
+        DeliveryStatusNotifyValues notify = *(DeliveryStatusNotifyValues*)(p + 32);
         string envelopeId = CoreText(core, 100), dsn = "", notifyText = "";
-        if (notify != 0)
+        if (notify != DeliveryStatusNotifyValues.nmNoNotify)
         {
-            dsn = (*(int*)(p + 36) == 1 ? " RET=FULL" : " RET=HDRS") + (envelopeId.Length > 0 ? " ENVID=" + XText(envelopeId) : "");
-            notifyText = " NOTIFY=" + new[] { "", "SUCCESS", "FAILURE", "SUCCESS,FAILURE" }[notify & 3];
+            dsn = (*(NotifyTypeValues*)(p + 36) == NotifyTypeValues.nmNotifyFull ? " RET=FULL" : " RET=HDRS") + (envelopeId.Length > 0 ? " ENVID=" + XText(envelopeId) : "");
+            notifyText = " NOTIFY=" + new[] { "", "SUCCESS", "FAILURE", "SUCCESS,FAILURE" }[(int)notify & 3];
         }
         short result = SmtpCommand(core, "MAIL FROM:<" + from + ">" + dsn, 250, 2003);
         foreach (string recipient in recipients)
@@ -160,7 +160,7 @@ internal unsafe partial class Module1
     private static short ComposeMessage(SmtpCore* core, out string outerHead, out string message)
     {
         byte* p = (byte*)core;
-        bool keepKana = *(int*)(p + 12) == 1;
+        bool keepKana = *(HankakuKanaConversionValues*)(p + 12) == HankakuKanaConversionValues.nmKanaNoConv;
         outerHead = message = null;
         StringBuilder head = new StringBuilder();
         string from = CoreText(core, 64), fromName = CoreText(core, 88), subject = CoreText(core, 80);
@@ -194,9 +194,9 @@ internal unsafe partial class Module1
         if (text.Length > 0 && !text.EndsWith("\r\n"))
             text += "\r\n";
         bool ascii = IsAscii(text);
-        string textEntity = "Content-Type: text/" + (*(int*)(p + 28) == 1 ? "html" : "plain") + "; charset=" + (ascii ? "us-ascii" : "ISO-2022-JP")
+        string textEntity = "Content-Type: text/" + (*(BodyContentTypeValues*)(p + 28) == BodyContentTypeValues.nmHtml ? "html" : "plain") + "; charset=" + (ascii ? "us-ascii" : "ISO-2022-JP")
             + "\r\nContent-Transfer-Encoding: 7bit\r\n\r\n" + (ascii ? text : Iso2022Text(text, keepKana));
-        if (*(int*)(p + 4) != 1)
+        if (*(DocInTypeValues*)(p + 4) != DocInTypeValues.nmDocInFileName)
         {
             message = head + textEntity;
             return 0;
@@ -215,9 +215,9 @@ internal unsafe partial class Module1
             return 2006;
         }
         string name = path.Substring(path.LastIndexOfAny(new[] { '\\', '/' }) + 1);
-        name = "\"" + (*(int*)(p + 24) == 1 ? EncodeWords(name, keepKana, int.MaxValue) : Iso2022Text(name, keepKana)) + "\"";
+        name = "\"" + (*(FnEncodingValues*)(p + 24) == FnEncodingValues.nmBase64Encode ? EncodeWords(name, keepKana, int.MaxValue) : Iso2022Text(name, keepKana)) + "\"";
         string contentType = CoreText(core, 84), description = CoreText(core, 92);
-        bool qp = *(int*)p == 1;
+        bool qp = *(ContentTransferEncodingValues*)p == ContentTransferEncodingValues.nmCTEQP;
         string boundary = "----=_MailLib_" + Guid.NewGuid().ToString("N");
         head.Append("Content-Type: multipart/mixed; boundary=\"" + boundary + "\"\r\n\r\n");
         if (text.Length > 0)
@@ -380,7 +380,7 @@ internal unsafe partial class Module1
             2009 => "send failed (socket error " + *(int*)(p + 132) + ")",
             _ => "receive failed (socket error " + *(int*)(p + 132) + ")",
         };
-        ShowError(*(int*)(p + 16), "Smtp error " + code + ": " + text);
+        ShowError(*(ShowErrorMessageValues*)(p + 16), "Smtp error " + code + ": " + text);
         return code;
     }
 
@@ -417,7 +417,7 @@ internal unsafe partial class Module1
         byte[] bytes = Encoding.Latin1.GetBytes(text + "\0");
         fixed (byte* data = bytes)
         {
-            WriteTrace(*(int*)(p + 20), (CString*)(p + 96), (sbyte*)data);
+            WriteTrace(*(TraceOptionValues*)(p + 20), (CString*)(p + 96), (sbyte*)data);
             return SendBytes(*(uint*)(p + 152), (int*)(p + 160), data, bytes.Length - 1, *(int*)(p + 140), (int*)(p + 132), *(int*)(p + 112) != 0);
         }
     }
@@ -452,7 +452,7 @@ internal unsafe partial class Module1
                 p[4272 + length++] = c;
         }
         p[4272 + length] = 0;
-        WriteTrace(*(int*)(p + 20), (CString*)(p + 96), (sbyte*)(p + 4272));
+        WriteTrace(*(TraceOptionValues*)(p + 20), (CString*)(p + 96), (sbyte*)(p + 4272));
         return (sbyte*)(p + 4272);
     }
 }
