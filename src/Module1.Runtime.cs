@@ -2,32 +2,32 @@
 internal partial class Module1 {
 
     [System.Diagnostics.DebuggerStepThrough()]
-    internal static unsafe HandleSlot* AllocHandle(HandleSlot* b) {
-        System.IntPtr m = ((System.IntPtr)(System.Runtime.InteropServices.GCHandle.Alloc(null)));
-        *((int*)(b)) = ((int)(m.ToPointer()));
-        return b;
+    internal static unsafe HandleSlot* AllocHandle(HandleSlot* slot) {
+        System.IntPtr handle = (System.IntPtr)System.Runtime.InteropServices.GCHandle.Alloc(null);
+        *(int*)slot = (int)handle;
+        return slot;
     }
     
     [System.Diagnostics.DebuggerStepThrough()]
-    internal static unsafe void FreeHandle(HandleSlot* b) {
-        System.IntPtr m = new System.IntPtr(*((int*)(b)));
-        System.Runtime.InteropServices.GCHandle n = ((System.Runtime.InteropServices.GCHandle)(m));
-        n.Free();
-        *((int*)(b)) = 0;
+    internal static unsafe void FreeHandle(HandleSlot* slot) {
+        System.IntPtr handle = new System.IntPtr(*(int*)slot);
+        System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)handle;
+        gcHandle.Free();
+        *(int*)slot = 0;
     }
     
     [System.Diagnostics.DebuggerStepThrough()]
-    internal static unsafe HandleSlot* SetHandleTarget(HandleSlot* b, string t) {
-        System.IntPtr m = new System.IntPtr(*((int*)(b)));
-        System.Runtime.InteropServices.GCHandle n = ((System.Runtime.InteropServices.GCHandle)(m));
-        n.Target = t;
-        return b;
+    internal static unsafe HandleSlot* SetHandleTarget(HandleSlot* slot, string target) {
+        System.IntPtr handle = new System.IntPtr(*(int*)slot);
+        System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)handle;
+        gcHandle.Target = target;
+        return slot;
     }
     
-    internal static unsafe string GetHandleTarget(HandleSlot* b) {
-        System.IntPtr m = new System.IntPtr(*((int*)(b)));
-        System.Runtime.InteropServices.GCHandle n = ((System.Runtime.InteropServices.GCHandle)(m));
-        return ((string)(n.Target));
+    internal static unsafe string GetHandleTarget(HandleSlot* slot) {
+        System.IntPtr handle = new System.IntPtr(*(int*)slot);
+        System.Runtime.InteropServices.GCHandle gcHandle = (System.Runtime.InteropServices.GCHandle)handle;
+        return (string)gcHandle.Target;
     }
     
     internal static unsafe void RegisterAtExit() {
@@ -45,23 +45,21 @@ internal partial class Module1 {
 
     [System.Diagnostics.DebuggerStepThrough()]
     internal static unsafe int _initatexit_m() {
-        bool n = true;
-        int m = 0;
-        if ((EnsureAtExitReady() == n)) {
-            System.IntPtr b = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            __onexitbegin_m = (delegate*<void>*)_encode_pointer(b.ToPointer());
+        int result = 0;
+        if (EnsureAtExitReady()) {
+            System.IntPtr list = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
+            __onexitbegin_m = (delegate*<void>*)_encode_pointer(list.ToPointer());
             __onexitend_m = __onexitbegin_m;
             __exit_list_size = 32;
-            m = 1;
+            result = 1;
         }
-        return m;
+        return result;
     }
     [System.Diagnostics.DebuggerStepThrough()]
     internal static unsafe int _initatexit_app_domain() {
-        bool m = true;
-        if ((EnsureAtExitReady() == m)) {
-            System.IntPtr b = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
-            __onexitbegin_app_domain = ((delegate*<void>*)(_encode_pointer(b.ToPointer())));
+        if (EnsureAtExitReady()) {
+            System.IntPtr list = System.Runtime.InteropServices.Marshal.AllocHGlobal(128);
+            __onexitbegin_app_domain = (delegate*<void>*)_encode_pointer(list.ToPointer());
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32;
         }
@@ -69,16 +67,15 @@ internal partial class Module1 {
     }
 
     [System.Diagnostics.DebuggerStepThrough()]
-    internal static unsafe void SetHandleValue(HandleCell* b, object value) {
-        *((int*)(b)) = 0;
-        AllocHandleValue(b, value);
+    internal static unsafe void SetHandleValue(HandleCell* cell, object value) {
+        *(int*)cell = 0;
+        AllocHandleValue(cell, value);
     }
     [System.Diagnostics.DebuggerStepThrough()]
-    internal static unsafe System.ValueType GetHandleValue(HandleCell* b) {
-        uint m = ((uint)(*((int*)(b))));
-        if ((m != 0u)) {
-            System.IntPtr n = new System.IntPtr(m);
-            return ((System.ValueType)(System.Runtime.InteropServices.GCHandle.FromIntPtr(n).Target));
+    internal static unsafe System.ValueType GetHandleValue(HandleCell* cell) {
+        uint handle = (uint)*(int*)cell;
+        if (handle != 0u) {
+            return (System.ValueType)System.Runtime.InteropServices.GCHandle.FromIntPtr(new System.IntPtr(handle)).Target;
         }
         return default(System.ValueType);
     }
@@ -90,11 +87,11 @@ internal partial class Module1 {
     
     [System.Diagnostics.DebuggerStepThrough()]
     internal static unsafe delegate*<void*> ResolveFunctionPointer(delegate*<void*> methodToken) {
-        System.IntPtr b;
-        System.RuntimeMethodHandle m;
-        System.ModuleHandle n = GetThisModuleHandle();
-        m = n.ResolveMethodHandle(((int)(methodToken)));
-        b = m.GetFunctionPointer();
-        return ((delegate*<void*>)(b.ToPointer()));
+        System.IntPtr pointer;
+        System.RuntimeMethodHandle method;
+        System.ModuleHandle module = GetThisModuleHandle();
+        method = module.ResolveMethodHandle((int)methodToken);
+        pointer = method.GetFunctionPointer();
+        return (delegate*<void*>)pointer.ToPointer();
     }
 }

@@ -32,15 +32,15 @@ namespace MailLib
       Imap4Core* pCore;
       try
       {
-        pCore = (pMemory != null) ? Module1.ConstructImap4Core((Imap4Core*)pMemory) : null;
+        pCore = (pMemory != null) ? Module1.ConstructImap4Core(pMemory) : null;
       }
       catch
       {
-        Module1.delete((void*)pMemory);
+        Module1.delete(pMemory);
         throw;
       }
       
-      this.m_pCore = (Imap4Core*)pCore;
+      this.m_pCore = pCore;
     }
     
     private void InitializeComponent()
@@ -450,7 +450,7 @@ namespace MailLib
     public unsafe short Terminate()
     {
       Imap4Core* pCore = (Imap4Core*)this.m_pCore;
-      short returnValue = Module1.CleanupSocketsFor((Imap4Core*)pCore);
+      short returnValue = Module1.CleanupSocketsFor(pCore);
       return returnValue;
     }
     
@@ -811,7 +811,7 @@ namespace MailLib
     {
       get
       {
-        return (string[])this.m_varContType;
+        return this.m_varContType;
       }
     }
     
@@ -819,7 +819,7 @@ namespace MailLib
     {
       get
       {
-        return (string[])this.m_varNames;
+        return this.m_varNames;
       }
     }
     
@@ -827,7 +827,7 @@ namespace MailLib
     {
       get
       {
-        return (string[])this.m_varEncodings;
+        return this.m_varEncodings;
       }
     }
     
@@ -835,7 +835,7 @@ namespace MailLib
     {
       get
       {
-        return (int[])this.m_varSizes;
+        return this.m_varSizes;
       }
     }
     
@@ -843,7 +843,7 @@ namespace MailLib
     {
       get
       {
-        return (string[])this.m_varMailBoxes;
+        return this.m_varMailBoxes;
       }
     }
     
@@ -910,7 +910,7 @@ namespace MailLib
     {
       if (this.m_pCore != null)
       {
-        Module1.DestroyImap4Core((Imap4Core*)this.m_pCore, 1U);
+        Module1.DestroyImap4Core(this.m_pCore, 1U);
         this.m_pCore = null;
       }
       base.Dispose(disposing);
@@ -986,7 +986,7 @@ namespace MailLib
     public unsafe short Terminate()
     {
       Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-      short returnValue = Module1.CleanupWinsock((Pop3Core*)pCore);
+      short returnValue = Module1.CleanupWinsock(pCore);
       return returnValue;
     }
     
@@ -1098,7 +1098,7 @@ namespace MailLib
       }
       if (this.m_pCore != null)
       {
-        Module1.DeletePop3Core((Pop3Core*)this.m_pCore, 1U);
+        Module1.DeletePop3Core(this.m_pCore, 1U);
         this.m_pCore = null;
       }
       base.Dispose(disposing);
@@ -1132,11 +1132,11 @@ namespace MailLib
       }
       catch
       {
-        Module1.delete((void*)pMemory);
+        Module1.delete(pMemory);
         throw;
       }
       
-      this.m_pCore = (Pop3Core*)pCore;
+      this.m_pCore = pCore;
     }
     
     private void InitializeComponent()
@@ -1185,8 +1185,7 @@ namespace MailLib
       get
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-        sbyte* pResult = ((CString*)((byte*)pCore + 48))->pchData;
-        return Module1.AnsiString(pResult);
+        return Module1.AnsiString(((CString*)((byte*)pCore + 48))->pchData);
       }
       set
       {
@@ -1387,8 +1386,7 @@ namespace MailLib
       get
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-        bool returnValue = (*(int*)pCore != 0);
-        return returnValue;
+        return *(int*)pCore != 0;
       }
     }
     
@@ -1397,8 +1395,7 @@ namespace MailLib
       get
       {
         Pop3Core* pCore = (Pop3Core*)this.m_pCore;
-        sbyte* pResult = ((CString*)((byte*)pCore + 76))->pchData;
-        return Module1.AnsiString(pResult);
+        return Module1.AnsiString(((CString*)((byte*)pCore + 76))->pchData);
       }
     }
     
