@@ -296,13 +296,13 @@ internal unsafe partial class Module1
         result = ListMessages(core, out string[] lines);
         for (int i = 0; result == 0 && i < lines.Length; i++)
         {
-            string n = lines[i].Split(' ')[0];
+            string number = lines[i].Split(' ')[0];
             byte[] header = null;
-            if (n != id.ToString())
-                result = FetchLines(core, "TOP " + n + " 0", out header);
+            if (number != id.ToString())
+                result = FetchLines(core, "TOP " + number + " 0", out header);
             if (result == 0 && header != null && IsPartialMessage(header))
             {
-                result = FetchLines(core, "RETR " + n, out byte[] fragment);
+                result = FetchLines(core, "RETR " + number, out byte[] fragment);
                 fragments.Add(fragment);
             }
         }

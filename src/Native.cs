@@ -22,6 +22,7 @@ namespace Microsoft.VisualC
 
 namespace std
 {
+    /// <summary>A std::string in its 32-bit MSVC layout, the element of ElementVector.</summary>
     [StructLayout(LayoutKind.Sequential, Size = 28)] internal struct ElementRecord { }
     [StructLayout(LayoutKind.Sequential, Size = 12)] internal struct exception { }
     [StructLayout(LayoutKind.Sequential, Size = 40)] internal struct logic_error { }
