@@ -516,7 +516,7 @@ internal unsafe partial class Module1
         else
         {
             info->nVerifyDepth = 9;
-            if (sslVerify == SSLVerifyValues.nmVerify)
+            if (sslVerify != SSLVerifyValues.nmNoVeryfy)
             {
                 SSL_CTX_set_default_verify_paths(info->hCtx);
                 SSL_CTX_set_verify(info->hCtx, 1, Marshal.GetFunctionPointerForDelegate(verifyHandler));
